@@ -20,7 +20,10 @@ namespace LorreTro.Migration.ManagementModelV2
         Saving=32773,
         Stopping=32774,
         Pausing=32776,
-        Resuming=32777
+        Resuming=32777,
+        Unknown = None,
+        PoweredOff = Off,
+        On = Running
     }
     public enum VPortConnectionType : int //  http://msdn.microsoft.com/en-us/library/cc136910(v=PROT.10).aspx (OfferingMode Field of The VIH_PORT_TABLE Structure)
     {
@@ -28,7 +31,16 @@ namespace LorreTro.Migration.ManagementModelV2
         PrivateEmulated = 1, //VIRTUAL_PORT_HIGHLY_SECURE = 1
         PrivateSynthetic = 2, //VIRTUAL_PORT_NO_CONTROL = 2
         Internal = 3, //VIRTUAL_PORT_SHARED = 3
-        External = 4 //VIRTUAL_PORT_ENTERPRISE = 4
+        External = 4, //VIRTUAL_PORT_ENTERPRISE = 4
+        // Hyper-V's names: a guest adapter's port (synthetic or legacy), an internal and an external switch port
+        NIC = PrivateSynthetic,
+        LegacyNIC = PrivateEmulated,
+        VirtualNetwork = Internal,
+        ExternalNetwork = External,
+        // The wizard's names
+        eNotConnected = None,
+        eInternalOnly = Internal,
+        eDirectConnectivityToLocalNic = External
     }
     /// <summary>
     /// Declared as short to match the width of the reported value; members are not in numeric
@@ -44,7 +56,10 @@ namespace LorreTro.Migration.ManagementModelV2
         Serialport=21,
         StorageExtent=31,
         Disk=17,
-        EthernetPort=33
+        EthernetPort=33,
+        Storage = StorageExtent,
+        Controller = IDEController,
+        ParallelScsiHba = ParallelSCSIHBA
     }
     public enum GuestHealthState : int //http://msdn.microsoft.com/en-us/library/hh850261.aspx (HealthState Integer Enumeration)
     {
@@ -101,6 +116,12 @@ namespace LorreTro.Migration.ManagementModelV2
         Existing = 1,
         Modified = 2,
         Deleted = 4,
-        Added=8
+        Added=8,
+        Enabled = 16,
+        NotPresent = 32,
+        None = Unknown,
+        Original = Existing,
+        New = Added,
+        Updated = Modified
     }
 }

@@ -1,0 +1,90 @@
+using System;
+using System.ComponentModel;
+using System.Collections.ObjectModel;
+using System.Management;
+using LorreTro.Migration.ManagementModelV2;
+
+namespace LorreTro.Migration
+{
+	/// <summary>
+	/// One source or target platform (VMware, Hyper-V, AWS, Azure) as the conversion engine drives it.
+	/// </summary>
+	public interface IPlatformProvider : IDisposable
+	{
+		string GetUsername();
+		string GetPassword();
+		void Authenticate();
+		void Authenticate(string address, string userName, string password);
+
+		object GetPropertyValue(PlatformProperties property, params object[] parameters);
+		ManagedEntity GetHostConfiguration();
+		ManagementScope GetManagementScope();
+		ReadOnlyCollection<ManagedEntity> EnumManagementContainers();
+		string FindGuest(string managementPath, string name);
+		GuestConfiguration GetGuestConfiguration(string id);
+		bool SetGuestState(string guestId, GuestState state);
+
+		bool GetGuestHardDisks(GuestConfiguration configuration, string targetPath, BackgroundWorker worker);
+		bool CleanupGuestVolume(string physicalPath);
+		bool CleanupGuestConfiguration(GuestConfiguration config);
+		bool FixupGuestConfiguration(GuestConfiguration config);
+		bool DeployGuest(GuestConfiguration config);
+
+		PlatformDefaults GetDefaultSettings();
+		ImpersonationContext Impersonate();
+		void RevertImpersonation(ImpersonationContext context);
+	}
+
+	public enum Platform
+	{
+		Unknown,
+		VMware,
+		HyperV,
+		Aws,
+		Azure,
+		Hyperv = HyperV
+	}
+
+	public enum PlatformProperties
+	{
+		Buckets,
+		KeyNames,
+		Subnets,
+		Subscriptions,
+		SelectedSubscription,
+		StorageAccounts,
+		SelectedStorageAccount,
+		ResourceGroups,
+		SelectedResourceGroup,
+		Containers,
+		VMSizes,
+		VirtualNetworks,
+		NetworkInterfaces,
+		// The wizard's names for the same values.
+		AzureStorageContainers = Containers,
+		AzureVMSizes = VMSizes,
+		AzureVirtualNetworks = VirtualNetworks,
+		AzureSubnetsList = Subnets,
+		AzureNetworkInterfaces = NetworkInterfaces
+	}
+
+	/// <summary>
+	/// Two naming families for the same formats: the Hyper-V one and the one the ESX routes use.
+	/// </summary>
+	public enum DiskFormat
+	{
+		Vmdk6,
+		DynamicVmdk,
+		FixedHardDisk,
+		DynamicHardDisk,
+		FixedHardDiskV2,
+		DynamicHardDiskV2,
+		FixedVmdk = Vmdk6,
+		VMDK_THICK = Vmdk6,
+		VMDK_THIN = DynamicVmdk,
+		VHD_THICK = FixedHardDisk,
+		VHD_THIN = DynamicHardDisk,
+		VHDX_THICK = FixedHardDiskV2,
+		VHDX_THIN = DynamicHardDiskV2
+	}
+}
