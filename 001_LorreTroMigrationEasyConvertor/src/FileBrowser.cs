@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using LorreTro.Migration.Storage;
 
 namespace LorreTro.Migration.EasyConvertor
 {

@@ -21,7 +21,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         /// <param name="wizardObtained">Wizard instance obtained</param>
         /// <param name="performer">performer that performs conversion</param>
         /// <param name="result">Boolean value, indicating if conversion succeeded</param>
-        /// <returns>Returns true</returns>
+        /// <returns>Returns true when every machine converted</returns>
         public static bool ConvertFromWizard(Wizard wizardObtained, HyperVMultipleActionDelegate performer, out object result)
         {
             // The result stays null when the list holds no machines; otherwise it reflects only
@@ -37,6 +37,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                     InvalidOperationException("Invalid Wizard definition."));
             }
 
+            context.MessageAfterMigration.Clear();
+            bool allConverted = true;
             // Each machine gets its own dialog and context, so a failure or cancel on one still
             // lets the rest run.
             for (int i = 0; i < context.TargetVmsConfiguration.Count; i++)
@@ -82,17 +84,16 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                     ExceptionPolicy.HandleException(exc);
                     result = false;
                 }
+                allConverted &= result as bool? == true;
             }
             string messageAfterMigration = string.Empty;
-            // Messages are added to MessageAfterMigration and never cleared here, so a second run
-            // also repeats earlier lines.
             foreach (string message in context.MessageAfterMigration)
             {
                 messageAfterMigration += message + "\n";
             }
             wizard.ShowMessage(messageAfterMigration, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-            // Always true; the per-machine outcome is kept in result and in the messages.
-            return true;
+            // A failed or cancelled machine keeps the wizard open for another try.
+            return allConverted;
         }
         /// <summary>
         /// Remove disks not marked for conversion from specified config

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Windows.Forms;
 
@@ -37,7 +38,10 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 				new string[] { MultipleResource.RatingHeader, MultipleResource.DiskVolumeHeader,
 								 MultipleResource.DiskSizeHeader, MultipleResource.DiskFreeSpaceHeader } );
 			tempDiskHeader.InitializeListViewHeader();
+			neededFreeSpaceFormat = lNeededFreeSpace.Text;
 		}
+
+		private readonly string neededFreeSpaceFormat;
 
 		public V2VWizard Wizard
 		{
@@ -57,6 +61,23 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 			// header helper exists.
 			if ( tempDiskHeader != null )
 				tempDiskHeader.AdjustColumnWidths();
+		}
+
+		/// <summary>
+		/// Lists the local volumes, rated by the room the disks to convert take (in KB).
+		/// </summary>
+		protected override void OnPageActivated()
+		{
+			MigrationContext context = ( Wizard == null ? null : Wizard.Context );
+			if ( context == null )
+				return;
+
+			double needKB = context.TargetVmsConfiguration.SelectMany( config => config.IDEControllers.Concat( config.SCSIControllers ) )
+				.SelectMany( controller => controller.Disks ).Where( disk => disk.Convert ).Sum( disk => ( double )disk.capacityInKB );
+			lNeededFreeSpace.Text = String.Format( neededFreeSpaceFormat, needKB / 1048576 );
+			lvAvailalbleTempDisks.Items.Clear();
+			GetAvailableDisks( Math.Max( 1UL, ( ulong )needKB ) );
+			OnSelectedTempDiskChanged( lvAvailalbleTempDisks, EventArgs.Empty );
 		}
 
 		protected override void OnNextPage( bool isCancelable, CancelEventArgs e )

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Management;
+using LorreTro.Migration.Storage;
+
+namespace LorreTro.Migration.EasyConvertor
+{
+	/// <summary>
+	/// Browses the folders and files of a (Hyper-V) host through its WMI classes Win32_LogicalDisk,
+	/// Win32_Directory and CIM_DataFile.
+	/// </summary>
+	internal sealed class WmiFileBrowser : FileBrowser
+	{
+		private readonly ManagementScope scope;
+
+		public WmiFileBrowser(TargetConnection connection, FileBrowserOptions defaultOptions)
+			: base(defaultOptions)
+		{
+			HostURI = connection.Host;
+			scope = connection.Options == null ? new ManagementScope(@"\\" + connection.Host + @"\root\cimv2")
+				: new ManagementScope(@"\\" + connection.Host + @"\root\cimv2", connection.Options);
+		}
+
+		/// <summary>
+		/// The local disks; a drive such as "C:" gives the root folder "C:\".
+		/// </summary>
+		public override ReadOnlyCollection<FileSystemEntry> GetRoots()
+		{
+			return Query("SELECT * FROM Win32_LogicalDisk WHERE DriveType=3").Select(disk => (string)disk["Name"])
+				.Select(name => new FileSystemEntry(name, name.EndsWith(":") ? name + "\\" : name, true)).ToList().AsReadOnly();
+		}
+
+		/// <summary>
+		/// The folders, then unless DirectoriesOnly the files, of root whose name ends with filter.
+		/// </summary>
+		public override ReadOnlyCollection<FileSystemEntry> GetChildren(FileSystemEntry root, FileBrowserOptions options, string filter)
+		{
+			if (root == null)
+				return GetRoots();
+
+			// Drive and Path as WMI splits a folder: "C:" and "\VMs\New\" for C:\VMs\New.
+			string drive = root.Path.Substring(0, 2);
+			string path = Escape(root.Path.TrimEnd('\\', '/').Substring(2) + "\\");
+			string where = String.Format(" WHERE Drive='{0}' AND Path='{1}'", drive, path);
+			IEnumerable<FileSystemEntry> children = Query("SELECT * FROM Win32_Directory" + where).Select(directory => ToEntry((string)directory["Name"], true));
+			if ((options & FileBrowserOptions.DirectoriesOnly) == 0)
+				children = children.Concat(Query("SELECT * FROM CIM_DataFile" + where).Select(file => ToEntry((string)file["Name"], false)));
+
+			return children.Where(entry => String.IsNullOrEmpty(filter) || entry.Name.EndsWith(filter, StringComparison.OrdinalIgnoreCase))
+				.OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase).ToList().AsReadOnly();
+		}
+
+		public override FileSystemEntry FindDescendant(string path)
+		{
+			string where = String.Format(" WHERE Name='{0}'", Escape(path.TrimEnd('\\', '/')));
+			ManagementBaseObject found = Query("SELECT * FROM Win32_Directory" + where).FirstOrDefault();
+			if (found != null)
+				return ToEntry((string)found["Name"], true);
+
+			found = Query("SELECT * FROM CIM_DataFile" + where).FirstOrDefault();
+			return found == null ? null : ToEntry((string)found["Name"], false);
+		}
+
+		/// <summary>
+		/// WMI has no call that makes a folder: it is made through the host's administrative share
+		/// (C:\VMs -> \\host\C$\VMs), or directly on the local host.
+		/// </summary>
+		public override bool CreateDirectory(string directory_path)
+		{
+			try
+			{
+				string host = HostURI;
+				bool local = host == "." || String.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase) || host == "127.0.0.1" ||
+					String.Equals(host, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+				Directory.CreateDirectory(local || directory_path.StartsWith(@"\\") ? directory_path : @"\\" + host + @"\" + directory_path.Replace(':', '$'));
+				return true;
+			}
+			catch (Exception ex)
+			{
+				Tracer.TraceError("WmiFileBrowser.CreateDirectory: {0}", ex.Message);
+				return false;
+			}
+		}
+
+		private List<ManagementBaseObject> Query(string query)
+		{
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
+				return searcher.Get().Cast<ManagementBaseObject>().ToList();
+		}
+
+		private static FileSystemEntry ToEntry(string path, bool isDirectory)
+		{
+			return new FileSystemEntry(path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1), path, isDirectory);
+		}
+
+		private static string Escape(string value)
+		{
+			return value.Replace("\\", "\\\\").Replace("'", "\\'");
+		}
+	}
+}
