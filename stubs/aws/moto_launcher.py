@@ -1,0 +1,76 @@
+# Stands in for the AWS cloud (S3, EC2, IAM): starts moto's server on 127.0.0.1 and adds the EC2
+# VM import calls moto lacks (ImportImage, DescribeImportImageTasks, CancelImportTask).
+# Usage: python3 stubs/aws/moto_launcher.py PORT   (then AWS_ENDPOINT_URL=http://127.0.0.1:PORT)
+import random
+import sys
+import types
+
+# moto's server imports flask_cors only to allow browser calls; it is not installed here.
+cors = types.ModuleType("flask_cors")
+cors.CORS = lambda app, *args, **kwargs: None
+sys.modules["flask_cors"] = cors
+
+from moto.core.responses import ActionResult
+from moto.ec2.exceptions import EC2ClientError
+from moto.ec2.responses import EC2Response
+from moto.s3.models import s3_backends
+from moto.server import main
+
+
+def import_tasks(ec2_backend):
+    if not hasattr(ec2_backend, "import_image_tasks"):
+        ec2_backend.import_image_tasks = {}
+    return ec2_backend.import_image_tasks
+
+
+def object_exists(account_id, partition, bucket, key):
+    try:
+        return s3_backends[account_id][partition].get_object(bucket, key) is not None
+    except Exception:
+        return False
+
+
+def import_image(self):
+    # The import runs at once: every disk's S3 object must exist, then the image is registered.
+    # The answer says "active"; the first describe gives the final state.
+    task_id = "import-ami-%017x" % random.getrandbits(68)
+    containers = self._get_param("DiskContainers", [])
+    missing = [c.get("UserBucket", {}) for c in containers
+               if not object_exists(self.current_account, self.partition,
+                                    c.get("UserBucket", {}).get("S3Bucket"),
+                                    c.get("UserBucket", {}).get("S3Key"))]
+    task = {"ImportTaskId": task_id}
+    if not containers or missing:
+        task.update(Status="deleted", StatusMessage="ClientError: Disk validation failed [%s]" % (
+            "no disk given" if not containers else
+            "S3 object s3://%s/%s does not exist" % (missing[0].get("S3Bucket"), missing[0].get("S3Key"))))
+    else:
+        image = self.ec2_backend.register_image(task_id, "Imported from " + ", ".join(
+            "s3://%s/%s" % (c["UserBucket"]["S3Bucket"], c["UserBucket"]["S3Key"]) for c in containers))
+        task.update(Status="completed", StatusMessage="", ImageId=image.id)
+    import_tasks(self.ec2_backend)[task_id] = task
+    return ActionResult({"ImportTaskId": task_id, "Status": "active", "StatusMessage": "pending", "Progress": "2"})
+
+
+def describe_import_image_tasks(self):
+    tasks = import_tasks(self.ec2_backend)
+    ids = self._get_param("ImportTaskIds", []) or list(tasks)
+    return ActionResult({"ImportImageTasks": [tasks[i] for i in ids if i in tasks]})
+
+
+def cancel_import_task(self):
+    task = import_tasks(self.ec2_backend).get(self._get_param("ImportTaskId"))
+    if task is None:
+        raise EC2ClientError("InvalidConversionTaskId", "The task ID does not exist")
+    previous = task["Status"]
+    if previous == "active":
+        task.update(Status="deleted", StatusMessage="User initiated task cancelation")
+    return ActionResult({"ImportTaskId": task["ImportTaskId"], "PreviousState": previous, "State": task["Status"]})
+
+
+EC2Response.import_image = import_image
+EC2Response.describe_import_image_tasks = describe_import_image_tasks
+EC2Response.cancel_import_task = cancel_import_task
+
+if __name__ == "__main__":
+    main(["-H", "127.0.0.1", "-p", sys.argv[1] if len(sys.argv) > 1 else "5000"])
