@@ -36,10 +36,10 @@ namespace LorreTro.Migration.Aws
         /// <param name="accessKeyId">Amazon Access Key ID.</param>
         /// <param name="secretKey">Amazon Secret Key.</param>
         public AmazonIAMManager(string accessKeyId, string secretKey)
-            : base(accessKeyId, secretKey, Amazon.RegionEndpoint.USEast1)
+            : base(accessKeyId, secretKey, global::Amazon.RegionEndpoint.USEast1)
         {
             // IAM is a global service, so this client stays on USEast1 whatever region EC2 uses.
-            Client = new AmazonIdentityManagementServiceClient(accessKeyId, secretKey, Amazon.RegionEndpoint.USEast1);
+            Client = new AmazonIdentityManagementServiceClient(accessKeyId, secretKey, global::Amazon.RegionEndpoint.USEast1);
         }
 
         /// <summary>

@@ -17,11 +17,14 @@ namespace LorreTro.Migration.Aws
         protected T Client;
 
         /// <summary>
-        /// Only validates the credentials. The derived class must assign Client, because Dispose
+        /// Validates the credentials. The derived class must assign Client, because Dispose
         /// releases it.
         /// </summary>
         protected AmazonManagerBase(string accessKeyId, string secretKey, RegionEndpoint region)
         {
+            // SDK v4 leaves request and response lists null unless told otherwise; the managers
+            // add to request lists and enumerate response lists.
+            AWSConfigs.InitializeCollections = true;
             if (string.IsNullOrEmpty(accessKeyId))
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid AWS Access Key ID", "accessKeyId"));

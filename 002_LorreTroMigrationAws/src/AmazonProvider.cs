@@ -317,7 +317,7 @@ namespace LorreTro.Migration.Aws
                 // here as an S3 error.
                 _buckets.AddRange(_s3Manager.GetBuckets());
             }
-            catch (Amazon.S3.AmazonS3Exception error)
+            catch (global::Amazon.S3.AmazonS3Exception error)
             {
                 ExceptionPolicy.RaiseException(error);
             }

@@ -19,11 +19,11 @@ namespace LorreTro.Migration.Aws
         /// <param name="accessKeyId">Amazon Access Key ID.</param>
         /// <param name="secretKey">Amazon Secret Key.</param>
         public AmazonS3Manager(string accessKeyId, string secretKey)
-            : base(accessKeyId, secretKey, Amazon.RegionEndpoint.USEast1)
+            : base(accessKeyId, secretKey, global::Amazon.RegionEndpoint.USEast1)
         {
             // Buckets are listed and created through the USEast1 endpoint, whatever region EC2
             // uses.
-            Client = new AmazonS3Client(accessKeyId, secretKey, Amazon.RegionEndpoint.USEast1);
+            Client = new AmazonS3Client(accessKeyId, secretKey, global::Amazon.RegionEndpoint.USEast1);
         }
 
         /// <summary>

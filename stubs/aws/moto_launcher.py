@@ -31,31 +31,39 @@ def object_exists(account_id, partition, bucket, key):
 
 
 def import_image(self):
-    # The import runs at once: every disk's S3 object must exist, then the image is registered.
-    # The answer says "active"; the first describe gives the final state.
     task_id = "import-ami-%017x" % random.getrandbits(68)
-    containers = self._get_param("DiskContainers", [])
-    missing = [c.get("UserBucket", {}) for c in containers
-               if not object_exists(self.current_account, self.partition,
-                                    c.get("UserBucket", {}).get("S3Bucket"),
-                                    c.get("UserBucket", {}).get("S3Key"))]
-    task = {"ImportTaskId": task_id}
-    if not containers or missing:
-        task.update(Status="deleted", StatusMessage="ClientError: Disk validation failed [%s]" % (
-            "no disk given" if not containers else
-            "S3 object s3://%s/%s does not exist" % (missing[0].get("S3Bucket"), missing[0].get("S3Key"))))
-    else:
-        image = self.ec2_backend.register_image(task_id, "Imported from " + ", ".join(
-            "s3://%s/%s" % (c["UserBucket"]["S3Bucket"], c["UserBucket"]["S3Key"]) for c in containers))
-        task.update(Status="completed", StatusMessage="", ImageId=image.id)
+    task = {"ImportTaskId": task_id, "Status": "active", "StatusMessage": "pending", "Progress": "2"}
+    task["DiskContainers"] = self._get_param("DiskContainers", [])
     import_tasks(self.ec2_backend)[task_id] = task
-    return ActionResult({"ImportTaskId": task_id, "Status": "active", "StatusMessage": "pending", "Progress": "2"})
+    return ActionResult({k: v for k, v in task.items() if k != "DiskContainers"})
+
+
+def run_import(self, task):
+    # An active task is imported when it is first described: every disk's S3 object must exist,
+    # then the image is registered; a missing object ends the task as AWS does, "deleted".
+    containers = task.pop("DiskContainers")
+    buckets = [c.get("UserBucket", {}) for c in containers]
+    missing = [b for b in buckets if not object_exists(self.current_account, self.partition,
+                                                       b.get("S3Bucket"), b.get("S3Key"))]
+    del task["Progress"]
+    if not buckets or missing:
+        task.update(Status="deleted", StatusMessage="ClientError: Disk validation failed [%s]" % (
+            "S3 object s3://%s/%s does not exist" % (missing[0].get("S3Bucket"), missing[0].get("S3Key"))
+            if missing else "no disk given"))
+    else:
+        image = self.ec2_backend.register_image(task["ImportTaskId"], "Imported from " + ", ".join(
+            "s3://%s/%s" % (b["S3Bucket"], b["S3Key"]) for b in buckets))
+        task.update(Status="completed", StatusMessage="", ImageId=image.id)
 
 
 def describe_import_image_tasks(self):
     tasks = import_tasks(self.ec2_backend)
     ids = self._get_param("ImportTaskIds", []) or list(tasks)
-    return ActionResult({"ImportImageTasks": [tasks[i] for i in ids if i in tasks]})
+    found = [tasks[i] for i in ids if i in tasks]
+    for task in found:
+        if "DiskContainers" in task:
+            run_import(self, task)
+    return ActionResult({"ImportImageTasks": found})
 
 
 def cancel_import_task(self):
@@ -64,6 +72,8 @@ def cancel_import_task(self):
         raise EC2ClientError("InvalidConversionTaskId", "The task ID does not exist")
     previous = task["Status"]
     if previous == "active":
+        task.pop("DiskContainers", None)
+        task.pop("Progress", None)
         task.update(Status="deleted", StatusMessage="User initiated task cancelation")
     return ActionResult({"ImportTaskId": task["ImportTaskId"], "PreviousState": previous, "State": task["Status"]})
 
