@@ -1,6 +1,7 @@
 # Stands in for the AWS cloud (S3, EC2, IAM): starts moto's server on 127.0.0.1 and adds the EC2
 # VM import calls moto lacks (ImportImage, DescribeImportImageTasks, CancelImportTask).
-# Usage: python3 stubs/aws/moto_launcher.py PORT   (then AWS_ENDPOINT_URL=http://127.0.0.1:PORT)
+# Usage: python3 stubs/aws/moto_launcher.py PORT [BUCKET...]   (buckets are made empty at start;
+# the program reaches it by AWS_ENDPOINT_URL=http://127.0.0.1:PORT)
 import random
 import sys
 import types
@@ -10,6 +11,7 @@ cors = types.ModuleType("flask_cors")
 cors.CORS = lambda app, *args, **kwargs: None
 sys.modules["flask_cors"] = cors
 
+from moto.core import DEFAULT_ACCOUNT_ID
 from moto.core.responses import ActionResult
 from moto.ec2.exceptions import EC2ClientError
 from moto.ec2.responses import EC2Response
@@ -83,4 +85,6 @@ EC2Response.describe_import_image_tasks = describe_import_image_tasks
 EC2Response.cancel_import_task = cancel_import_task
 
 if __name__ == "__main__":
+    for bucket in sys.argv[2:]:
+        s3_backends[DEFAULT_ACCOUNT_ID]["aws"].create_bucket(bucket, "us-east-1")
     main(["-H", "127.0.0.1", "-p", sys.argv[1] if len(sys.argv) > 1 else "5000"])
