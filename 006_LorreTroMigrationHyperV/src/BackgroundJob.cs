@@ -10,9 +10,9 @@ namespace LorreTro.Migration.HyperV
     /// Holds the output parameters of a management method call together with the job's error,
     /// progress and cancellation state and the worker running it.
     /// </summary>
-    internal sealed class BackgroundJob
+    public sealed class BackgroundJob
     {
-        private BackgroundJob()
+        public BackgroundJob()
         {
         }
         public BackgroundJob(ManagementBaseObject outParams)

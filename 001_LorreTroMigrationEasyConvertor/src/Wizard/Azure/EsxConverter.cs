@@ -3,7 +3,6 @@ using System;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
 using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.EasyConvertor.Wizard.Common;
-using LorreTro.Migration.ConversionEngine;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.VMware;
@@ -21,7 +20,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
         /// <param name="wizardObtained">Wizard object to convert disks from.</param>
         /// <param name="result">On successful convert returns ReadyPageDescription which is displayed then in summary box.</param>
         /// <returns>Boolean value that shows if disks are successfully converted.</returns>
-        public static bool ConvertFromWizard(Common.Wizard wizardObtained, out object result)
+        public static bool ConvertFromWizard(Wizard wizardObtained, out object result)
         {
             return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConvertion), out result);
         }

@@ -3,7 +3,6 @@ using System;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
 using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.EasyConvertor.Wizard.Common;
-using LorreTro.Migration.ConversionEngine;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
 using LorreTro.Migration.ManagementModelV2;
 
@@ -20,7 +19,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
         /// <param name="wizardObtained">Wizard object to convert disks from.</param>
         /// <param name="result">On successful convert returns ReadyPageDescription which is displayed then in summary box.</param>
         /// <returns>Boolean value that shows if disks are successfully converted.</returns>
-        public static bool ConvertFromWizard(Common.Wizard wizardObtained, out object result)
+        public static bool ConvertFromWizard(Wizard wizardObtained, out object result)
         {
             return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConvertion), out result);
         }
@@ -36,7 +35,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             IBackgroundJobTracker currentJob = context as IBackgroundJobTracker;
             currentJob.Worker.ReportProgress(10, MultipleResource.ConvertWizardProgress10);
             var ctx = Common.Converter.CheckContext(context);
-            ConversionEngine.ConversionEngine engine = ctx.MigrationContext.Engine;
+            ConversionEngine engine = ctx.MigrationContext.Engine;
             ProviderSession source = ctx.MigrationContext.SourceSession;
             GuestConfiguration configuration = ctx.MigrationContext.TargetVmsConfiguration[i];
 

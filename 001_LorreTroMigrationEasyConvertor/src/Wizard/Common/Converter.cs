@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
-using LorreTro.Migration.ConversionEngine;
+using BackgroundJob = LorreTro.Migration.HyperV.BackgroundJob;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.Common
 {
@@ -141,7 +141,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         public static string CloneVMThroughESXi(ConverterContext convetorContext, IBackgroundJobTracker jobTracker, int i) 
         {
             string clone_name = null;
-            ConversionEngine.ConversionEngine conversionEngine = convetorContext.MigrationContext.Engine;
+            ConversionEngine conversionEngine = convetorContext.MigrationContext.Engine;
             ProviderSession sessionToSource = convetorContext.MigrationContext.SourceSession;
             GuestConfiguration convert_vm_configuration = convetorContext.MigrationContext.TargetVmsConfiguration[i];
             // The cast throws when the source session does not use the VMware provider.

@@ -5,7 +5,6 @@ using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.EasyConvertor.Wizard.Common;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
-using LorreTro.Migration.ConversionEngine;
 using ConverterCommon = LorreTro.Migration.EasyConvertor.Wizard.Common.Converter;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromEsxToAws
