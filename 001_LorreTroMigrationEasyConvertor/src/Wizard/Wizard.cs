@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
 using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
-using LorreTro.Migration.ThreadUi;
 using System.Diagnostics;
 using System.ComponentModel;
 

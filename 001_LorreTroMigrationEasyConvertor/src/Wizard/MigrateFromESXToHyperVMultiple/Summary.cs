@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
 using LorreTro.Migration.EasyConvertor.Controls;
-using LorreTro.Migration.EngineExtendibility;
 using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple

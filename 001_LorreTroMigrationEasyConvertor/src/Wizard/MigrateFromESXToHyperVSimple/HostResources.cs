@@ -5,6 +5,7 @@ using LorreTro.Migration.ManagementModelV2;
 using System.Management;
 using System.Linq;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
+using Resource = LorreTro.Migration.EasyConvertor.AssemblyResources.Resource;
 
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple

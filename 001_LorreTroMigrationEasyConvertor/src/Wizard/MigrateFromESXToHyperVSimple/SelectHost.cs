@@ -5,6 +5,7 @@ using System.Linq;
 using LorreTro.Migration.EasyConvertor.Controls;
 using LorreTro.Migration.EasyConvertor.Dialogs;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
+using Resource = LorreTro.Migration.EasyConvertor.AssemblyResources.Resource;
 using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple

@@ -7,9 +7,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
-using LorreTro.Migration.InfrastructureModel;
 using LorreTro.Migration.EasyConvertor.Controls;
-using LorreTro.Migration.EasyConvertor.Utils;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 {

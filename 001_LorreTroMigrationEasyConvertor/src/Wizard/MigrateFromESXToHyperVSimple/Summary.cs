@@ -2,8 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
+using Resource = LorreTro.Migration.EasyConvertor.AssemblyResources.Resource;
 using LorreTro.Migration.EasyConvertor.Controls;
-using LorreTro.Migration.EasyConvertor.MigrateFromESXtoHyperV.Simple;
 using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple

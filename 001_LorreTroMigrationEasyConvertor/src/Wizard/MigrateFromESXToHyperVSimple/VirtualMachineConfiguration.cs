@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
-using LorreTro.Migration.EasyConvertor.Common;
+using Resource = LorreTro.Migration.EasyConvertor.AssemblyResources.Resource;
 using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple

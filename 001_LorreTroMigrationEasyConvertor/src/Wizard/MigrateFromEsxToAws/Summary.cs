@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using LorreTro.Migration.ManagementModelV2;
-using LorreTro.Migration.ManagementView;
-using LorreTro.Migration.Extendibility;
 using LorreTro.Migration.EasyConvertor.Controls;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromEsxToAws

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
 using LorreTro.Migration.EasyConvertor.Controls;
-using LorreTro.Migration.Extendibility;
-using LorreTro.Migration.HyperVProvider.V2;
-using LorreTro.Migration.ManagementModel;
 using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
