@@ -69,8 +69,10 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             {
                 // The export runs on the host and the converter reads it through the host's share,
                 // so the folder lies under the host's default virtual machine location.
-                HostConfiguration hostConfiguration = Utils.GetManagedEntityProperty(context.Engine.GetHostConfiguration(session), "HostConfiguration") as HostConfiguration;
-                context.TempPath = hostConfiguration == null ? null : Path.Combine(hostConfiguration.DefaultVMLocation, "Snapshot");
+                object hostConfiguration;
+                context.Engine.GetHostConfiguration(session).Properties.TryGetValue("HostConfiguration", out hostConfiguration);
+                context.TempPath = hostConfiguration is HostConfiguration ?
+                    Path.Combine(((HostConfiguration)hostConfiguration).DefaultVMLocation, "Snapshot") : null;
             }
         }
 
