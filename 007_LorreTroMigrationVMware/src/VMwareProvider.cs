@@ -457,7 +457,8 @@ namespace LorreTro.Migration.VMware
 		{
 			try
 			{
-				AddvCenter("203.0.113.10", "administrator@vsphere.local", "<vcenter-password>");
+				var settings = System.Configuration.ConfigurationManager.AppSettings;
+				AddvCenter(settings["vCenterAddress"], settings["vCenterUser"], settings["vCenterPassword"]);
 				if (connectedTovCenter() && vCenterProvider.DeleteVM(vm_name))
 					return;
 				else DeleteVM(vm_name);
@@ -1743,7 +1744,7 @@ namespace LorreTro.Migration.VMware
                 }
 
                 // Store the files in the targeted path.
-                targetPath = targetPath + @"\" + Guid.NewGuid();
+                targetPath = Path.Combine(targetPath, Guid.NewGuid().ToString());
                 if (!Directory.Exists(targetPath))
                 {
                     Directory.CreateDirectory(targetPath);
@@ -1759,7 +1760,7 @@ namespace LorreTro.Migration.VMware
                     }
 
                     // Construct parameters that identify the source file and the destination to save to.
-                    var storageFilename = targetPath + @"\" + filename.Key;
+                    var storageFilename = Path.Combine(targetPath, filename.Key);
 
                     if (!DownloadFile(filename.Value, filename.Key, storageFilename))
                     {
@@ -1771,7 +1772,7 @@ namespace LorreTro.Migration.VMware
                     newFiles.Add(storageFilename);
                 }
 
-                disk.Connection = targetPath + @"\" + fileName;
+                disk.Connection = Path.Combine(targetPath, fileName);
 
 				((Resource)disk).Value = newFiles;
                 return true;
@@ -1843,11 +1844,12 @@ namespace LorreTro.Migration.VMware
             long downloadTotal = 0;
             long downloadReceived = 0;
             bool downloadFileComplete = false;
+            bool downloadFileFailed = false;
 
             private bool DownloadFile(string fileUrl, string displayName, string targetPath)
             {
                 this.downloadTotal = this.downloadReceived = 0;
-                this.downloadFileComplete = false;
+                this.downloadFileComplete = this.downloadFileFailed = false;
                 Tracer.TraceInformation("About to download file {0} from {1}{2} to {3}", displayName, provider.hostUrl, fileUrl, targetPath);
 
                 WebClient client = null;
@@ -1895,7 +1897,7 @@ namespace LorreTro.Migration.VMware
                     }
                 }
 
-                return true;
+                return !this.downloadFileFailed && (this.worker == null || !this.worker.CancellationPending);
             }
 
             private void DownloadFileProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -1914,6 +1916,7 @@ namespace LorreTro.Migration.VMware
 
             private void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
             {
+                this.downloadFileFailed = e.Error != null || e.Cancelled;
                 this.downloadFileComplete = true;
             }
 
