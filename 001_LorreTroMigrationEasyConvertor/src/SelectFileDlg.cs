@@ -89,7 +89,11 @@ namespace LorreTro.Migration.EasyConvertor
 		private static void AddNodes(TreeNodeCollection nodes, System.Collections.Generic.IEnumerable<FileSystemEntry> entries)
 		{
 			foreach (FileSystemEntry entry in entries)
-				nodes.Add(new TreeNode(entry.Name) { Tag = entry }).Nodes.Add(new TreeNode());
+			{
+				TreeNode node = new TreeNode(entry.Name) { Tag = entry };
+				node.Nodes.Add(new TreeNode());
+				nodes.Add(node);
+			}
 		}
 
 		private void Refill(TreeNode node)

@@ -36,6 +36,11 @@ namespace LorreTro.Migration
 
 		public const string HyperVHostSystemType = "hypervhost";
 
+		/// <summary>
+		/// Power state in PropertyState, in the order of the vSphere power states.
+		/// </summary>
+		public enum StateEnum { Off = 0, On = 1, Suspended = 2 }
+
 		public const string PropertyHasSnapshots = "hasSnapshots";
 		public const string PropertyIsConvertable = "convertable";
 		public const string PropertyGeneration = "generation";

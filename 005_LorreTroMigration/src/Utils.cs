@@ -67,5 +67,14 @@ namespace LorreTro.Migration
 
 			return tempPath;
 		}
+
+		/// <summary>
+		/// The entity's property of that key, or null.
+		/// </summary>
+		public static object GetManagedEntityProperty(ManagedEntity entity, string key)
+		{
+			object value;
+			return entity != null && entity.Properties.TryGetValue(key, out value) ? value : null;
+		}
 	}
 }

@@ -34,9 +34,11 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				backgroundTask.SetAction(PerformConversion, new ConverterContext { MigrationContext = context, CanCancel = true }, MultipleResource.BackgroundStatusConverting);
 				backgroundTask.Location = wizard.GetBackgroundMessageLocation(backgroundTask);
 				backgroundTask.StartPosition = FormStartPosition.Manual;
-				result = backgroundTask.ShowDialog(wizard) == DialogResult.OK;
-				message = (bool)result ? String.Format(MultipleResource.ConversionSuccessFormat, context.TargetVmConfiguration.Name)
-					: String.Format(MultipleResource.ErrorConversionFailedFormat, context.TargetVmConfiguration.Name, String.Empty);
+				DialogResult outcome = backgroundTask.ShowDialog(wizard);
+				result = outcome == DialogResult.OK;
+				message = outcome == DialogResult.OK ? String.Format(MultipleResource.ConversionSuccessFormat, context.TargetVmConfiguration.Name)
+					: outcome == DialogResult.Cancel ? MultipleResource.ConvertWizardProgressCanceled
+					: String.Format(MultipleResource.ErrorConversionFailedFormat, context.TargetVmConfiguration.Name, backgroundTask.Errors);
 			}
 			catch (Exception exc)
 			{
