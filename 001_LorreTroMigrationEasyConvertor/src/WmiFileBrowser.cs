@@ -41,13 +41,16 @@ namespace LorreTro.Migration.EasyConvertor
 			if (root == null)
 				return GetRoots();
 
-			// Drive and Path as WMI splits a folder: "C:" and "\VMs\New\" for C:\VMs\New.
-			string drive = root.Path.Substring(0, 2);
-			string path = Escape(root.Path.TrimEnd('\\', '/').Substring(2) + "\\");
-			string where = String.Format(" WHERE Drive='{0}' AND Path='{1}'", drive, path);
-			IEnumerable<FileSystemEntry> children = Query("SELECT * FROM Win32_Directory" + where).Select(directory => ToEntry((string)directory["Name"], true));
+			// Drive and Path as WMI splits a folder: "C:" and "\VMs\New\" for C:\VMs\New; a path
+			// rooted at "/" has no drive.
+			string parent = root.Path.TrimEnd('\\', '/');
+			int driveLength = parent.Length > 1 && parent[1] == ':' ? 2 : 0;
+			string where = String.Format(" WHERE Drive='{0}' AND Path='{1}'", parent.Substring(0, driveLength), Escape(parent.Substring(driveLength) + "\\"));
+			// A child's path is its parent's with the parent's separator.
+			parent += parent.Contains("/") ? "/" : "\\";
+			IEnumerable<FileSystemEntry> children = Query("SELECT * FROM Win32_Directory" + where).Select(directory => ToEntry(parent, (string)directory["Name"], true));
 			if ((options & FileBrowserOptions.DirectoriesOnly) == 0)
-				children = children.Concat(Query("SELECT * FROM CIM_DataFile" + where).Select(file => ToEntry((string)file["Name"], false)));
+				children = children.Concat(Query("SELECT * FROM CIM_DataFile" + where).Select(file => ToEntry(parent, (string)file["Name"], false)));
 
 			return children.Where(entry => String.IsNullOrEmpty(filter) || entry.Name.EndsWith(filter, StringComparison.OrdinalIgnoreCase))
 				.OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase).ToList().AsReadOnly();
@@ -56,12 +59,13 @@ namespace LorreTro.Migration.EasyConvertor
 		public override FileSystemEntry FindDescendant(string path)
 		{
 			string where = String.Format(" WHERE Name='{0}'", Escape(path.TrimEnd('\\', '/')));
+			string parent = path.Substring(0, path.TrimEnd('\\', '/').LastIndexOfAny(new[] { '\\', '/' }) + 1);
 			ManagementBaseObject found = Query("SELECT * FROM Win32_Directory" + where).FirstOrDefault();
 			if (found != null)
-				return ToEntry((string)found["Name"], true);
+				return ToEntry(parent, (string)found["Name"], true);
 
 			found = Query("SELECT * FROM CIM_DataFile" + where).FirstOrDefault();
-			return found == null ? null : ToEntry((string)found["Name"], false);
+			return found == null ? null : ToEntry(parent, (string)found["Name"], false);
 		}
 
 		/// <summary>
@@ -91,9 +95,10 @@ namespace LorreTro.Migration.EasyConvertor
 				return searcher.Get().Cast<ManagementBaseObject>().ToList();
 		}
 
-		private static FileSystemEntry ToEntry(string path, bool isDirectory)
+		private static FileSystemEntry ToEntry(string parent, string wmiName, bool isDirectory)
 		{
-			return new FileSystemEntry(path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1), path, isDirectory);
+			string name = wmiName.Substring(wmiName.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+			return new FileSystemEntry(name, parent + name, isDirectory);
 		}
 
 		private static string Escape(string value)
