@@ -31,7 +31,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             lConvertibleMachines.Text = MultipleResource.ConvertWizardSelectVMConvertibleMachines;
 
             vmHeader = new ListViewHeader(lvVMs, new int[] { 4, 2, 2 },
-                new string[] { MultipleResource.NameHeader, MultipleResource.ConvertWizardSelectVMStateHeader, "Convertible" });
+                new string[] { MultipleResource.NameHeader, "State", "Convertible" });
             vmHeader.InitializeListViewHeader();
 
             lvVMs.ItemChecked += OnItemChecked;
