@@ -12,9 +12,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
     using LorreTro.Migration.EasyConvertor.Controls;
     using LorreTro.Migration.EasyConvertor.Dialogs;
     using LorreTro.Migration.EasyConvertor.Properties;
-    using LorreTro.Migration.Extendibility;
     using LorreTro.Migration.ManagementModelV2;
-    using LorreTro.Migration.Platforms;
 
     internal sealed class SelectHost : WizardPage
     {
