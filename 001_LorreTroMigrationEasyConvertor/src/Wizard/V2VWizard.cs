@@ -13,6 +13,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
 		public V2VWizard(WizardDefinition definition)
 			: base(definition)
 		{
+			// The pages are larger than the designer's page area: it takes the room up to the banner
+			// and the buttons.
+			pWizardPage.Size = new Size(pb.Left - pWizardPage.Left, pNavigation.Top - pWizardPage.Top);
 		}
 
 		/// <summary>
