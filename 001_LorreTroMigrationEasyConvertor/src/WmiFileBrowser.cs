@@ -42,10 +42,10 @@ namespace LorreTro.Migration.EasyConvertor
 				return GetRoots();
 
 			// Drive and Path as WMI splits a folder: "C:" and "\VMs\New\" for C:\VMs\New; a path
-			// rooted at "/" has no drive.
+			// rooted at "/" has no drive, and WMI writes its separators as backslashes.
 			string parent = root.Path.TrimEnd('\\', '/');
 			int driveLength = parent.Length > 1 && parent[1] == ':' ? 2 : 0;
-			string where = String.Format(" WHERE Drive='{0}' AND Path='{1}'", parent.Substring(0, driveLength), Escape(parent.Substring(driveLength) + "\\"));
+			string where = String.Format(" WHERE Drive='{0}' AND Path='{1}'", parent.Substring(0, driveLength), Escape(parent.Substring(driveLength).Replace('/', '\\') + "\\"));
 			// A child's path is its parent's with the parent's separator.
 			parent += parent.Contains("/") ? "/" : "\\";
 			IEnumerable<FileSystemEntry> children = Query("SELECT * FROM Win32_Directory" + where).Select(directory => ToEntry(parent, (string)directory["Name"], true));
