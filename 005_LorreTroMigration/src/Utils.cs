@@ -51,6 +51,14 @@ namespace LorreTro.Migration
 			return default(T);
 		}
 
+		/// <summary>
+		/// A WMI property converted as ConvertValueToType does; default(T) for a null object.
+		/// </summary>
+		public static T GetPropertyValue<T>(System.Management.ManagementBaseObject managementObject, string name)
+		{
+			return managementObject == null ? default(T) : ConvertValueToType<T>(managementObject[name]);
+		}
+
 		public static string CreateTemporaryPath(string rootPath, string name)
 		{
 			// Escaping keeps the name to one folder level; "a b/c" becomes "a%20b%2Fc".

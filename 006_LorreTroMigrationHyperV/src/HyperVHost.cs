@@ -182,8 +182,9 @@ namespace LorreTro.Migration.HyperV
 
             LogicalCPUs = cpus;
             // This lookup runs outside the try block, so a resolution failure reaches the caller
-            // even when WMI errors were swallowed.
-            FullDNSName = Dns.GetHostEntry(manager.HyperVHost).HostName;
+            // even when WMI errors were swallowed. "." is this machine, which not every resolver knows
+            // by that name.
+            FullDNSName = Dns.GetHostEntry(manager.HyperVHost == "." ? Environment.MachineName : manager.HyperVHost).HostName;
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using System.Text;
 using LorreTro.Migration.ManagementModelV2;
 using Microsoft.Samples.HyperV.Common;
-using LorreTro.Migration.Extendibility;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
 #endregion
 

@@ -98,7 +98,7 @@ namespace System.Management
 		{
 			string dataFile = Environment.GetEnvironmentVariable(DataFileVariable);
 			if (string.IsNullOrEmpty(dataFile))
-				dataFile = Path.Combine(Path.GetDirectoryName(typeof(EmulatedHost).Assembly.Location), "hyperv-host.xml");
+				dataFile = Path.Combine(Path.GetDirectoryName(new Uri(typeof(EmulatedHost).Assembly.CodeBase).LocalPath), "hyperv-host.xml");
 			root = Environment.GetEnvironmentVariable(RootVariable);
 			if (string.IsNullOrEmpty(root))
 				root = Path.Combine(Path.GetTempPath(), "hyperv-host");

@@ -115,12 +115,12 @@ namespace LorreTro.Migration.HyperV.WmiTools
         {
             CheckConnection(cimv2_scope);
             
-            // The first two characters are taken as the drive, e.g. "C:", so the path must start
-            // with a drive letter and colon.
-            var drive = path.Substring(0, 2);
+            // A drive letter and colon, e.g. "C:", is the drive; a path rooted at "/" has none.
+            var driveLength = path.Length > 1 && path[1] == ':' ? 2 : 0;
+            var drive = path.Substring(0, driveLength);
             // Escaping happens before the drive is cut off, so the remaining path keeps its
             // doubled backslashes and leading "\\".
-            path = ProcessPath(path).Substring(2);
+            path = ProcessPath(path).Substring(driveLength);
 
             var query = string.Format(
                 "SELECT * FROM CIM_DataFile WHERE Drive ='{0}' and Path ='{1}\\\\'", drive, path);
