@@ -146,7 +146,8 @@ namespace LorreTro.Migration.HyperV
         /// weight and limit) and adapters present; the two IDE controllers of a new generation 1
         /// machine found by address, SCSI controllers added (one at least, as CreateVM needs both
         /// kinds); every disk and adapter new; DVD drives empty (the source's media are not on this
-        /// host); MAC addresses as Hyper-V writes them; switches taken in order from UseNetwork.
+        /// host); MAC addresses as Hyper-V writes them; switches taken in order from UseNetwork. On
+        /// generation 2 the IDE drives move to SCSI.
         /// </summary>
         public bool FixupGuestConfiguration(GuestConfiguration config)
         {
@@ -185,6 +186,13 @@ namespace LorreTro.Migration.HyperV
             {
                 controller.Path = null;
                 controller.Status = DeviceStatus.New;
+            }
+            // A generation 2 machine has no IDE controllers: their drives go to the first SCSI one.
+            if (config.Generation == 2)
+            {
+                foreach (DiskDrive disk in ideControllers.SelectMany(c => c.Disks).ToList())
+                    scsiControllers[0].AddDisk(disk);
+                ideControllers.Clear();
             }
 
             foreach (Controller controller in ideControllers.Concat(scsiControllers))

@@ -502,12 +502,9 @@ namespace System.Management
 						case "ExportSystemDefinition": return ExportSystemDefinition(inParams);
 					}
 				}
-				catch (HostError e)
+				catch (Exception e)
 				{
-					return Job(e.Message);
-				}
-				catch (IOException e)
-				{
+					// The host's rules, bad values and file errors alike end the method's job with the error.
 					return Job(e.Message);
 				}
 				throw new ManagementException(ManagementStatus.InvalidMethod, "Invalid method " + method);
@@ -571,6 +568,8 @@ namespace System.Management
 				case 5:
 				case 6:
 					int count = Components(settings, type).Count();
+					if (type == 5 && ((string)settings["VirtualSystemSubType"]).EndsWith("2"))
+						throw new HostError("A generation 2 virtual machine has no IDE controllers.");
 					if (count >= (type == 5 ? 2 : 4))
 						throw new HostError("No more controllers of this type can be added to the virtual machine.");
 					values["Address"] = type == 5 ? count.ToString() : null;
@@ -830,7 +829,8 @@ namespace System.Management
 			foreach (Instance image in Components(settings, 31))
 			{
 				string file = ((string[])image["HostResource"])[0];
-				File.Copy(file, Path.Combine(disks, Path.GetFileName(file)), true);
+				// A Windows host's path: '\' separates as '/' does.
+				File.Copy(file, Path.Combine(disks, file.Substring(file.LastIndexOfAny(new[] { '/', '\\' }) + 1)), true);
 			}
 			Directory.CreateDirectory(Path.Combine(folder, "Virtual Machines"));
 			File.WriteAllText(Path.Combine(folder, "Virtual Machines", system["Name"] + ".xml"), InstanceText.Write(settings.ClassName, settings.Values));

@@ -108,6 +108,21 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
+		public void AGeneration2MachineGetsItsIdeDrivesOnScsi()
+		{
+			string name = "esx-" + Guid.NewGuid().ToString("N");
+			var config = EsxMachine(name, Disk(name + "-2.vhdx"));
+			config.Generation = 2;
+
+			Assert.True(provider.FixupGuestConfiguration(config));
+			Assert.True(provider.DeployGuest(config));
+
+			var deployed = provider.GetGuestConfiguration(config.Id);
+			Assert.Empty(deployed.IDEControllers);
+			Assert.Equal(2, deployed.SCSIControllers.Single().Disks.Count);
+		}
+
+		[Fact]
 		public void AMachineWithAMissingDiskIsNotLeftBehind()
 		{
 			string name = "esx-" + Guid.NewGuid().ToString("N");
