@@ -5,8 +5,10 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Management;
+using System.Configuration;
 
 using LorreTro.Migration.ManagementModelV2;
+using LorreTro.Migration.Azure.BlobConnector;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.Azure.Management.Compute;
 using Microsoft.Azure.Management.Compute.Models;
@@ -14,6 +16,7 @@ using Microsoft.Azure.Management.ResourceManager;
 using Microsoft.Azure.Management.ResourceManager.Models;
 using Microsoft.Azure.Management.Network;
 using Microsoft.Azure.Management.Network.Models;
+using VirtualNetwork = Microsoft.Azure.Management.Network.Models.VirtualNetwork;
 using Microsoft.Azure.Management.Storage;
 using Microsoft.Azure.Management.Storage.Models;
 
@@ -46,7 +49,7 @@ namespace LorreTro.Migration.Azure
         private TokenCredentials _TokenStorage = null;
 
 
-        private const string _baseUriTemplate = "https://{0}.blob.core.windows.net";
+        private static string _baseUriTemplate { get { return Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"] ?? "https://{0}.blob.core.windows.net"); } }
 
         /// <summary>
         /// Reading this property renews the token once the local clock reaches its expiry time. The
@@ -131,7 +134,7 @@ namespace LorreTro.Migration.Azure
             // is handed to CreateStorageProfile.
             foreach (Controller controller in config.IDEControllers)
             {
-                foreach (DiskDrive disk in controller.Disks)
+                foreach (DiskDrive disk in controller.Disks.OfType<GuestHardDiskDrive>())
                 {
                     VirtualDiskBlob s = BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker);
                     disksUploaded.Add(s);
@@ -139,7 +142,7 @@ namespace LorreTro.Migration.Azure
             }
             foreach (Controller controller in config.SCSIControllers)
             {
-                foreach (DiskDrive disk in controller.Disks)
+                foreach (DiskDrive disk in controller.Disks.OfType<GuestHardDiskDrive>())
                 {
                     VirtualDiskBlob s = BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker);
                     disksUploaded.Add(s);

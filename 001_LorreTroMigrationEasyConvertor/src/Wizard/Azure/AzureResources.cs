@@ -14,6 +14,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
     /// </summary>
     internal class AzureResources : WizardPage
     {
+        private const string NewNicPrompt = "Enter name of new network interface";
+
         public AzureResources()
         {
             InitializeComponent();
@@ -237,7 +239,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
 
             // The prompt is placed at index 0 so it is the initial entry. The combo box is
             // editable, so the user can type a new name in its place.
-            interfaces.Insert(0, "Enter name of new network interface");
+            interfaces.Insert(0, NewNicPrompt);
 
             this._comboBoxNICs.DataSource = new BindingSource(interfaces, null);
             this._comboBoxNICs.Refresh();
@@ -306,7 +308,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             // stored values match what is currently shown.
             guestConfiguration.AzureVirtualNetwork = (string)this._comboBoxVirtualNetworks.SelectedValue;
             guestConfiguration.AzureSubnet = this._comboBoxSubnets.Text;
-            guestConfiguration.AzureNICName = this._comboBoxNICs.Text;
+            // The prompt is no name: it stays empty until a name is typed or a NIC chosen.
+            guestConfiguration.AzureNICName = this._comboBoxNICs.Text == NewNicPrompt ? null : this._comboBoxNICs.Text;
 
             this.UpdateCanContinue();
         }
