@@ -126,8 +126,7 @@ namespace LorreTro.Migration.Tests
 			provider.Import(config, worker);
 
 			Assert.Contains("vhds", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureStorageContainers));
-			var container = new CloudBlobClient(new Uri(string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1")), new StorageCredentials("devstoreaccount1", key)).GetContainerReference("vhds");
-			var blobs = container.ListBlobs().Cast<CloudPageBlob>().ToList();
+			var blobs = Container(key, "vhds").ListBlobs().Cast<CloudPageBlob>().ToList();
 			Assert.Equal(2, blobs.Count);
 			foreach (var pair in new[] { Tuple.Create(os, "IDE-Controller-0-os.vhd"), Tuple.Create(data, "SCSI-Controller-data.vhd") }) {
 				var blob = blobs.Single(b => b.Name == pair.Item2);
@@ -137,6 +136,26 @@ namespace LorreTro.Migration.Tests
 			}
 			Assert.True(reports > 2);
 			Assert.Contains("web01-nic", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureNetworkInterfaces, subnet.Key));
+		}
+
+		static CloudBlobContainer Container(string key, string name)
+		{
+			return new CloudBlobClient(new Uri(string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1")), new StorageCredentials("devstoreaccount1", key)).GetContainerReference(name);
+		}
+
+		[Fact]
+		public void CancelledUploadRaisesAndLeavesNoBlob()
+		{
+			string key;
+			var provider = SignInAndSelect(out key);
+			var ide = new GuestIDEController { Name = "IDE Controller 0" };
+			ide.AddDisk(new GuestHardDiskDrive { Connection = azurite.MakeFixedVhd("cancel.vhd", "3M", 3) });
+			var config = new GuestConfiguration("vm-2") { Name = "web03", IDEControllers = new Controller[] { ide }, SCSIControllers = new Controller[0], AzureStorageContainerName = "cancelled" };
+			var worker = new BackgroundWorker { WorkerSupportsCancellation = true };
+			worker.CancelAsync();
+
+			Assert.Throws<OperationCanceledException>(() => provider.Import(config, worker));
+			Assert.Empty(Container(key, "cancelled").ListBlobs());
 		}
 
 		[Fact]
