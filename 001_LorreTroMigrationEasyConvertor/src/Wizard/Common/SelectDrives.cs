@@ -97,7 +97,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
 				foreach (DiskDrive disk in GetHardDisks(context.TargetVmsConfiguration[cbxSelectForReview.SelectedIndex]))
 				{
 					lvDisks.Items.Add(new ListViewItem(new[] { disk.Name, disk.Connection,
-						String.Format(CultureInfo.CurrentCulture, "{0:n1} GB", disk.capacityInKB / 1048576.0) }) { Tag = disk, Checked = disk.Convert });
+						String.Format(CultureInfo.CurrentCulture, "{0:n0} MB", disk.capacityInKB / 1024) }) { Tag = disk, Checked = disk.Convert });
 				}
 			}
 			finally
