@@ -128,7 +128,7 @@ namespace LorreTro.Migration.EasyConvertor
 					return;
 
 				string path = ((FileSystemEntry)parent.Tag).Path;
-				path = (path.EndsWith("\\") || path.EndsWith("/") ? path : path + "\\") + dlg.Directory;
+				path = path.TrimEnd('\\', '/') + (path.Contains("/") ? "/" : "\\") + dlg.Directory;
 				if (!browser.CreateDirectory(path))
 				{
 					MessageBox.Show(this, "Cannot create the folder " + path + ".", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
