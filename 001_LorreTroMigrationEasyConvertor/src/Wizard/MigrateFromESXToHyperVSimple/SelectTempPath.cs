@@ -43,8 +43,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			if (context == null || context.TargetVmConfiguration == null)
 				return;
 
-			lNeededFreeSpace.Text = String.Format("{0} ({1:n1} GB)", MultipleResource.ConvertWizardSelectTempDiskNeedFreeSpace,
-				context.TargetVmConfiguration.GetTotalSize());
+			lNeededFreeSpace.Text = String.Format("{0} ({1:n0} MB)", MultipleResource.ConvertWizardSelectTempDiskNeedFreeSpace,
+				context.TargetVmConfiguration.GetTotalSize() * 1024);
 			AdjustCanContinue();
 		}
 
