@@ -1718,7 +1718,7 @@ namespace LorreTro.Migration.VMware
                 // Create a map of matching ".vmdk" files in the url collection.
                 foreach (var fileUrl in fileUrls)
                 {
-                    var decodedFileUrl = HttpUtility.UrlDecode(fileUrl);
+                    var decodedFileUrl = WebUtility.UrlDecode(fileUrl);
                     var fileNameEndIdx = decodedFileUrl.LastIndexOf(@"?");
                     if (fileNameEndIdx > 0)
                     {
@@ -1825,7 +1825,7 @@ namespace LorreTro.Migration.VMware
                                 continue;
                             }
                             // Add it to the list.
-                            urls.Add(HttpUtility.HtmlDecode(content.Substring(pos, len)));
+                            urls.Add(WebUtility.HtmlDecode(content.Substring(pos, len)));
                         }
                     }
                     fileMap[key] = urls;
