@@ -49,7 +49,9 @@ namespace LorreTro.Migration.Azure
         private TokenCredentials _TokenStorage = null;
 
 
-        private static string _baseUriTemplate { get { return Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"] ?? "https://{0}.blob.core.windows.net"); } }
+        // Setting AzureBlobUriTemplate: a storage account's blob address, {0} = account name, e.g.
+        // "http://127.0.0.1:10000/{0}" (Azurite); %VARIABLES% in it are expanded.
+        private static string _baseUriTemplate { get { return Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]); } }
 
         /// <summary>
         /// Reading this property renews the token once the local clock reaches its expiry time. The
