@@ -22,17 +22,14 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
 
 	public sealed class AuthenticationResult
 	{
-		internal AuthenticationResult(string accessToken, DateTimeOffset expiresOn, string tenantId)
+		internal AuthenticationResult(string accessToken, DateTimeOffset expiresOn)
 		{
 			AccessToken = accessToken;
 			ExpiresOn = expiresOn;
-			TenantId = tenantId;
 		}
 
-		public string AccessTokenType { get { return "Bearer"; } }
 		public string AccessToken { get; private set; }
 		public DateTimeOffset ExpiresOn { get; private set; }
-		public string TenantId { get; private set; }
 	}
 
 	public class AdalException : Exception
@@ -47,12 +44,9 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
 
 	public class AdalServiceException : AdalException
 	{
-		public AdalServiceException(string errorCode, string message, int statusCode) : base(errorCode, message)
+		public AdalServiceException(string errorCode, string message) : base(errorCode, message)
 		{
-			StatusCode = statusCode;
 		}
-
-		public int StatusCode { get; private set; }
 	}
 
 	public sealed class AuthenticationContext
@@ -70,16 +64,16 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
 				var state = AzureState.Current;
 				var tenant = new Uri(Authority).AbsolutePath.Trim('/');
 				if (!AzureState.SameName(tenant, state.Tenant))
-					throw new AdalServiceException("invalid_request", string.Format("AADSTS90002: Tenant '{0}' not found.", tenant), 400);
+					throw new AdalServiceException("invalid_request", string.Format("AADSTS90002: Tenant '{0}' not found.", tenant));
 				if (!string.Equals(resource, "https://management.azure.com/", StringComparison.OrdinalIgnoreCase))
-					throw new AdalServiceException("invalid_resource", string.Format("AADSTS500011: The resource principal named {0} was not found in the tenant named {1}.", resource, tenant), 400);
+					throw new AdalServiceException("invalid_resource", string.Format("AADSTS500011: The resource principal named {0} was not found in the tenant named {1}.", resource, tenant));
 				if (!AzureState.SameName(clientCredential.ClientId, state.ClientId))
-					throw new AdalServiceException("unauthorized_client", string.Format("AADSTS700016: Application with identifier '{0}' was not found in the directory '{1}'.", clientCredential.ClientId, tenant), 400);
+					throw new AdalServiceException("unauthorized_client", string.Format("AADSTS700016: Application with identifier '{0}' was not found in the directory '{1}'.", clientCredential.ClientId, tenant));
 				if (clientCredential.Secret != state.ClientSecret)
-					throw new AdalServiceException("invalid_client", string.Format("AADSTS7000215: Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID, for a secret added to app '{0}'.", clientCredential.ClientId), 401);
+					throw new AdalServiceException("invalid_client", string.Format("AADSTS7000215: Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID, for a secret added to app '{0}'.", clientCredential.ClientId));
 				DateTimeOffset expiresOn;
 				var token = state.IssueToken(out expiresOn);
-				return new AuthenticationResult(token, expiresOn, tenant);
+				return new AuthenticationResult(token, expiresOn);
 			});
 		}
 

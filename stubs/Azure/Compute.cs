@@ -92,7 +92,6 @@ namespace Microsoft.Azure.Management.Compute
 						CheckVhdBlob(subscription, disk.Vhd == null ? null : disk.Vhd.Uri);
 				parameters.Name = vmName;
 				parameters.Id = group.ResourceId("Microsoft.Compute/virtualMachines", vmName);
-				parameters.ProvisioningState = "Succeeded";
 				return ResourceGroupState.Put(group.VirtualMachines, parameters, v => v.Name);
 			});
 		}
@@ -151,7 +150,6 @@ namespace Microsoft.Azure.Management.Compute.Models
 		public string Id { get; set; }
 		public string Name { get; set; }
 		public string Location { get; set; }
-		public string ProvisioningState { get; set; }
 		public HardwareProfile HardwareProfile { get; set; }
 		public NetworkProfile NetworkProfile { get; set; }
 		public StorageProfile StorageProfile { get; set; }

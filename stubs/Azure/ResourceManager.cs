@@ -37,7 +37,7 @@ namespace Microsoft.Azure.Management.ResourceManager
 		public IEnumerable<Subscription> List()
 		{
 			AzureState.Current.CheckToken(client.Credentials);
-			return AzureState.Current.Subscriptions.Select(s => new Subscription { SubscriptionId = s.SubscriptionId, DisplayName = s.DisplayName, Id = "/subscriptions/" + s.SubscriptionId }).ToList();
+			return AzureState.Current.Subscriptions.Select(s => new Subscription { SubscriptionId = s.SubscriptionId, DisplayName = s.DisplayName }).ToList();
 		}
 	}
 
@@ -70,7 +70,7 @@ namespace Microsoft.Azure.Management.ResourceManager
 		public IEnumerable<ResourceGroup> List()
 		{
 			return AzureState.Current.GetSubscription(client.Credentials, client.SubscriptionId).ResourceGroups
-				.Select(g => new ResourceGroup { Id = g.Id, Name = g.Name, Location = g.Location }).ToList();
+				.Select(g => new ResourceGroup { Name = g.Name }).ToList();
 		}
 	}
 }
@@ -79,15 +79,12 @@ namespace Microsoft.Azure.Management.ResourceManager.Models
 {
 	public class Subscription
 	{
-		public string Id { get; set; }
 		public string SubscriptionId { get; set; }
 		public string DisplayName { get; set; }
 	}
 
 	public class ResourceGroup
 	{
-		public string Id { get; set; }
 		public string Name { get; set; }
-		public string Location { get; set; }
 	}
 }

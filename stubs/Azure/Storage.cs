@@ -40,21 +40,19 @@ namespace Microsoft.Azure.Management.Storage
 			return AzureState.Current.GetResourceGroup(client.Credentials, client.SubscriptionId, resourceGroupName);
 		}
 
-		static StorageAccount Model(ResourceGroupState group, StorageAccountState account)
+		static StorageAccount Model(StorageAccountState account)
 		{
-			return new StorageAccount { Id = group.ResourceId("Microsoft.Storage/storageAccounts", account.Name), Name = account.Name, Location = account.Location };
+			return new StorageAccount { Name = account.Name, Location = account.Location };
 		}
 
 		public IEnumerable<StorageAccount> ListByResourceGroup(string resourceGroupName)
 		{
-			var group = Group(resourceGroupName);
-			return group.StorageAccounts.Select(a => Model(group, a)).ToList();
+			return Group(resourceGroupName).StorageAccounts.Select(Model).ToList();
 		}
 
 		public StorageAccount GetProperties(string resourceGroupName, string accountName)
 		{
-			var group = Group(resourceGroupName);
-			return Model(group, group.GetAccount(accountName));
+			return Model(Group(resourceGroupName).GetAccount(accountName));
 		}
 
 		public StorageAccountListKeysResult ListKeys(string resourceGroupName, string accountName)
@@ -69,7 +67,6 @@ namespace Microsoft.Azure.Management.Storage.Models
 {
 	public class StorageAccount
 	{
-		public string Id { get; set; }
 		public string Name { get; set; }
 		public string Location { get; set; }
 	}
