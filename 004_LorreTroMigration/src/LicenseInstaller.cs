@@ -6,6 +6,8 @@ using LorreTro.License.Tools;
 
 namespace LorreTro.Migration
 {
+    using License = LorreTro.License.Tools.License;
+
     /// <summary>
     /// Licence checks and a per-host count of conversions made, kept under the common application
     /// data folder.

@@ -1,4 +1,5 @@
 using System;
+using Vim25Api = LorreTro.Migration.VMware.Vim25Api;
 
 namespace LorreTro.Migration
 {
