@@ -9,7 +9,6 @@ using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Storage;
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
 using LorreTro.Migration.Diagnostic;
-using LorreTro.Migration.Storage.Service;
 
 namespace LorreTro.Migration
 {
