@@ -157,7 +157,7 @@ namespace LorreTro.Migration
                         (seq == 0) ? "{0}" : "{1:D5}-{0}",
                         GetRelativeOutputPath(device.Connection, toFormat), seq);
 
-                    string fileName = targetPath + "\\" + relativePath;
+                    string fileName = Path.Combine(targetPath, relativePath);
                     seq += 1;
 
                     Tracer.TraceVerbose("ConversionEngine.ConvertControllerDisks: converting '{0}' from {1} to {2}.", device.Connection, fromFormat, toFormat);
@@ -204,7 +204,7 @@ namespace LorreTro.Migration
 
                     // Connection now points at the converted file under localHostPath, which may
                     // differ from targetPath when the host sees the folder by another path.
-                    device.Connection = localHostPath + "\\" + relativePath;
+                    device.Connection = Path.Combine(localHostPath, relativePath);
                 }
             }
 
@@ -251,9 +251,9 @@ namespace LorreTro.Migration
             // "C:\\vm\\disk.flat.vhd".
             string outputFileUrl = fileUrl.Substring(0, extIndex) + vhdExtension;
 
-            // Reuses extIndex for the last backslash; paths using only forward slashes have none
-            // and are rejected.
-            extIndex = outputFileUrl.LastIndexOf('\\');
+            // Reuses extIndex for the last directory separator; a bare file name has none and is
+            // rejected.
+            extIndex = outputFileUrl.LastIndexOf(Path.DirectorySeparatorChar);
 
             if (extIndex <= 0)
             {

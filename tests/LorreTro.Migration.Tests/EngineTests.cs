@@ -1,11 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Amazon.EC2;
+using Amazon.EC2.Model;
+using Amazon.S3;
 using LorreTro.Migration;
+using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Storage;
 using Xunit;
+
+// The stand-ins' fixtures share process-wide settings (AWS_ENDPOINT_URL, VIM25_DATASTORE, ports).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LorreTro.Migration.Tests
 {
@@ -92,6 +101,69 @@ namespace LorreTro.Migration.Tests
 			string status;
 			Assert.False(LicenseInstaller.Check(out status));
 			Assert.Equal("Not installed", status);
+		}
+	}
+
+	public class AwsRouteTests : IClassFixture<EsxDatastoreFixture>, IClassFixture<MotoServer>, IDisposable
+	{
+		const string Key = "AKIDTEST", Secret = "secret";
+		readonly ConversionEngine engine = ConversionEngine.GetInstance();
+		readonly string temp = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+		readonly ProviderSession aws;
+
+		public AwsRouteTests(EsxDatastoreFixture esx, MotoServer moto)
+		{
+			Directory.CreateDirectory(temp);
+			aws = engine.CreateSession(Platform.Aws, "USWest2", Key, Secret);
+			using (var s3 = new AmazonS3Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
+				s3.PutBucket("disks");
+		}
+
+		public void Dispose()
+		{
+			aws.Dispose();
+			Directory.Delete(temp, true);
+		}
+
+		internal static BackgroundWorker Worker()
+		{
+			return new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+		}
+
+		GuestConfiguration ForAws(ProviderSession source, string name)
+		{
+			var config = engine.GetGuestConfiguration(source, engine.FindGuest(source, null, name));
+			config.S3Bucket = "disks";
+			config.EC2Subnet = ((List<string>)engine.GetPropertyValue(aws, PlatformProperties.Subnets)).First();
+			return config;
+		}
+
+		// An image imported from exactly these S3 objects (of these sizes) and an instance of it running.
+		static void AssertInstanceRunsFrom(Dictionary<string, long> objects)
+		{
+			using (var s3 = new AmazonS3Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
+				foreach (var o in objects)
+					Assert.Equal(o.Value, s3.GetObjectMetadata("disks", o.Key).ContentLength);
+			using (var ec2 = new AmazonEC2Client(Key, Secret, global::Amazon.RegionEndpoint.USWest2))
+			{
+				string from = "Imported from " + string.Join(", ", objects.Keys.Select(k => "s3://disks/" + k));
+				var image = ec2.DescribeImages(new DescribeImagesRequest { Owners = new List<string> { "self" } })
+					.Images.Single(i => i.Description == from);
+				var instances = ec2.DescribeInstances(new DescribeInstancesRequest()).Reservations.SelectMany(r => r.Instances);
+				Assert.Contains(instances, i => i.ImageId == image.ImageId && i.State.Name == InstanceStateName.Running);
+			}
+		}
+
+		[Fact]
+		public void EsxMachineBecomesARunningInstanceFromFixedVhds()
+		{
+			using (var esx = engine.CreateSession(Platform.VMware, "http://127.0.0.1:28902", "root", "Esx-Passw0rd"))
+			{
+				string errors;
+				Assert.True(engine.ConvertFromEsxToAws(ForAws(esx, "db01"), esx, aws, temp, Worker(), out errors), errors);
+			}
+
+			AssertInstanceRunsFrom(new Dictionary<string, long> { { "db01_SCSI_1_1", (4096 << 10) + 512 }, { "db01_SCSI_1_2", (2048 << 10) + 512 } });
 		}
 	}
 }

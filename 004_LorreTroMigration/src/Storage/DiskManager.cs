@@ -58,8 +58,8 @@ namespace LorreTro.Migration.Storage
                 return false;
             }
 
-            string source = ToLocalPath(sourcePath);
-            string target = ToLocalPath(targetPath);
+            string source = ToLocalPath(sourcePath, false);
+            string target = ToLocalPath(targetPath, true);
 
             if (!File.Exists(source))
             {
@@ -201,12 +201,16 @@ namespace LorreTro.Migration.Storage
         }
 
         /// <summary>
-        /// Callers join paths with '\'; where that is no separator (Linux) it is taken as one. Relative
-        /// paths are made absolute, so that qemu-img reads no protocol prefix from a colon.
+        /// Callers join paths with '\', which is no separator on Linux: there it is read as one where
+        /// that names an existing source (or target folder), else the name is kept as written (Mono
+        /// without MONO_IOMAP keeps it). Paths are made absolute, so that qemu-img reads no protocol
+        /// prefix from a colon.
         /// </summary>
-        private static string ToLocalPath(string path)
+        private static string ToLocalPath(string path, bool isTarget)
         {
-            return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
+            string local = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
+            bool found = isTarget ? Directory.Exists(Path.GetDirectoryName(local)) : File.Exists(local);
+            return found ? local : Path.GetFullPath(path);
         }
     }
 }
