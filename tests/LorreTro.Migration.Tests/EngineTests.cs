@@ -165,5 +165,22 @@ namespace LorreTro.Migration.Tests
 
 			AssertInstanceRunsFrom(new Dictionary<string, long> { { "db01_SCSI_1_1", (4096 << 10) + 512 }, { "db01_SCSI_1_2", (2048 << 10) + 512 } });
 		}
+
+		[Fact]
+		public void ACancelledEsxToAwsRunUploadsNothingAndLeavesNoTemporaryFiles()
+		{
+			var worker = Worker();
+			worker.CancelAsync();
+			using (var esx = engine.CreateSession(Platform.VMware, "http://127.0.0.1:28902", "root", "Esx-Passw0rd"))
+			{
+				string errors;
+				Assert.False(engine.ConvertFromEsxToAws(ForAws(esx, "web01"), esx, aws, temp, worker, out errors));
+				Assert.Equal("Failed to obtain virtual hard disks.", errors);
+			}
+
+			Assert.Empty(Directory.GetFileSystemEntries(temp));
+			using (var s3 = new AmazonS3Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
+				Assert.Equal(0, s3.ListObjects("disks", "web01").S3Objects?.Count ?? 0);
+		}
 	}
 }
