@@ -104,10 +104,9 @@ namespace LorreTro.Migration
             // holds the only converted data.
             Directory.Delete(temporaryPath, true);
 
-            // Returns false with errors left empty when the upload fails, so callers can't rely on
-            // errors for the reason.
             if (!s3Keys.Any())
             {
+                errors = "Failed to upload virtual hard disks.";
                 return false;
             }
 
@@ -116,6 +115,7 @@ namespace LorreTro.Migration
 
             if (string.IsNullOrEmpty(importResultId))
             {
+                errors = "Failed to import virtual hard disks.";
                 return false;
             }
 

@@ -229,9 +229,10 @@ namespace LorreTro.Migration
                             // Delete remote disksConvertedPath to keep the scope of guest's rule
                             try
                             {
-                                // On failure the remote share folder is removed with all contents,
-                                // so a failed run leaves no partial disks on the target.
-                                Directory.Delete(uncRemoteSharePath, true);
+                                // On failure the share folder made above is removed with all
+                                // contents; a folder the caller gave is kept.
+                                if (String.IsNullOrEmpty(virtualDiskLocation))
+                                    Directory.Delete(uncRemoteSharePath, true);
                             }
                             catch (Exception ex1)
                             {
@@ -257,7 +258,8 @@ namespace LorreTro.Migration
                                 // Delete remote disksConvertedPath to keep the scope of guest's rule
                                 try
                                 {
-                                    Directory.Delete(uncRemoteSharePath, true);
+                                    if (String.IsNullOrEmpty(virtualDiskLocation))
+                                        Directory.Delete(uncRemoteSharePath, true);
                                 }
                                 catch (Exception ex1)
                                 {

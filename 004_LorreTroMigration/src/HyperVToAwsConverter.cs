@@ -57,7 +57,7 @@ namespace LorreTro.Migration
                 // are not uploaded. Only disks whose file name matches an exported file are
                 // redirected; the match is case-sensitive.
                 string snapshotPath = hypervProvider.ExportSnapshot(_config.Id, Path.Combine(tmpPath, "Snapshot"), _worker);
-                string diskPath = Path.Combine(snapshotPath, "Virtual Hard Disks");
+                string diskPath = string.IsNullOrEmpty(snapshotPath) ? null : Path.Combine(snapshotPath, "Virtual Hard Disks");
 
                 if (string.IsNullOrEmpty(snapshotPath) || !Directory.Exists(diskPath))
                 {
@@ -99,16 +99,17 @@ namespace LorreTro.Migration
             }
 
             var uploadedFiles = AwsConverter.Upload(awsProvider, _config, tmpPath, _worker);
-            // An empty upload list or an empty task id counts as failure; any error text is left
-            // to AwsConverter.
+            // An empty upload list or an empty task id counts as failure.
             if (!uploadedFiles.Any())
             {
+                errors = "Failed to upload virtual hard disks.";
                 return false;
             }
 
             var taskId = AwsConverter.Import(awsProvider, _config, uploadedFiles, _worker);
             if (string.IsNullOrEmpty(taskId))
             {
+                errors = "Failed to import virtual hard disks.";
                 return false;
             }
 
