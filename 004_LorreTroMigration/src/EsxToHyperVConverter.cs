@@ -588,9 +588,9 @@ namespace LorreTro.Migration
 
             string fileNameVHD = fileUrl.Substring(0, dotPos) + extVHD;
 
-            // The path must contain a backslash after the first character; only the part after the
-            // last one is returned, such as "C:\vm\disk.vmdk" giving "disk.vhdx".
-            int seperatorPos = fileNameVHD.LastIndexOf('\\');
+            // The path must contain a directory separator after the first character; only the part
+            // after the last one is returned, such as "C:\vm\disk.vmdk" giving "disk.vhdx".
+            int seperatorPos = fileNameVHD.LastIndexOf(Path.DirectorySeparatorChar);
             if (seperatorPos <= 0)
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid input file URL", "fileUrl"));

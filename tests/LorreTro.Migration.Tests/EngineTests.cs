@@ -26,6 +26,18 @@ namespace LorreTro.Migration.Tests
 
 		public void Dispose() { Directory.Delete(dir, true); }
 
+		// the ESX stand-in on a port of its own, apart from the one the VMware tests use
+		internal static readonly string EsxHost = "http://127.0.0.1:" + FreePort();
+
+		static int FreePort()
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
 		internal static string Run(string tool, string args)
 		{
 			var p = Process.Start(new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -113,10 +125,10 @@ namespace LorreTro.Migration.Tests
 
 		public AwsRouteTests(EsxDatastoreFixture esx, MotoServer moto)
 		{
-			Directory.CreateDirectory(temp);
 			aws = engine.CreateSession(Platform.Aws, "USWest2", Key, Secret);
 			using (var s3 = new AmazonS3Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
 				s3.PutBucket("disks");
+			Directory.CreateDirectory(temp);
 		}
 
 		public void Dispose()
@@ -157,7 +169,7 @@ namespace LorreTro.Migration.Tests
 		[Fact]
 		public void EsxMachineBecomesARunningInstanceFromFixedVhds()
 		{
-			using (var esx = engine.CreateSession(Platform.VMware, "http://127.0.0.1:28902", "root", "Esx-Passw0rd"))
+			using (var esx = engine.CreateSession(Platform.VMware, EngineTests.EsxHost, "root", "Esx-Passw0rd"))
 			{
 				string errors;
 				Assert.True(engine.ConvertFromEsxToAws(ForAws(esx, "db01"), esx, aws, temp, Worker(), out errors), errors);
@@ -171,7 +183,7 @@ namespace LorreTro.Migration.Tests
 		{
 			var worker = Worker();
 			worker.CancelAsync();
-			using (var esx = engine.CreateSession(Platform.VMware, "http://127.0.0.1:28902", "root", "Esx-Passw0rd"))
+			using (var esx = engine.CreateSession(Platform.VMware, EngineTests.EsxHost, "root", "Esx-Passw0rd"))
 			{
 				string errors;
 				Assert.False(engine.ConvertFromEsxToAws(ForAws(esx, "web01"), esx, aws, temp, worker, out errors));
@@ -181,6 +193,87 @@ namespace LorreTro.Migration.Tests
 			Assert.Empty(Directory.GetFileSystemEntries(temp));
 			using (var s3 = new AmazonS3Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
 				Assert.Equal(0, s3.ListObjects("disks", "web01").S3Objects?.Count ?? 0);
+		}
+	}
+
+	public class HyperVRouteTests : IClassFixture<EsxDatastoreFixture>, IDisposable
+	{
+		readonly ConversionEngine engine = ConversionEngine.GetInstance();
+		readonly string temp = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+		readonly EsxDatastoreFixture datastore;
+		readonly ProviderSession esx, hyperv;
+
+		public HyperVRouteTests(EsxDatastoreFixture datastore)
+		{
+			this.datastore = datastore;
+			esx = engine.CreateSession(Platform.VMware, EngineTests.EsxHost, "root", "Esx-Passw0rd");
+			hyperv = engine.CreateSession(Platform.HyperV, "localhost", null, null);
+			Directory.CreateDirectory(temp);
+		}
+
+		public void Dispose()
+		{
+			esx.Dispose();
+			hyperv.Dispose();
+			Directory.Delete(temp, true);
+		}
+
+		GuestConfiguration EsxMachine(string name, string newName)
+		{
+			var config = engine.GetGuestConfiguration(esx, engine.FindGuest(esx, null, name));
+			config.Name = newName;
+			return config;
+		}
+
+		// A host path as the converter wrote it: '\' is a separator under MONO_IOMAP, else part of the name.
+		static string Local(string path)
+		{
+			return File.Exists(path.Replace('\\', '/')) ? path.Replace('\\', '/') : path;
+		}
+
+		[Theory]
+		[InlineData(true, "vhdx")]
+		[InlineData(false, "vpc")]
+		public void EsxMachineWithTwoDisksBecomesAHyperVMachine(bool useVhdx, string format)
+		{
+			string name = "db01-" + format;
+			var config = EsxMachine("db01", name);
+			string errors;
+
+			Assert.True(engine.ConvertFromEsxToHyperV(config, null, esx, hyperv, temp, AwsRouteTests.Worker(), useVhdx, true, out errors), errors);
+
+			var deployed = engine.GetGuestConfiguration(hyperv, engine.FindGuest(hyperv, null, name));
+			var disks = deployed.IDEControllers.Concat(deployed.SCSIControllers).SelectMany(c => c.Disks).ToList();
+			Assert.Equal(new[] { "\"virtual-size\": 4194304", "\"virtual-size\": 2097152" }, disks.Select(d =>
+				EngineTests.Run("qemu-img", "info --output json -f " + format + " \"" + Local(d.HostResource) + "\"").Split('\n')[1].Trim().TrimEnd(',')));
+			Directory.Delete(config.Location, true);
+		}
+
+		[Fact]
+		public void AFailedDiskConversionDeploysNothingAndRemovesOnlyTheFolderItMade()
+		{
+			string descriptor = Path.Combine(datastore.Folder, "datastore1", "web01", "web01.vmdk");
+			File.WriteAllText(descriptor, "not a disk");
+			string given = Path.Combine(temp, "given");
+			Directory.CreateDirectory(given);
+			File.WriteAllText(Path.Combine(given, "keep.txt"), "");
+			try
+			{
+				string errors;
+				var config = EsxMachine("web01", "web01-failed");
+				Assert.False(engine.ConvertFromEsxToHyperV(config, null, esx, hyperv, temp, AwsRouteTests.Worker(), true, true, out errors));
+				Assert.Equal("Failed to obtain and convert virtual hard disks.", errors);
+				Assert.False(Directory.Exists(config.Location));
+				Assert.Null(engine.FindGuest(hyperv, null, "web01-failed"));
+
+				Assert.False(engine.ConvertFromEsxToHyperV(EsxMachine("web01", "web01-failed"), given, esx, hyperv, temp, AwsRouteTests.Worker(), true, true, out errors));
+				Assert.True(File.Exists(Path.Combine(given, "keep.txt")));
+			}
+			finally
+			{
+				File.Delete(descriptor);
+				EsxDatastoreFixture.Run("sh", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "make-disks") + " " + datastore.Folder);
+			}
 		}
 	}
 }
