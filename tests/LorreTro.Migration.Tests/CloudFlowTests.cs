@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Amazon.EC2;
+using Amazon.EC2.Model;
+using System.Configuration;
+using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.WindowsAzure.Storage.Blob;
+using LorreTro.Migration.Aws;
+using LorreTro.Migration.EasyConvertor;
+using LorreTro.Migration.EasyConvertor.AssemblyResources;
+using LorreTro.Migration.EasyConvertor.Dialogs;
+using LorreTro.Migration.EasyConvertor.Wizard;
+using LorreTro.Migration.ManagementModelV2;
+using Xunit;
+
+namespace LorreTro.Migration.Tests
+{
+	/// <summary>
+	/// One wizard window driven as a user would: text typed into the current page, Next and Finish
+	/// pressed, the modal windows answered (a running source machine is shut down) and the text of
+	/// every message box kept.
+	/// </summary>
+	sealed class WizardRun : IDisposable
+	{
+		public readonly MigrationContext Context = new MigrationContext();
+		public readonly V2VWizard Wizard;
+		public readonly List<string> Messages = new List<string>();
+		readonly Timer timer = new Timer { Interval = 100 };
+
+		public WizardRun(WizardType type)
+		{
+			Wizard = new V2VWizard(WizardFactory.GetWizardDefinition(type, Context));
+			Wizard.Show();
+			timer.Tick += AnswerDialogs;
+			timer.Start();
+		}
+
+		public WizardPage Page
+		{
+			get { return (WizardPage)Field(Wizard, "currentStep"); }
+		}
+
+		public T Control<T>(string name)
+		{
+			return (T)Field(Page, name);
+		}
+
+		public WizardRun Type(string textBox, string text)
+		{
+			Control<TextBox>(textBox).Text = text;
+			return this;
+		}
+
+		public void Next()
+		{
+			Press("butNext");
+		}
+
+		public void Finish()
+		{
+			Press("butFinish");
+		}
+
+		/// <summary>
+		/// Ticks every item of the page's list; with a review combo, for every machine in it.
+		/// </summary>
+		public void CheckAll(string listView, string reviewCombo = null)
+		{
+			ComboBox review = reviewCombo == null ? null : Control<ComboBox>(reviewCombo);
+			for (int i = 0; i < (review == null ? 1 : review.Items.Count); i++)
+			{
+				if (review != null)
+					review.SelectedIndex = i;
+				foreach (ListViewItem item in Control<ListView>(listView).Items)
+					item.Checked = true;
+			}
+		}
+
+		void Press(string button)
+		{
+			Button b = (Button)Field(Wizard, button);
+			Assert.True(b.Enabled, button + " is off on " + Page.GetType().Name + ": " + string.Join(" | ", Messages));
+			b.PerformClick();
+		}
+
+		void AnswerDialogs(object sender, EventArgs e)
+		{
+			foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+			{
+				if (form is ShutdownOrConnectVCenterDlg)
+				{
+					((Button)form.Controls["butShutdown"]).PerformClick();
+				}
+				else if (form.GetType().Name == "MessageBoxForm")
+				{
+					Messages.Add((string)Field(form, "msgbox_text"));
+					form.Close();
+				}
+			}
+		}
+
+		static object Field(object target, string name)
+		{
+			for (Type type = target.GetType(); type != null; type = type.BaseType)
+			{
+				FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+				if (field != null)
+					return field.GetValue(target);
+			}
+			throw new MissingFieldException(target.GetType().Name, name);
+		}
+
+		public void Dispose()
+		{
+			timer.Dispose();
+			Wizard.Dispose();
+		}
+	}
+
+	[Collection("Wizard")]
+	public class CloudFlowTests : IClassFixture<MotoServer>, IClassFixture<EsxDatastoreFixture>, IClassFixture<AzuriteFixture>
+	{
+		const string EsxHost = "http://127.0.0.1:28902";
+		const string Key = "AKIDTEST";
+		const string Secret = "secret";
+		const string Bucket = "migration";
+
+		const string Container = "vhds";
+		// The storage account key of stubs/Azure/azure-state.json (Azurite's development account).
+		const string AzureKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+
+		public CloudFlowTests(MotoServer moto, EsxDatastoreFixture datastore, AzuriteFixture azurite)
+		{
+			var provider = new AmazonProvider();
+			provider.Authenticate("USEast1", Key, Secret);
+			if (!((List<string>)provider.GetPropertyValue(PlatformProperties.Buckets)).Contains(Bucket))
+				provider.CreateBucket(Bucket);
+		}
+
+		static List<Instance> RunningInstances()
+		{
+			using (var ec2 = new AmazonEC2Client(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
+				return ec2.DescribeInstances(new DescribeInstancesRequest()).Reservations.SelectMany(r => r.Instances)
+					.Where(i => i.State.Name.Value == "running").ToList();
+		}
+
+		static void SignInToAws(WizardRun run)
+		{
+			// An empty secret is refused and the page stays.
+			run.Type("txtAccessKey", Key).Next();
+			Assert.Contains(MultipleResource.ConvertWizardAmazonAccessError, run.Messages);
+			Assert.Null(run.Context.TargetSession);
+			run.Type("txtSecretKey", Secret).Next();
+		}
+
+		static void FinishOnTempFolder(WizardRun run)
+		{
+			run.CheckAll("lvDisks", "cbxSelectForReview");
+			run.Next();
+			run.Control<ListView>("lvAvailalbleTempDisks").Items[0].Selected = true;
+			run.Next();
+			run.Finish();
+		}
+
+		static void AssertConverted(WizardRun run, params string[] names)
+		{
+			foreach (string name in names)
+				Assert.Contains(string.Format(MultipleResource.ConversionSuccessFormat, name), run.Messages.Last());
+		}
+
+		[Fact]
+		public void EsxToAwsImportsAndRunsEveryMachine()
+		{
+			int before = RunningInstances().Count;
+			using (var run = new WizardRun(WizardType.MigrateFromESXToAws))
+			{
+				run.Type("txtAddress", EsxHost).Type("txtUserName", "root").Type("txtPassword", "Esx-Passw0rd").Next();
+				run.CheckAll("lvVMs");
+				run.Next();
+				SignInToAws(run);
+				run.Next();
+				FinishOnTempFolder(run);
+
+				AssertConverted(run, "web01", "db01");
+				Assert.Equal(before + 2, RunningInstances().Count);
+			}
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void HyperVToAwsImportsTheMachineFromASnapshotOrShutDown(bool snapshot)
+		{
+			int before = RunningInstances().Count;
+			using (var run = new WizardRun(WizardType.MigrateFromHyperVToAws))
+			{
+				run.Type("txtAddress", "localhost").Next();
+				Assert.Equal("localhost", run.Context.ESXSourceHost);
+				run.Control<ListView>("lvVMs").Items.Cast<ListViewItem>().Single(item => item.Text == "web01").Checked = true;
+				run.Next();
+				run.Control<RadioButton>(snapshot ? "rbSnapshot" : "rbShutdown").Checked = true;
+				run.Next();
+				SignInToAws(run);
+				run.Next();
+				FinishOnTempFolder(run);
+
+				AssertConverted(run, "web01");
+				Assert.Equal(before + 1, RunningInstances().Count);
+				// Exported from a snapshot, the source keeps its state; else it was shut down.
+				GuestConfiguration source = run.Context.TargetVmsConfiguration[0];
+				Assert.Equal(snapshot ? source.State : GuestState.Off, run.Context.Engine.GetGuestConfiguration(run.Context.SourceSession, source.Id).State);
+			}
+		}
+	
+		/// <summary>
+		/// Azure sign-in (a wrong secret first), the one subscription, resource group and storage
+		/// account, then per machine its new name (prefix + source name), a container and a new
+		/// network interface.
+		/// </summary>
+		static void ConfigureAzure(WizardRun run, string prefix)
+		{
+			run.Type("txtTenant", AzuriteFixture.Tenant).Type("txtClientId", AzuriteFixture.ClientId).Type("txtSecret", "wrong").Next();
+			Assert.IsType<EasyConvertor.Wizard.Azure.AzureConnection>(run.Page);
+			Assert.Null(run.Context.TargetSession);
+			run.Type("txtSecret", AzuriteFixture.Secret).Next();
+			run.Next();
+			run.Next();
+			ComboBox review = run.Control<ComboBox>("_comboBoxSelectForReview");
+			for (int i = 0; i < review.Items.Count; i++)
+			{
+				review.SelectedIndex = i;
+				run.Control<TextBox>("_textBoxName").Text = prefix + review.Text;
+				run.Control<ComboBox>("_comboBoxStorageContainer").Text = string.Empty;
+				run.Control<ComboBox>("_comboBoxStorageContainer").Text = Container;
+				run.Control<ComboBox>("_comboBoxNICs").Text = prefix + review.Text + "-nic";
+			}
+			run.Next();
+			run.CheckAll("lvDisks", "cbxSelectForReview");
+			run.Next();
+		}
+
+		/// <summary>
+		/// Each machine's disks are page blobs in Azurite, and the Azure stand-in holds it by its new name.
+		/// </summary>
+		static void AssertInAzure(string prefix, params string[] names)
+		{
+			var blobs = new CloudBlobClient(new Uri(string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1")),
+				new StorageCredentials("devstoreaccount1", AzureKey)).GetContainerReference(Container).ListBlobs().OfType<CloudPageBlob>().Select(blob => blob.Name).ToList();
+			object state = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("LorreTro.Stubs.Azure.AzureState")).First(t => t != null)
+				.GetProperty("Current").GetValue(null);
+			var machines = ((IEnumerable<object>)Member(state, "Subscriptions")).SelectMany(s => (IEnumerable<object>)Member(s, "ResourceGroups"))
+				.SelectMany(g => (IEnumerable<Microsoft.Azure.Management.Compute.Models.VirtualMachine>)Member(g, "VirtualMachines")).Select(vm => vm.Name).ToList();
+			foreach (string name in names)
+			{
+				Assert.Contains(blobs, blob => blob.Contains(name));
+				Assert.Contains(prefix + name, machines);
+			}
+		}
+
+		static object Member(object target, string name)
+		{
+			return target.GetType().GetField(name).GetValue(target);
+		}
+
+		[Fact]
+		public void EsxToAzureUploadsTheDisksAndBuildsAMachineOnThem()
+		{
+			using (var run = new WizardRun(WizardType.MigrateFromESXToAzure))
+			{
+				run.Type("txtAddress", EsxHost).Type("txtUserName", "root").Type("txtPassword", "Esx-Passw0rd").Next();
+				run.CheckAll("lvVMs");
+				run.Next();
+				ConfigureAzure(run, "esx-");
+				run.Control<ListView>("lvAvailalbleTempDisks").Items[0].Selected = true;
+				run.Next();
+				run.Finish();
+
+				AssertConverted(run, "esx-web01", "esx-db01");
+				AssertInAzure("esx-", "web01", "db01");
+			}
+		}
+
+		[Fact]
+		public void HyperVToAzureUploadsASnapshotOfTheMachine()
+		{
+			using (var run = new WizardRun(WizardType.MigrateFromHyperVToAzure))
+			{
+				run.Type("txtAddress", "localhost").Next();
+				run.Control<ListView>("lvVMs").Items.Cast<ListViewItem>().Single(item => item.Text == "web01").Checked = true;
+				run.Next();
+				run.Next();
+				ConfigureAzure(run, "hv-");
+				run.Finish();
+
+				AssertConverted(run, "hv-web01");
+				AssertInAzure("hv-", "web01");
+				Assert.True(run.Context.TargetVmsConfiguration[0].MakeSnapshot);
+			}
+		}
+}
+}
