@@ -225,7 +225,7 @@ namespace LorreTro.Migration
             return worker.CancellationPending;
         }
 
-        private static string ConvertVhdxToVhd(
+        internal static string ConvertVhdxToVhd(
             string vhdxPath, string folder, BackgroundWorker worker)
         {
             // Conversion always runs on the local machine, so the VHDX must be reachable from

@@ -45,13 +45,23 @@ namespace LorreTro.Migration.Tests
 
 		public T Control<T>(string name)
 		{
-			return (T)Field(Page, name);
+			try { return (T)Field(Page, name); } catch (MissingFieldException e) { throw new Exception(string.Join(" | ", Messages), e); }
 		}
 
 		public WizardRun Type(string textBox, string text)
 		{
 			Control<TextBox>(textBox).Text = text;
 			return this;
+		}
+
+		/// <summary>
+		/// Types into an editable combo key by key (Mono raises no TextChanged when a bound combo's
+		/// text is set at once to its selected item).
+		/// </summary>
+		public void Enter(string comboBox, string text)
+		{
+			for (int i = 1; i <= text.Length; i++)
+				Control<ComboBox>(comboBox).Text = text.Substring(0, i);
 		}
 
 		public void Next()
@@ -168,7 +178,7 @@ namespace LorreTro.Migration.Tests
 		static void AssertConverted(WizardRun run, params string[] names)
 		{
 			foreach (string name in names)
-				Assert.Contains(string.Format(MultipleResource.ConversionSuccessFormat, name), run.Messages.Last());
+				Assert.True(run.Messages.Last().Contains(string.Format(MultipleResource.ConversionSuccessFormat, name)), run.Messages.Last());
 		}
 
 		[Fact]
@@ -233,9 +243,9 @@ namespace LorreTro.Migration.Tests
 			{
 				review.SelectedIndex = i;
 				run.Control<TextBox>("_textBoxName").Text = prefix + review.Text;
-				run.Control<ComboBox>("_comboBoxStorageContainer").Text = string.Empty;
-				run.Control<ComboBox>("_comboBoxStorageContainer").Text = Container;
-				run.Control<ComboBox>("_comboBoxNICs").Text = prefix + review.Text + "-nic";
+				if (run.Control<ComboBox>("_comboBoxStorageContainer").Text != Container)
+					run.Enter("_comboBoxStorageContainer", Container);
+				run.Enter("_comboBoxNICs", prefix + review.Text + "-nic");
 			}
 			run.Next();
 			run.CheckAll("lvDisks", "cbxSelectForReview");

@@ -155,8 +155,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
         }
 
         /// <summary>
-        /// Only the name is pushed back to the controls. The other controls keep their current
-        /// selection when another VM is reviewed.
+        /// The name, container and network interface typed per VM are pushed back to the controls;
+        /// the lists keep their current selection when another VM is reviewed.
         /// </summary>
         private void UpdateControls(int selected)
         {
@@ -171,6 +171,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
                 return;
 
             this._textBoxName.Text = configuration.Name;
+            this._comboBoxStorageContainer.Text = configuration.AzureStorageContainerName;
+            this._comboBoxNICs.Text = configuration.AzureNICName;
         }
 
         /// <summary>
