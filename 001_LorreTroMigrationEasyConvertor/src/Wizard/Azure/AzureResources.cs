@@ -116,7 +116,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
                 this.Wizard.Cursor = oldCursor;
             }
 
-            this.Wizard.SetCanContinue(true, false);
+            this.UpdateCanContinue();
         }
 
         protected override void OnNextPage(bool isCancelable, System.ComponentModel.CancelEventArgs e)
