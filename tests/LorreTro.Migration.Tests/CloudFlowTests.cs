@@ -130,15 +130,14 @@ namespace LorreTro.Migration.Tests
 		}
 	}
 
-	[Collection("Wizard")]
-	public class CloudFlowTests : IClassFixture<MotoServer>, IClassFixture<EsxDatastoreFixture>, IClassFixture<AzuriteFixture>
+	public class CloudFlowTests : IClassFixture<MotoServer>, IClassFixture<EsxDatastoreFixture>, IClassFixture<AzuriteFixture>, IDisposable
 	{
 		const string EsxHost = "http://127.0.0.1:28902";
 		const string Key = "AKIDTEST";
 		const string Secret = "secret";
 		const string Bucket = "migration";
 
-		const string Container = "vhds";
+		const string Container = "cloudflow";
 		// The storage account key of stubs/Azure/azure-state.json (Azurite's development account).
 		const string AzureKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 
@@ -148,6 +147,26 @@ namespace LorreTro.Migration.Tests
 			provider.Authenticate("USEast1", Key, Secret);
 			if (!((List<string>)provider.GetPropertyValue(PlatformProperties.Buckets)).Contains(Bucket))
 				provider.CreateBucket(Bucket);
+		}
+
+		/// <summary>
+		/// The stand-ins live in the test process: a source machine shut down by a flow runs again,
+		/// </summary>
+		public void Dispose()
+		{
+			using (var esx = new VMware.VMwareProvider())
+			{
+				esx.Authenticate(EsxHost, "root", "Esx-Passw0rd");
+				esx.SetGuestState(esx.FindGuest(null, "web01"), GuestState.Running);
+			}
+			using (var session = ConversionEngine.GetInstance().CreateSession(Platform.HyperV, "localhost", null, null))
+				session.provider.SetGuestState(session.provider.FindGuest(null, "web01"), GuestState.Running);
+			// and the machines and network interfaces made in Azure go.
+			foreach (object group in AzureGroups())
+			{
+				((List<Microsoft.Azure.Management.Compute.Models.VirtualMachine>)Member(group, "VirtualMachines")).RemoveAll(vm => vm.Name.StartsWith("esx-") || vm.Name.StartsWith("hv-"));
+				((List<Microsoft.Azure.Management.Network.Models.NetworkInterface>)Member(group, "NetworkInterfaces")).RemoveAll(nic => nic.Name.StartsWith("esx-") || nic.Name.StartsWith("hv-"));
+			}
 		}
 
 		static List<Instance> RunningInstances()
@@ -259,15 +278,22 @@ namespace LorreTro.Migration.Tests
 		{
 			var blobs = new CloudBlobClient(new Uri(string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1")),
 				new StorageCredentials("devstoreaccount1", AzureKey)).GetContainerReference(Container).ListBlobs().OfType<CloudPageBlob>().Select(blob => blob.Name).ToList();
-			object state = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("LorreTro.Stubs.Azure.AzureState")).First(t => t != null)
-				.GetProperty("Current").GetValue(null);
-			var machines = ((IEnumerable<object>)Member(state, "Subscriptions")).SelectMany(s => (IEnumerable<object>)Member(s, "ResourceGroups"))
-				.SelectMany(g => (IEnumerable<Microsoft.Azure.Management.Compute.Models.VirtualMachine>)Member(g, "VirtualMachines")).Select(vm => vm.Name).ToList();
+			var machines = AzureGroups().SelectMany(g => (IEnumerable<Microsoft.Azure.Management.Compute.Models.VirtualMachine>)Member(g, "VirtualMachines")).Select(vm => vm.Name).ToList();
 			foreach (string name in names)
 			{
 				Assert.Contains(blobs, blob => blob.Contains(name));
 				Assert.Contains(prefix + name, machines);
 			}
+		}
+
+		/// <summary>
+		/// The resource groups of the Azure stand-in's state (none before it is loaded).
+		/// </summary>
+		static IEnumerable<object> AzureGroups()
+		{
+			Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("LorreTro.Stubs.Azure.AzureState")).FirstOrDefault(t => t != null);
+			return type == null ? new object[0] : ((IEnumerable<object>)Member(type.GetProperty("Current").GetValue(null), "Subscriptions"))
+				.SelectMany(s => (IEnumerable<object>)Member(s, "ResourceGroups"));
 		}
 
 		static object Member(object target, string name)
