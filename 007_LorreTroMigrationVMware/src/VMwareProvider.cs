@@ -1825,7 +1825,7 @@ namespace LorreTro.Migration.VMware
                                 continue;
                             }
                             // Add it to the list.
-                            urls.Add(HttpUtility.HtmlDecode(content.Substring(pos, len)));
+                            urls.Add(WebUtility.HtmlDecode(content.Substring(pos, len)));
                         }
                     }
                     fileMap[key] = urls;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,9 @@ using System.Threading;
 using Amazon.EC2;
 using Amazon.EC2.Model;
 using Amazon.S3;
+using Microsoft.Azure.Management.Compute.Models;
+using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.WindowsAzure.Storage.Blob;
 using LorreTro.Migration;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Storage;
@@ -179,6 +183,18 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
+		public void HyperVMachineBecomesARunningInstanceFromItsVhdxAsFixedVhd()
+		{
+			using (var hyperv = engine.CreateSession(Platform.HyperV, "localhost", null, null))
+			{
+				string errors;
+				Assert.True(engine.ConvertFromHyperVToAws(ForAws(hyperv, "db01"), hyperv, aws, temp, Worker(), out errors), errors);
+			}
+
+			AssertInstanceRunsFrom(new Dictionary<string, long> { { "db01_IDE_1_1", (64 << 20) + 512 } });
+		}
+
+		[Fact]
 		public void ACancelledEsxToAwsRunUploadsNothingAndLeavesNoTemporaryFiles()
 		{
 			var worker = Worker();
@@ -274,6 +290,88 @@ namespace LorreTro.Migration.Tests
 				File.Delete(descriptor);
 				EsxDatastoreFixture.Run("sh", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "make-disks") + " " + datastore.Folder);
 			}
+		}
+	}
+
+	public class AzureRouteTests : IClassFixture<AzuriteFixture>, IClassFixture<EsxDatastoreFixture>, IDisposable
+	{
+		readonly ConversionEngine engine = ConversionEngine.GetInstance();
+		readonly string temp = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+		readonly ProviderSession azure;
+		readonly string key;
+
+		// signed in, with the selections the Azure wizard pages make (stubs/Azure/azure-state.json)
+		public AzureRouteTests(AzuriteFixture azurite, EsxDatastoreFixture esx)
+		{
+			azure = engine.CreateSession(Platform.Azure, AzuriteFixture.Tenant, AzuriteFixture.ClientId, AzuriteFixture.Secret);
+			engine.GetPropertyValue(azure, PlatformProperties.SelectedSubscription, "0b7e4c1a-52d3-4f6e-8a9b-0c1d2e3f4a5b");
+			key = ((Dictionary<string, string>)engine.GetPropertyValue(azure, PlatformProperties.SelectedResourceGroup, "devstoreaccount1", "lorretro-rg")).Values.First();
+			engine.GetPropertyValue(azure, PlatformProperties.SelectedStorageAccount, "devstoreaccount1", key, "lorretro-rg");
+			Directory.CreateDirectory(temp);
+		}
+
+		public void Dispose()
+		{
+			azure.Dispose();
+			Directory.Delete(temp, true);
+		}
+
+		GuestConfiguration ForAzure(ProviderSession source, string name, string newName)
+		{
+			var config = engine.GetGuestConfiguration(source, engine.FindGuest(source, null, name));
+			config.AzureStorageContainerName = config.Name = newName;
+			config.AzureVMSize = "Standard_A1";
+			config.AzureTargetPlatform = "Linux";
+			config.AzureVirtualNetwork = "lorretro-vnet";
+			config.AzureSubnet = ((Dictionary<string, string>)engine.GetPropertyValue(azure, PlatformProperties.AzureSubnetsList, "lorretro-vnet")).Single().Value;
+			config.AzureNICName = config.Name + "-nic";
+			return config;
+		}
+
+		// Page blobs of these sizes in the machine's container, and the machine in the Azure stand-in on them.
+		void AssertVmRunsFrom(string name, params long[] sizes)
+		{
+			var blobs = new CloudBlobClient(new Uri(string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1")),
+				new StorageCredentials("devstoreaccount1", key)).GetContainerReference(name).ListBlobs().Cast<CloudPageBlob>().ToList();
+			Assert.Equal(sizes.OrderBy(l => l), blobs.Select(b => b.Properties.Length).OrderBy(l => l));
+
+			var state = typeof(VirtualMachine).Assembly.GetType("LorreTro.Stubs.Azure.AzureState").GetProperty("Current").GetValue(null);
+			var vm = ((IEnumerable<object>)Field(state, "Subscriptions")).SelectMany(s => (IEnumerable<object>)Field(s, "ResourceGroups"))
+				.SelectMany(g => (List<VirtualMachine>)Field(g, "VirtualMachines")).Single(v => v.Name == name);
+			var disks = new[] { vm.StorageProfile.OsDisk.Vhd.Uri }.Concat(vm.StorageProfile.DataDisks.Select(d => d.Vhd.Uri));
+			Assert.Equal(blobs.Select(b => b.Uri.AbsoluteUri).OrderBy(u => u), disks.OrderBy(u => u));
+		}
+
+		static object Field(object o, string name)
+		{
+			return o.GetType().GetField(name).GetValue(o);
+		}
+
+		[Fact]
+		public void EsxMachineBecomesAnAzureVmOnFixedVhdPageBlobs()
+		{
+			using (var esx = engine.CreateSession(Platform.VMware, EngineTests.EsxHost, "root", "Esx-Passw0rd"))
+			{
+				string errors;
+				Assert.True(engine.ConvertFromEsxToAzure(ForAzure(esx, "db01", "esx-db01"), esx, azure, temp, AwsRouteTests.Worker(), out errors), errors);
+			}
+
+			AssertVmRunsFrom("esx-db01", (4096 << 10) + 512, (2048 << 10) + 512);
+		}
+
+		[Fact]
+		public void HyperVMachineBecomesAnAzureVmFromItsExportedSnapshot()
+		{
+			using (var hyperv = engine.CreateSession(Platform.HyperV, "localhost", null, null))
+			{
+				var config = ForAzure(hyperv, "web01", "hv-web01");
+				config.MakeSnapshot = true;
+				string errors;
+				Assert.True(engine.ConvertFromHyperVToAzure(config, hyperv, azure, temp, AwsRouteTests.Worker(), out errors), errors);
+			}
+
+			AssertVmRunsFrom("hv-web01", (64 << 20) + 512, (32 << 20) + 512);
+			Assert.Empty(Directory.GetFileSystemEntries(temp));
 		}
 	}
 }
