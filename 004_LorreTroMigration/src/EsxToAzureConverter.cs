@@ -94,9 +94,15 @@ namespace LorreTro.Migration
                 return false;
             }
 
-            // Import's outcome is not checked and success is always reported; the temporary folder
-            // is left in place on this path.
-            provider.Import(_config, _worker);            
+            // Import throws on failure; the converted disks are removed either way.
+            try
+            {
+                provider.Import(_config, _worker);
+            }
+            finally
+            {
+                Directory.Delete(temporaryPath, true);
+            }
 
             return true;
         }

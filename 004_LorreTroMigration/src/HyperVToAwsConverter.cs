@@ -99,6 +99,8 @@ namespace LorreTro.Migration
             }
 
             var uploadedFiles = AwsConverter.Upload(awsProvider, _config, tmpPath, _worker);
+            // the exported snapshot and converted disks are no longer needed
+            Directory.Delete(tmpPath, true);
             // An empty upload list or an empty task id counts as failure.
             if (!uploadedFiles.Any())
             {

@@ -192,6 +192,7 @@ namespace LorreTro.Migration.Tests
 			}
 
 			AssertInstanceRunsFrom(new Dictionary<string, long> { { "db01_IDE_1_1", (64 << 20) + 512 } });
+			Assert.Empty(Directory.GetFileSystemEntries(temp));
 		}
 
 		[Fact]
@@ -357,6 +358,7 @@ namespace LorreTro.Migration.Tests
 			}
 
 			AssertVmRunsFrom("esx-db01", (4096 << 10) + 512, (2048 << 10) + 512);
+			Assert.Empty(Directory.GetFileSystemEntries(temp));
 		}
 
 		[Fact]
