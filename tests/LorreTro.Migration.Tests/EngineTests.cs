@@ -263,6 +263,7 @@ namespace LorreTro.Migration.Tests
 			var disks = deployed.IDEControllers.Concat(deployed.SCSIControllers).SelectMany(c => c.Disks).ToList();
 			Assert.Equal(new[] { "\"virtual-size\": 4194304", "\"virtual-size\": 2097152" }, disks.Select(d =>
 				EngineTests.Run("qemu-img", "info --output json -f " + format + " \"" + Local(d.HostResource) + "\"").Split('\n')[1].Trim().TrimEnd(',')));
+			disks.ForEach(d => File.Delete(Local(d.HostResource)));
 			Directory.Delete(config.Location, true);
 		}
 
