@@ -1,7 +1,10 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 
 using LorreTro.Migration.Diagnostic.ExceptionHandling;
 using Microsoft.WindowsAzure.Storage.Auth;
@@ -10,7 +13,7 @@ using Microsoft.WindowsAzure.Storage.Blob;
 namespace LorreTro.Migration.Azure.BlobConnector
 {
     /// <summary>
-    /// Uploads fixed VHD files into a blob container as page blobs, the form Azure attaches as VM
+    /// Uploads disks into a blob container as fixed VHD page blobs, the form Azure attaches as VM
     /// disks. A new page blob reads as zeros, so only the 512-byte pages that hold data are sent.
     /// </summary>
     public static class BlobUpload
@@ -33,22 +36,35 @@ namespace LorreTro.Migration.Azure.BlobConnector
         }
 
         /// <summary>
-        /// The blob is named after the controller and the file, and is replaced if it exists. On
-        /// cancel the partly written blob is deleted and OperationCanceledException raised.
+        /// The blob is named after the controller and the file, with ".vhd", and is replaced if it
+        /// exists. Azure attaches fixed VHDs only, so any other disk (a dynamic VHD or a VHDX, as
+        /// Hyper-V guests have) goes up as a fixed VHD copy made with qemu-img in the temporary
+        /// folder. On cancel the partly written blob is deleted and OperationCanceledException raised.
         /// </summary>
         public static VirtualDiskBlob UploadDiskToContainer(string controllerName, string diskPath, CloudBlobContainer container, BackgroundWorker worker)
         {
             string fileName = diskPath.Substring(diskPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-            string blobName = new string((controllerName + "-" + fileName).Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '_' ? c : '-').ToArray());
+            string blobName = new string((controllerName + "-" + Path.GetFileNameWithoutExtension(fileName) + ".vhd").Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '_' ? c : '-').ToArray());
 
+            string fixedPath = IsFixedVhd(diskPath) ? diskPath : ConvertToFixedVhd(diskPath, fileName, worker);
+            try
+            {
+                return UploadFixedVhd(fixedPath, fileName, blobName, container, worker);
+            }
+            finally
+            {
+                if (fixedPath != diskPath)
+                {
+                    File.Delete(fixedPath);
+                }
+            }
+        }
+
+        private static VirtualDiskBlob UploadFixedVhd(string diskPath, string fileName, string blobName, CloudBlobContainer container, BackgroundWorker worker)
+        {
             using (FileStream stream = File.OpenRead(diskPath))
             {
                 long length = stream.Length;
-                if (length % PageSize != 0)
-                {
-                    ExceptionPolicy.RaiseException(new InvalidDataException(string.Format("'{0}' is not a fixed VHD: its size is not a multiple of {1} bytes.", diskPath, PageSize)));
-                }
-
                 CloudPageBlob blob = container.GetPageBlobReference(blobName);
                 blob.Create(length);
 
@@ -115,6 +131,58 @@ namespace LorreTro.Migration.Azure.BlobConnector
                     SizeInGB = (length + OneGbInBytes - 1) / OneGbInBytes
                 };
             }
+        }
+
+        /// <summary>
+        /// A fixed VHD ends in its 512-byte footer: cookie "conectix", disk type 2 (big-endian) at 60.
+        /// </summary>
+        private static bool IsFixedVhd(string path)
+        {
+            byte[] footer = new byte[PageSize];
+            using (FileStream stream = File.OpenRead(path))
+            {
+                if (stream.Length < PageSize || stream.Length % PageSize != 0)
+                {
+                    return false;
+                }
+                stream.Position = stream.Length - PageSize;
+                stream.Read(footer, 0, PageSize);
+            }
+            return Encoding.ASCII.GetString(footer, 0, 8) == "conectix" && footer[60] == 0 && footer[61] == 0 && footer[62] == 0 && footer[63] == 2;
+        }
+
+        private static string ConvertToFixedVhd(string path, string fileName, BackgroundWorker worker)
+        {
+            if (worker != null)
+            {
+                worker.ReportProgress(0, string.Format("Converting {0} to a fixed VHD...", fileName));
+            }
+            string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".vhd");
+            var start = new ProcessStartInfo("qemu-img", string.Format("convert -O vpc -o subformat=fixed,force_size=on \"{0}\" \"{1}\"", path, target))
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                Task<string> error = process.StandardError.ReadToEndAsync();
+                while (!process.WaitForExit(200))
+                {
+                    if (worker != null && worker.CancellationPending)
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                        File.Delete(target);
+                        ExceptionPolicy.RaiseException(new OperationCanceledException(string.Format("Conversion of '{0}' was canceled.", fileName)));
+                    }
+                }
+                if (process.ExitCode != 0)
+                {
+                    File.Delete(target);
+                    ExceptionPolicy.RaiseException(new InvalidDataException(string.Format("'{0}' could not be made a fixed VHD: {1}", path, error.Result.Trim())));
+                }
+            }
+            return target;
         }
 
         private static bool IsZeroPage(byte[] buffer, int start)

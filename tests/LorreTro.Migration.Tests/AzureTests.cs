@@ -99,7 +99,7 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
-		public void ImportUploadsTheHardDisksAndCreatesTheVmWithANewNic()
+		public void ImportUploadsTheHardDisksAsFixedVhdsAndCreatesTheVmWithANewNic()
 		{
 			string key;
 			var provider = SignInAndSelect(out key);
@@ -115,6 +115,9 @@ namespace LorreTro.Migration.Tests
 			ide.AddDisk(new GuestDVDDrive { HostResource = Path.Combine(azurite.WorkDir, "missing.iso") });
 			var scsi = new GuestSCSIController();
 			scsi.AddDisk(new GuestHardDiskDrive { Connection = data });
+			var vhdx = Path.Combine(azurite.WorkDir, "logs.vhdx");
+			Process.Start("qemu-img", "create -q -f vhdx " + vhdx + " 2M").WaitForExit();
+			scsi.AddDisk(new GuestHardDiskDrive { Connection = vhdx });
 			var config = new GuestConfiguration("vm-1") {
 				Name = "web01", IDEControllers = new Controller[] { ide }, SCSIControllers = new Controller[] { scsi },
 				AzureStorageContainerName = "vhds", AzureVMSize = "Standard_A1", AzureTargetPlatform = "Linux",
@@ -127,7 +130,9 @@ namespace LorreTro.Migration.Tests
 
 			Assert.Contains("vhds", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureStorageContainers));
 			var blobs = Container(key, "vhds").ListBlobs().Cast<CloudPageBlob>().ToList();
-			Assert.Equal(2, blobs.Count);
+			Assert.Equal(3, blobs.Count);
+			// The VHDX goes up as a fixed VHD of its size: the stand-in takes no other disk for a VM.
+			Assert.Equal(2 * 1024 * 1024 + 512, blobs.Single(b => b.Name == "SCSI-Controller-logs.vhd").Properties.Length);
 			foreach (var pair in new[] { Tuple.Create(os, "IDE-Controller-0-os.vhd"), Tuple.Create(data, "SCSI-Controller-data.vhd") }) {
 				var blob = blobs.Single(b => b.Name == pair.Item2);
 				var stored = new MemoryStream();
