@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Azure;
-using LorreTro.Migration.Storage;
 using System.IO;
 using System.ComponentModel;
 
@@ -34,7 +33,6 @@ namespace LorreTro.Migration
         {
             errors = string.Empty;
             string snapshotPath = null;
-            string tmpPath = null;
 
             var sourceProvider = _sourceProviderSession.Provider as HyperV.HyperVProvider;
             if (sourceProvider == null)
@@ -65,15 +63,6 @@ namespace LorreTro.Migration
                     ReplaceDiskPaths(_config.SCSIControllers, diskFiles, diskPath, sourceProvider);
                 }
 
-                // Azure attaches fixed VHD page blobs only, so each hard disk is converted to one.
-                tmpPath = Utils.CreateTemporaryPath(_tempPath, _config.Name);
-                if (!ConvertDisksToFixedVhd(_config.IDEControllers, tmpPath, _worker) ||
-                    !ConvertDisksToFixedVhd(_config.SCSIControllers, tmpPath, _worker))
-                {
-                    errors = "Failed to convert virtual hard disks.";
-                    return false;
-                }
-
                 azureProvider.Import(_config, _worker);
             }
             catch (Exception ex)
@@ -85,34 +74,6 @@ namespace LorreTro.Migration
             {
                 // Runs even when no snapshot was taken, in which case snapshotPath is null.
                 sourceProvider.DeleteExportDirectory(snapshotPath);
-                if (tmpPath != null && Directory.Exists(tmpPath))
-                    Directory.Delete(tmpPath, true);
-            }
-
-            return true;
-        }
-
-        /// <summary>
-        /// Converts every hard disk (VHD or VHDX) into a fixed VHD in folder and points the disk at it.
-        /// </summary>
-        private static bool ConvertDisksToFixedVhd(IEnumerable<Controller> controllers, string folder, BackgroundWorker worker)
-        {
-            var diskManager = new DiskManager("localhost");
-            foreach (var controller in controllers)
-            {
-                foreach (var disk in controller.Disks)
-                {
-                    if (!(disk is GuestHardDiskDrive))
-                        continue;
-
-                    string vhdPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(disk.Connection) + ".vhd");
-                    DiskFormat fromFormat = string.Equals(Path.GetExtension(disk.Connection), ".vhdx", StringComparison.OrdinalIgnoreCase) ?
-                        DiskFormat.VHDX_THICK : DiskFormat.VHD_THIN;
-                    if (!diskManager.Convert(fromFormat, DiskFormat.VHD_THICK, disk.Connection, vhdPath, worker))
-                        return false;
-
-                    disk.Connection = vhdPath;
-                }
             }
 
             return true;
