@@ -326,7 +326,7 @@ namespace LorreTro.Migration.Tests
 			config.AzureTargetPlatform = "Linux";
 			config.AzureVirtualNetwork = "lorretro-vnet";
 			config.AzureSubnet = ((Dictionary<string, string>)engine.GetPropertyValue(azure, PlatformProperties.AzureSubnetsList, "lorretro-vnet")).Single().Value;
-			config.AzureNICName = config.Name + "-nic";
+			config.AzureNICName = "lorretro-nic1";
 			return config;
 		}
 
