@@ -225,7 +225,7 @@ namespace LorreTro.Migration
             return worker.CancellationPending;
         }
 
-        internal static string ConvertVhdxToVhd(
+        private static string ConvertVhdxToVhd(
             string vhdxPath, string folder, BackgroundWorker worker)
         {
             // Conversion always runs on the local machine, so the VHDX must be reachable from

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.Azure;
 using System.IO;
@@ -34,7 +33,6 @@ namespace LorreTro.Migration
         {
             errors = string.Empty;
             string snapshotPath = null;
-            string vhdPath = null;
 
             var sourceProvider = _sourceProviderSession.Provider as HyperV.HyperVProvider;
             if (sourceProvider == null)
@@ -65,20 +63,6 @@ namespace LorreTro.Migration
                     ReplaceDiskPaths(_config.SCSIControllers, diskFiles, diskPath, sourceProvider);
                 }
 
-                // A page blob holds a fixed VHD: VHDX disks are converted to one in a local
-                // folder first, as the AWS route does.
-                foreach (var controller in _config.IDEControllers.Concat(_config.SCSIControllers))
-                {
-                    foreach (var disk in controller.Disks)
-                    {
-                        if (string.Equals(Path.GetExtension(disk.Connection), ".vhdx", StringComparison.OrdinalIgnoreCase))
-                        {
-                            vhdPath = vhdPath ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-                            disk.Connection = AwsConverter.ConvertVhdxToVhd(disk.Connection, vhdPath, _worker);
-                        }
-                    }
-                }
-
                 azureProvider.Import(_config, _worker);
             }
             catch (Exception ex)
@@ -90,10 +74,6 @@ namespace LorreTro.Migration
             {
                 // Runs even when no snapshot was taken, in which case snapshotPath is null.
                 sourceProvider.DeleteExportDirectory(snapshotPath);
-                if (vhdPath != null)
-                {
-                    Directory.Delete(vhdPath, true);
-                }
             }
 
             return true;
