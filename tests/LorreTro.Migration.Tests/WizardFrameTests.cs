@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor;
@@ -46,6 +49,48 @@ namespace LorreTro.Migration.Tests
 				Assert.IsType<EasyConvertor.Wizard.Azure.AzureSummary>(wizard.Definition.Steps[9]);
 				Assert.True(wizard.Definition.Steps[1].Visible);
 				Assert.True(steps[1].IsDisposed);
+			}
+		}
+
+		[Fact]
+		public void BannerClickHandsTheShownBannersLinkToTheOpener()
+		{
+			string bin = Path.Combine(Path.GetTempPath(), "opener-" + Guid.NewGuid().ToString("N"));
+			string log = Path.Combine(bin, "log");
+			Directory.CreateDirectory(bin);
+			File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + log + "'\n");
+			Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+			string path = Environment.GetEnvironmentVariable("PATH");
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			try
+			{
+				using (ESXToHyperVSimpleWizard wizard = Program.CreateWizard())
+				{
+					wizard.Show();
+					MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+					string[] links = { "/cloud-manager-overview/", "/cloud-security-overview/" };
+					System.Drawing.Image banner = null;
+					for (int shown = 0; shown < links.Length; shown++)
+					{
+						// The banner timer shows the next banner.
+						for (int n = 0; shown > 0 && n < 300 && wizard.pb.Image == banner; n++)
+						{
+							Thread.Sleep(50);
+							Application.DoEvents();
+						}
+						banner = wizard.pb.Image;
+						onClick.Invoke(wizard.pb, new object[] { EventArgs.Empty });
+						for (int n = 0; n < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length <= shown); n++)
+							Thread.Sleep(50);
+						Assert.EndsWith(links[shown], File.ReadAllLines(log)[shown]);
+						Assert.True(wizard.Visible);
+					}
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+				Directory.Delete(bin, true);
 			}
 		}
 

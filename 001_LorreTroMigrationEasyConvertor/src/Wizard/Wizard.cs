@@ -765,7 +765,11 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
                 link = bannersLink[countOfBanners - 1];
             else link = bannersLink[currentBanner-1];
 
-            Process.Start(link);
+            // Mono on Unix hands no URL to the desktop's opener, so xdg-open gets it.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", link);
+            else
+                Process.Start(link);
         }
 
         #region Windows Form Designer generated code
