@@ -42,6 +42,20 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
+		public void AnExistingDiskRemovedAndAddedBackIsListedOnce()
+		{
+			var controller = new GuestSCSIController();
+			var kept = new GuestHardDiskDrive { Status = DeviceStatus.Existing, capacityInKB = 10485760 };
+			controller.AddDisk(kept);
+			controller.RemoveDisk(kept);
+			controller.AddDisk(kept);
+
+			Assert.Single(controller.Disks);
+			var config = new GuestConfiguration("id") { IDEControllers = new Controller[0], SCSIControllers = new[] { controller } };
+			Assert.Equal(10d, config.GetTotalSize());
+		}
+
+		[Fact]
 		public void RaiseExceptionAlwaysThrowsAndHandleExceptionLetsTheCallerGoOn()
 		{
 			var error = new InvalidOperationException("Canceled");

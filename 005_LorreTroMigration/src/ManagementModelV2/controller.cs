@@ -31,9 +31,10 @@ namespace LorreTro.Migration.ManagementModelV2
 			if (disk == null)
 				ExceptionPolicy.RaiseException (new ArgumentNullException("disk"));
 
-			// The Owner setter also flags the disk Modified.
+			// The Owner setter also flags the disk Modified. A removed existing disk is still listed.
 			disk.Owner = this;
-			disks.Add(disk);
+			if (!disks.Contains(disk))
+				disks.Add(disk);
 
 			// Clearing Deleted lets a disk that was removed earlier be added back as new.
 			disk.Status &= ~DeviceStatus.Deleted;

@@ -47,8 +47,8 @@ namespace LorreTro.Migration.ManagementModelV2
 		[Property("Location")]
 		public String Location
 		{
-			get { return GetProperty<string>("SnapshotDataRoot"); }
-			set { SetProperty<string>("SnapshotDataRoot", value); }
+			get { return GetProperty<string>("Location"); }
+			set { SetProperty<string>("Location", value); }
 		}
 
 		[Property("State", null, null, false)]
