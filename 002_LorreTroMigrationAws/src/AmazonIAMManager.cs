@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Amazon.IdentityManagement;
 using Amazon.IdentityManagement.Model;
@@ -48,8 +49,18 @@ namespace LorreTro.Migration.Aws
         /// <param name="bucketName">Bucket name.</param>
         public void CreateOrUpdateImportRole(string bucketName)
         {
-            // Check role exists
-            if ((from p in Client.ListRoles().Roles
+            // Check role exists, on every page of the role list
+            var roles = new List<Role>();
+            var request = new ListRolesRequest();
+            ListRolesResponse response;
+            do
+            {
+                response = Client.ListRoles(request);
+                roles.AddRange(response.Roles);
+                request.Marker = response.Marker;
+            }
+            while (response.IsTruncated == true);
+            if ((from p in roles
                  where p.RoleName == ImportRoleName
                  select p.RoleName).Any() == false)
             {

@@ -301,8 +301,13 @@ namespace LorreTro.Migration.Aws
                 ExceptionPolicy.RaiseException(new ArgumentException(
                     Resources.ExceptionMessages.EmptyAmazonPassword, "password"));
             }
-            // Releases the previous S3 client before a new one is made.
+            // Releases the previous clients before new ones are made.
             DisposeS3Manager();
+            DisposeEC2Manager();
+            if (_iamManager != null)
+            {
+                _iamManager.Dispose();
+            }
 
             // Only EC2 uses this region. IAM and S3 stay on USEast1.
             var region = RegionEndpointConverter.ConvertTo(address);
@@ -315,6 +320,7 @@ namespace LorreTro.Migration.Aws
 
                 // Listing buckets is the first call made with the keys, so bad credentials show up
                 // here as an S3 error.
+                _buckets.Clear();
                 _buckets.AddRange(_s3Manager.GetBuckets());
             }
             catch (global::Amazon.S3.AmazonS3Exception error)

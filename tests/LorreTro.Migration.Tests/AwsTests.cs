@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Amazon.IdentityManagement;
+using Amazon.IdentityManagement.Model;
 using Amazon.S3;
 using LorreTro.Migration.Amazon;
 using LorreTro.Migration.Aws;
@@ -70,8 +71,11 @@ namespace LorreTro.Migration.Tests
 		private const string Secret = "secret";
 		private readonly AmazonProvider _provider;
 
+		private readonly MotoServer _server;
+
 		public AwsTests(MotoServer server)
 		{
+			_server = server;
 			// As ProviderFactory.CreateSession does for Platform.Aws.
 			_provider = new AmazonProvider();
 			_provider.Authenticate("USWest2", Key, Secret);
@@ -90,13 +94,31 @@ namespace LorreTro.Migration.Tests
 		[Fact]
 		public void UploadImportAndLaunchAnInstance()
 		{
+			// moto orders roles by random ids; seeded, the import role leaves the first page after a fixed number of others.
+			using (var web = new WebClient())
+			{
+				web.UploadString(_server.Url + "/moto-api/seed?a=5", "");
+			}
 			_provider.CreateBucket("disks");
 			_provider.CreateOrUpdateImportRole("disks");
 			using (var iam = new AmazonIdentityManagementServiceClient(Key, Secret, global::Amazon.RegionEndpoint.USEast1))
 			{
 				Assert.Contains(iam.ListRoles().Roles, r => r.RoleName == "vmimport");
+				// The role list comes in pages: the next call must find the role past the first one.
+				var i = 0;
+				while (iam.ListRoles().Roles.Any(r => r.RoleName == "vmimport"))
+				{
+					for (var end = i + 10; i < end; i++)
+					{
+						iam.CreateRole(new CreateRoleRequest { RoleName = "other" + i, AssumeRolePolicyDocument = "{}" });
+					}
+				}
 			}
 			_provider.CreateOrUpdateImportRole("disks");
+			// Each sign-in lists the buckets anew.
+			_provider.Authenticate("USWest2", Key, Secret);
+			_provider.Authenticate("USWest2", Key, Secret);
+			Assert.Single((System.Collections.Generic.List<string>)_provider.GetPropertyValue(PlatformProperties.Buckets), "disks");
 
 			var disk = WriteDisk(11 << 20);
 			var reported = new System.Collections.Generic.List<int>();

@@ -70,7 +70,12 @@ namespace Amazon.IdentityManagement
 
         public ListRolesResponse ListRoles()
         {
-            return Call<ListRolesResponse>(new ListRolesRequest());
+            return ListRoles(new ListRolesRequest());
+        }
+
+        public ListRolesResponse ListRoles(ListRolesRequest request)
+        {
+            return Call<ListRolesResponse>(request);
         }
 
         public CreateRoleResponse CreateRole(CreateRoleRequest request)
@@ -138,7 +143,7 @@ namespace Amazon.IdentityManagement
         }
 
         /// <summary>
-        /// Reads the role names of a ListRoles answer; the other calls answer nothing that is read.
+        /// Reads the role names and paging of a ListRoles answer; the other calls answer nothing that is read.
         /// </summary>
         private sealed class QueryResponseUnmarshaller<T> : XmlResponseUnmarshaller where T : AmazonWebServiceResponse, new()
         {
@@ -151,6 +156,14 @@ namespace Amazon.IdentityManagement
                     if (roles != null && context.IsStartElement && context.TestExpression("Roles/member/RoleName"))
                     {
                         roles.Roles.Add(new Role { RoleName = StringUnmarshaller.Instance.Unmarshall(context) });
+                    }
+                    else if (roles != null && context.IsStartElement && context.TestExpression("ListRolesResult/IsTruncated"))
+                    {
+                        roles.IsTruncated = BoolUnmarshaller.Instance.Unmarshall(context);
+                    }
+                    else if (roles != null && context.IsStartElement && context.TestExpression("ListRolesResult/Marker"))
+                    {
+                        roles.Marker = StringUnmarshaller.Instance.Unmarshall(context);
                     }
                 }
                 return response;

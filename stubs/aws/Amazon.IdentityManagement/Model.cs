@@ -12,11 +12,14 @@ namespace Amazon.IdentityManagement.Model
 
     public class ListRolesRequest : AmazonWebServiceRequest
     {
+        public string Marker { get; set; }
     }
 
     public class ListRolesResponse : AmazonWebServiceResponse
     {
         public List<Role> Roles { get; set; } = new List<Role>();
+        public bool? IsTruncated { get; set; }
+        public string Marker { get; set; }
     }
 
     public class CreateRoleRequest : AmazonWebServiceRequest
