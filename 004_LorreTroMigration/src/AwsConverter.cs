@@ -67,8 +67,8 @@ namespace LorreTro.Migration
                             // "web01_IDE_1_2" for the second disk on the first IDE controller.
                             key = string.Format("{0}_IDE_{1}_{2}", key, ideCtrlIdx + 1, diskIdx + 1);
                                 
-                            // The key is recorded before the upload runs, so the list may name
-                            // objects whose upload did not finish.
+                            // The key is recorded before the upload runs; a failed upload
+                            // below returns no keys at all.
                             s3Keys.Add(key);
 
                             msg = string.Format("Uploading {0} IDE controller {1} volume {2}...",
@@ -77,14 +77,18 @@ namespace LorreTro.Migration
                             FileInfo fileInfo = new FileInfo(vhdPath);
                             Tracer.TraceVerbose(msg + " SIZE " + fileInfo.Length);
 
-                            // isUploaded is overwritten by each disk, so only the last uploaded
-                            // disk's result decides whether any keys are returned.
+                            // A disk that does not upload ends the upload with no keys, so
+                            // a later disk's success can't hide it.
                             isUploaded = provider.Upload(
                                 config.S3Bucket,
                                 key,
                                 vhdPath,
                                 percents => ReportProgress(percents, msg, worker),
                                 () => Cancel(worker));
+                            if (!isUploaded)
+                            {
+                                return new List<string>();
+                            }
                         }
                     }
                 }
@@ -121,6 +125,10 @@ namespace LorreTro.Migration
                                 vhdPath,
                                 percents => ReportProgress(percents, msg, worker),
                                 () => Cancel(worker));
+                            if (!isUploaded)
+                            {
+                                return new List<string>();
+                            }
                         }
                     }
                 }
