@@ -58,6 +58,8 @@ namespace LorreTro.Migration
             {
                 errors = "Invalid target provider";
                 Tracer.TraceError(errors);
+                // Delete temporary directory.
+                Directory.Delete(temporaryPath, true);
                 return false;
             }
 

@@ -95,6 +95,7 @@ namespace LorreTro.Migration
             if (awsProvider == null)
             {
                 errors = "Invalid target provider";
+                Directory.Delete(tmpPath, true);
                 return false;
             }
 
