@@ -34,9 +34,17 @@ namespace LorreTro.Migration
                     );
             }
 
-            // Authentication happens before the session exists, so a failure leaves no session to
-            // dispose.
-            instance.Authenticate(address, userName, password);
+            // Authentication happens before the session exists, so a failure disposes the
+            // provider here.
+            try
+            {
+                instance.Authenticate(address, userName, password);
+            }
+            catch
+            {
+                instance.Dispose();
+                throw;
+            }
 
             return new ProviderSession(address, instance);
         }
