@@ -57,6 +57,8 @@ namespace LorreTro.Migration.VMware
 
 		private VCenterProvider vCenterProvider;
 
+		private readonly RemoteCertificateValidationCallback otherCertificateCheck;
+
         /// <summary>
         /// Initializes a new instance of VMwareProvider object.
         /// </summary>
@@ -66,7 +68,8 @@ namespace LorreTro.Migration.VMware
 			svcRef.type = "ServiceInstance";
 			svcRef.Value = svcRef.type;
 
-			// WORKAROUND: disable certificate error checking.
+			// WORKAROUND: disable certificate error checking for this provider's host; other hosts go to the check set before.
+			otherCertificateCheck = ServicePointManager.ServerCertificateValidationCallback;
 			ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(this.AcceptCertificate);
         }
 
@@ -541,11 +544,17 @@ namespace LorreTro.Migration.VMware
 		#region Different utilities
 
 		/// <summary>
-		/// WORKAROUND: utilized to ignore certificate validation.
+		/// WORKAROUND: utilized to ignore certificate validation for requests to this provider's host.
 		/// </summary>
 		private bool AcceptCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
-			return true;
+			var request = sender as WebRequest;
+			Uri host;
+			if (request != null && Uri.TryCreate(hostUrl, UriKind.Absolute, out host) && String.Equals(request.RequestUri.Host, host.Host, StringComparison.OrdinalIgnoreCase))
+			{
+				return true;
+			}
+			return otherCertificateCheck != null ? otherCertificateCheck(sender, certificate, chain, sslPolicyErrors) : sslPolicyErrors == SslPolicyErrors.None;
 		}
 
 		public ObjectContent[] GetObjectProperties(ManagedObjectReference mor, string[] properties)

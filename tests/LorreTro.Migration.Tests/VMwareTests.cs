@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using LorreTro.Migration.ManagementModelV2;
 using LorreTro.Migration.VMware;
 using LorreTro.Migration.VMware.Vim25Api;
@@ -69,6 +71,18 @@ namespace LorreTro.Migration.Tests
 		{
 			using (var other = new VMwareProvider())
 				Assert.ThrowsAny<Exception>(() => other.Authenticate(Host, "root", "Esx-Passw0rd!"));
+		}
+
+		[Fact]
+		public void AcceptsABadCertificateOnlyFromItsOwnHost()
+		{
+			using (var other = new VMwareProvider())
+			{
+				var check = ServicePointManager.ServerCertificateValidationCallback;
+				other.Authenticate(Host, "root", "Esx-Passw0rd");
+				Assert.True(check(WebRequest.Create(Host + "/sdk"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+				Assert.False(check(WebRequest.Create("https://localhost/"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+			}
 		}
 
 		[Fact]
