@@ -38,17 +38,17 @@ namespace LorreTro.Migration.VMware
         public const string ConfigFirmwareProperty = "config.firmware";
         
         /// <summary>
-        /// Guest states are all lowercase, matching the values the API reports for a guest's state.
+        /// Guest states are camelCase, matching the values the API reports for a guest's state.
         /// </summary>
         public const string GuestStateRunning = "running";
-        public const string GuestStateShuttingDown = "shuttingdown";
+        public const string GuestStateShuttingDown = "shuttingDown";
         public const string GuestStateResetting = "resetting";
         public const string GuestStateStandby = "standby";
-        public const string GuestStateNotRunning = "notrunning";
+        public const string GuestStateNotRunning = "notRunning";
         public const string GuestStateUnknown = "unknown";
 
         /// <summary>
-        /// Power states are camelCase, unlike the guest states, so case-sensitive comparisons
+        /// Power states are camelCase, like the guest states, so case-sensitive comparisons
         /// against them must keep that case.
         /// </summary>
         public const string PowerStateOff = "poweredOff";
