@@ -16,6 +16,9 @@ namespace LorreTro.Migration.VMware
 
 			RecursiveSearcher searcher = new RecursiveSearcher(this);
 			ManagedObjectReference vm_ref         = searcher.FindManagedObject("VirtualMachine", vm_name);
+			if (vm_ref == null) {
+				return "Virtual machine '" + vm_name + "' not found.";
+			}
 			// The clone goes into the source machine's parent folder.
 			ManagedObjectReference vm_folder_ref  = GetMoRefProp(vm_ref, "parent");
 

@@ -861,6 +861,7 @@ namespace LorreTro.Migration.VMware
                 if (ret == null || ret.Length == 0)
                 {
                     Tracer.TraceVerbose("VMwareProvider.RecursiveSearcher.FindManagedObject: failed to find object of type '{0}' with name '{1}'", type, name);
+                    return null;
                 }
                 return ret.Where(content => content.obj != null
                         && ((string.IsNullOrEmpty(type) || RuntimeTypeComparer.AreEqual(type, content.obj.type))
@@ -1347,6 +1348,7 @@ namespace LorreTro.Migration.VMware
                 if (content == null || content.Length == 0)
                 {
                     Tracer.TraceError("VMwareProvider.GuestConfig.GetGuestConfiguration: failed to retreive properties.");
+                    return null;
                 }
 
                 var guestConfig = new GuestConfiguration(guestId);
@@ -1686,7 +1688,7 @@ namespace LorreTro.Migration.VMware
 					Tracer.TraceError("VMwareProvider.GuestConfig.DownloadDiskFiles: failed to obtain datastore name for {0}.", disk.Connection);
 					return false;
 				}
-                var dataStoreName = disk.Connection.Substring(dataStorePosIdx + 1, dataStoreNameEndIdx - 1);
+                var dataStoreName = disk.Connection.Substring(dataStorePosIdx + 1, dataStoreNameEndIdx - dataStorePosIdx - 1);
 
                 // Extract the name of the datastore, compute path.
                 var folderName = disk.Connection.Substring(dataStoreNameEndIdx + 1).Trim();
