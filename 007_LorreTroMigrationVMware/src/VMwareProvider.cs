@@ -57,6 +57,8 @@ namespace LorreTro.Migration.VMware
 
 		private VCenterProvider vCenterProvider;
 
+		private readonly RemoteCertificateValidationCallback otherCertificateCheck;
+
         /// <summary>
         /// Initializes a new instance of VMwareProvider object.
         /// </summary>
@@ -66,7 +68,8 @@ namespace LorreTro.Migration.VMware
 			svcRef.type = "ServiceInstance";
 			svcRef.Value = svcRef.type;
 
-			// WORKAROUND: disable certificate error checking.
+			// WORKAROUND: disable certificate error checking for this provider's host; other hosts go to the check set before.
+			otherCertificateCheck = ServicePointManager.ServerCertificateValidationCallback;
 			ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(this.AcceptCertificate);
         }
 
@@ -541,11 +544,17 @@ namespace LorreTro.Migration.VMware
 		#region Different utilities
 
 		/// <summary>
-		/// WORKAROUND: utilized to ignore certificate validation.
+		/// WORKAROUND: utilized to ignore certificate validation for requests to this provider's host.
 		/// </summary>
 		private bool AcceptCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
-			return true;
+			var request = sender as WebRequest;
+			Uri host;
+			if (request != null && Uri.TryCreate(hostUrl, UriKind.Absolute, out host) && String.Equals(request.RequestUri.Host, host.Host, StringComparison.OrdinalIgnoreCase))
+			{
+				return true;
+			}
+			return otherCertificateCheck != null ? otherCertificateCheck(sender, certificate, chain, sslPolicyErrors) : sslPolicyErrors == SslPolicyErrors.None;
 		}
 
 		public ObjectContent[] GetObjectProperties(ManagedObjectReference mor, string[] properties)
@@ -852,6 +861,7 @@ namespace LorreTro.Migration.VMware
                 if (ret == null || ret.Length == 0)
                 {
                     Tracer.TraceVerbose("VMwareProvider.RecursiveSearcher.FindManagedObject: failed to find object of type '{0}' with name '{1}'", type, name);
+                    return null;
                 }
                 return ret.Where(content => content.obj != null
                         && ((string.IsNullOrEmpty(type) || RuntimeTypeComparer.AreEqual(type, content.obj.type))
@@ -1338,6 +1348,7 @@ namespace LorreTro.Migration.VMware
                 if (content == null || content.Length == 0)
                 {
                     Tracer.TraceError("VMwareProvider.GuestConfig.GetGuestConfiguration: failed to retreive properties.");
+                    return null;
                 }
 
                 var guestConfig = new GuestConfiguration(guestId);
@@ -1677,7 +1688,7 @@ namespace LorreTro.Migration.VMware
 					Tracer.TraceError("VMwareProvider.GuestConfig.DownloadDiskFiles: failed to obtain datastore name for {0}.", disk.Connection);
 					return false;
 				}
-                var dataStoreName = disk.Connection.Substring(dataStorePosIdx + 1, dataStoreNameEndIdx - 1);
+                var dataStoreName = disk.Connection.Substring(dataStorePosIdx + 1, dataStoreNameEndIdx - dataStorePosIdx - 1);
 
                 // Extract the name of the datastore, compute path.
                 var folderName = disk.Connection.Substring(dataStoreNameEndIdx + 1).Trim();
