@@ -121,8 +121,8 @@ namespace LorreTro.Migration.Azure
 
         public static async Task<VirtualMachine> CreateVirtualMachineAsync(TokenCredentials credential, string groupName, string subscriptionId, string location, string storageName, string vmName, string vmSize, List<string> nicNames, StorageProfile storageProfile)
         {
-            NetworkManagementClient networkManagementClient = new NetworkManagementClient(credential) { SubscriptionId = subscriptionId };
-            ComputeManagementClient computeManagementClient = new ComputeManagementClient(credential) { SubscriptionId = subscriptionId };
+            using NetworkManagementClient networkManagementClient = new NetworkManagementClient(credential) { SubscriptionId = subscriptionId };
+            using ComputeManagementClient computeManagementClient = new ComputeManagementClient(credential) { SubscriptionId = subscriptionId };
 
             List<NetworkInterface> nics = new List<NetworkInterface>();
             // Interfaces are fetched one by one in list order, and the VM's network profile keeps
@@ -159,7 +159,8 @@ namespace LorreTro.Migration.Azure
                 },
                 NetworkProfile = new NetworkProfile()
                 {
-                    NetworkInterfaces = nicIds.Select(p => new NetworkInterfaceReference(p)).ToList()
+                    // The first interface is the primary one, which the service requires of a VM with several.
+                    NetworkInterfaces = nicIds.Select((p, i) => new NetworkInterfaceReference(p, i == 0)).ToList()
                 },
                 StorageProfile = storageProfile
             };

@@ -82,6 +82,8 @@ namespace Microsoft.Azure.Management.Compute
 					foreach (var reference in parameters.NetworkProfile.NetworkInterfaces)
 						if (!group.NetworkInterfaces.Any(n => AzureState.SameName(n.Id, reference.Id)))
 							throw AzureState.Error("NotFound", "Resource '{0}' was not found.", reference.Id);
+				if (parameters.NetworkProfile != null && parameters.NetworkProfile.NetworkInterfaces.Count > 1 && parameters.NetworkProfile.NetworkInterfaces.Count(r => r.Primary == true) != 1)
+					throw AzureState.Error("VirtualMachineMustHaveOneNetworkInterfaceAsPrimary", "Virtual machine {0} must have one network interface set as the primary.", vmName);
 				var storage = parameters.StorageProfile;
 				if (storage == null || storage.OsDisk == null || storage.OsDisk.Vhd == null)
 					throw AzureState.Error("InvalidParameter", "Required parameter 'osDisk' is missing (null).");
@@ -167,12 +169,15 @@ namespace Microsoft.Azure.Management.Compute.Models
 
 	public class NetworkInterfaceReference
 	{
-		public NetworkInterfaceReference(string id)
+		public NetworkInterfaceReference(string id = null, bool? primary = null)
 		{
 			Id = id;
+			Primary = primary;
 		}
 
 		public string Id { get; set; }
+
+		public bool? Primary { get; set; }
 	}
 
 	public class StorageProfile

@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Threading;
 using LorreTro.Migration.Azure;
 using LorreTro.Migration.ManagementModelV2;
+using Microsoft.Azure.Management.Network;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.Rest;
 using Microsoft.WindowsAzure.Storage.Auth;
@@ -173,9 +174,23 @@ namespace LorreTro.Migration.Tests
 				.AcquireTokenAsync("https://management.azure.com/", new ClientCredential(AzuriteFixture.ClientId, AzuriteFixture.Secret)).Result;
 			var containerUri = string.Format(Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings["AzureBlobUriTemplate"]), "devstoreaccount1") + "/vhds";
 			var profile = VirtualMachineHelper.CreateStorageProfile(new List<VirtualDiskBlob> { new VirtualDiskBlob { DiskName = "gone", BlobName = "gone.vhd" } }, containerUri, "Windows");
-			var error = Assert.Throws<AggregateException>(() => VirtualMachineHelper.CreateVirtualMachine(new TokenCredentials(token.AccessToken), "lorretro-rg",
-				"0b7e4c1a-52d3-4f6e-8a9b-0c1d2e3f4a5b", "westeurope", "devstoreaccount1", "web02", "Standard_A1", new List<string> { "lorretro-nic1" }, profile));
+			var credentials = new TokenCredentials(token.AccessToken);
+			const string subscription = "0b7e4c1a-52d3-4f6e-8a9b-0c1d2e3f4a5b";
+			var error = Assert.Throws<AggregateException>(() => VirtualMachineHelper.CreateVirtualMachine(credentials, "lorretro-rg",
+				subscription, "westeurope", "devstoreaccount1", "web02", "Standard_A1", new List<string> { "lorretro-nic1" }, profile));
 			Assert.Contains("gone.vhd", error.InnerException.Message);
+
+			// With two interfaces one is marked primary, so again only the disk stops the machine.
+			VirtualMachineHelper.CreateNetworkInterface(credentials, "lorretro-rg", subscription, "westeurope", "default", "lorretro-vnet", "second-nic");
+			try {
+				error = Assert.Throws<AggregateException>(() => VirtualMachineHelper.CreateVirtualMachine(credentials, "lorretro-rg",
+					subscription, "westeurope", "devstoreaccount1", "web02", "Standard_A1", new List<string> { "lorretro-nic1", "second-nic" }, profile));
+				Assert.Contains("gone.vhd", error.InnerException.Message);
+			} finally {
+				var state = typeof(NetworkManagementClient).Assembly.GetType("LorreTro.Stubs.Azure.AzureState").GetProperty("Current").GetValue(null);
+				foreach (var group in ((IEnumerable<object>)AzureRouteTests.Field(state, "Subscriptions")).SelectMany(g => (IEnumerable<object>)AzureRouteTests.Field(g, "ResourceGroups")))
+					((List<Microsoft.Azure.Management.Network.Models.NetworkInterface>)AzureRouteTests.Field(group, "NetworkInterfaces")).RemoveAll(nic => nic.Name == "second-nic");
+			}
 		}
 	}
 }

@@ -344,7 +344,7 @@ namespace LorreTro.Migration.Tests
 			Assert.Equal(blobs.Select(b => b.Uri.AbsoluteUri).OrderBy(u => u), disks.OrderBy(u => u));
 		}
 
-		static object Field(object o, string name)
+		internal static object Field(object o, string name)
 		{
 			return o.GetType().GetField(name).GetValue(o);
 		}
