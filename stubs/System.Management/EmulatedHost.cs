@@ -124,6 +124,16 @@ namespace System.Management
 			Instance logical = Add("Win32_LogicalDisk", "DeviceID", root, "Name", root, "DriveType", 3, "Size", volume.TotalSize, "FreeSpace", volume.AvailableFreeSpace);
 			Link("Win32_DiskDriveToDiskPartition", disk, partition);
 			Link("Win32_LogicalDiskToPartition", partition, logical);
+			n = 1;
+			foreach (XElement d in host.Elements("physicalDisk"))
+			{
+				ulong size = (ulong)d.Attribute("sizeMB") * 1024 * 1024;
+				disk = Add("Win32_DiskDrive", "DeviceID", @"\\.\PHYSICALDRIVE" + n, "Index", n, "Size", size);
+				partition = Add("Win32_DiskPartition", "DeviceID", "Disk #" + n++ + ", Partition #0", "Size", size);
+				logical = Add("Win32_LogicalDisk", "DeviceID", (string)d.Attribute("drive"), "Name", (string)d.Attribute("drive"), "DriveType", 3, "Size", size, "FreeSpace", (ulong)d.Attribute("freeMB") * 1024 * 1024);
+				Link("Win32_DiskDriveToDiskPartition", disk, partition);
+				Link("Win32_LogicalDiskToPartition", partition, logical);
+			}
 
 			Add("Msvm_ComputerSystem", "Name", machine, "ElementName", machine, "Caption", "Hosting Computer System", "EnabledState", 2, "OnTimeInMilliseconds", null, "Status", "OK");
 			Add("Msvm_VirtualSystemManagementService", "Name", "vmms", "ElementName", "Virtual System Management Service");
@@ -580,7 +590,7 @@ namespace System.Management
 				case 17:
 					if (parentType != 5 && parentType != 6)
 						throw new HostError("The drive must be attached to a controller of the virtual machine.");
-					string address = (values["AddressOnParent"] ?? values["Address"]) as string;
+					string address = values["AddressOnParent"] as string;
 					int slot;
 					if (!int.TryParse(address, out slot) || slot < 0 || slot >= (parentType == 5 ? 2 : 64))
 						throw new HostError(string.Format("'{0}' is not a free location on {1}.", address, parent["ElementName"]));
