@@ -117,11 +117,11 @@ namespace LorreTro.Migration.HyperV
                 query = new ObjectQuery("SELECT * FROM Win32_DiskDrive");
                 using (var searcher = new ManagementObjectSearcher(scope, query))
                 {
+                    // The total runs over every disk, and AvailableSpaceMB is set after each one,
+                    // so it ends as the free space of all the host's disks.
+                    ulong freeSpace = 0;
                     foreach (ManagementObject queryObj in searcher.Get())
                     {
-                        // The total restarts for each disk, and AvailableSpaceMB is overwritten
-                        // per disk, so only the last disk enumerated is kept.
-                        ulong freeSpace = 0;
                         using (queryObj)
                         {
                             String index = Convert.ToString(Utils.GetPropertyValue<uint>(queryObj, "Index"));

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Management;
+using System.Reflection;
 using LorreTro.Migration.HyperV;
 using LorreTro.Migration.ManagementModelV2;
 using Xunit;
@@ -45,6 +47,9 @@ namespace LorreTro.Migration.Tests
 			Assert.Equal(8, host.TotalPhysicalCores);
 			Assert.Equal("Microsoft Windows Server 2016 Datacenter", host.OSCaption);
 			Assert.True(host.AvailableSpaceMB > 0);
+			ulong free = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\cimv2"), new ObjectQuery("SELECT * FROM Win32_LogicalDisk")).Get()
+				.Cast<ManagementObject>().Aggregate(0UL, (sum, disk) => sum + (ulong)disk["FreeSpace"]);
+			Assert.Equal(free / (1024 * 1024), (ulong)host.AvailableSpaceMB);
 			Assert.EndsWith("Hyper-V", host.DefaultVMLocation);
 			Assert.Equal(provider.GetDefaultSettings().DefaultGuestDiskLocation, host.DefaultVHDLocation);
 			var network = host.VirtualNetworks.Single();
