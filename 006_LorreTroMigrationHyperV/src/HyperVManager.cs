@@ -1626,8 +1626,9 @@ namespace LorreTro.Migration.HyperV
             Controller[] controllers,
             ref string errors)
         {
-            // A null or empty controller array counts as failure, which fails CreateVM.
-            if (definedSystem == null || managementService == null || controllers == null || controllers.Length == 0)
+            // A null controller array counts as failure, which fails CreateVM. An empty one has
+            // nothing to change.
+            if (definedSystem == null || managementService == null || controllers == null)
                 return false;
 
             // Controllers are processed in array order, and the first failure stops the rest.

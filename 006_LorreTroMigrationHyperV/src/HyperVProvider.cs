@@ -144,8 +144,8 @@ namespace LorreTro.Migration.HyperV
         /// <summary>
         /// Makes a configuration read from another platform fit CreateVM: BIOS, CPU (with Hyper-V's
         /// weight and limit) and adapters present; the two IDE controllers of a new generation 1
-        /// machine found by address, SCSI controllers added (one at least, as CreateVM needs both
-        /// kinds); every disk and adapter new; DVD drives empty (the source's media are not on this
+        /// machine found by address, SCSI controllers added (one at least, which generation 2
+        /// drives need); every disk and adapter new; DVD drives empty (the source's media are not on this
         /// host); MAC addresses as Hyper-V writes them; switches taken in order from UseNetwork. On
         /// generation 2 the IDE drives move to SCSI.
         /// </summary>

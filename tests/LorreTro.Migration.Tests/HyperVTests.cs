@@ -128,6 +128,18 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
+		public void AGeneration1MachineWithoutScsiControllersIsDeployed()
+		{
+			string name = "esx-" + Guid.NewGuid().ToString("N");
+			var config = EsxMachine(name, Disk(name + "-2.vhdx"));
+			Assert.True(provider.FixupGuestConfiguration(config));
+			config.SCSIControllers = new Controller[0];
+
+			Assert.True(provider.DeployGuest(config));
+			Assert.Empty(provider.GetGuestConfiguration(config.Id).SCSIControllers);
+		}
+
+		[Fact]
 		public void AMachineWithAMissingDiskIsNotLeftBehind()
 		{
 			string name = "esx-" + Guid.NewGuid().ToString("N");
