@@ -1461,7 +1461,7 @@ namespace LorreTro.Migration.HyperV
                 {
                     using (ManagementObject diskAllocationRAD = new ManagementObject(scope, new ManagementPath(disk.ExtentPath), null))
                     {
-                        diskAllocationRAD["Connection"] = new string[] { disk.Connection };
+                        diskAllocationRAD["HostResource"] = new string[] { disk.Connection };
                         string[] settings = new string[] { diskAllocationRAD.GetText(TextFormat.CimDtd20) };
                         result = ModifySystemResources(managementService, definedSystem.Path.Path, settings, ref errors);
                     }
@@ -1477,7 +1477,7 @@ namespace LorreTro.Migration.HyperV
                         }
 
                         diskAllocationRAD["Parent"] = disk.Path;
-                        diskAllocationRAD["Connection"] = new string[] { disk.Connection };
+                        diskAllocationRAD["HostResource"] = new string[] { disk.Connection };
                         string[] settings = new string[] { diskAllocationRAD.GetText(TextFormat.CimDtd20) };
                         string[] resultingSettings = AddVirtualResource(managementService, definedSystem.Path.Path, settings, ref errors);
                         if (resultingSettings == null || resultingSettings.Length != 1)
@@ -1558,7 +1558,7 @@ namespace LorreTro.Migration.HyperV
                 }
 
                 diskRAD["Parent"] = disk.Owner.Path;
-                diskRAD["Address"] = disk.Address;
+                diskRAD["AddressOnParent"] = disk.Address;
 
                 if (disk.IsPhysicalDisk && disk is GuestHardDiskDrive && !string.IsNullOrEmpty(disk.HostResource))
                     diskRAD["HostResource"] = new string[] { disk.HostResource };
@@ -1752,19 +1752,20 @@ namespace LorreTro.Migration.HyperV
                 return true;
 
             bool result = false;
-            using (ManagementObject service = GetManagementService("Msvm_VirtualSwitchManagementService"))
+            using (ManagementObject service = GetManagementService("Msvm_VirtualSystemManagementService"))
             {
                 if (service == null)
                 {
-                    Tracer.TraceError("HyperVManager.DeleteVirtualNICSwitchPort: failed to obtain Msvm_VirtualSwitchManagementService");
+                    Tracer.TraceError("HyperVManager.DeleteVirtualNICSwitchPort: failed to obtain Msvm_VirtualSystemManagementService");
                     return false;
                 }
 
-                using (ManagementBaseObject inParams = service.GetMethodParameters("DeleteSwitchPort"))
+                // The port is the adapter's Ethernet connection setting, removed as a resource.
+                using (ManagementBaseObject inParams = service.GetMethodParameters("RemoveResourceSettings"))
                 {
-                    inParams["SwitchPort"] = adapter.VirtualSwitchPortPath;
+                    inParams["ResourceSettings"] = new string[] { adapter.VirtualSwitchPortPath };
 
-                    using (ManagementBaseObject outParams = service.InvokeMethod("DeleteSwitchPort", inParams, null))
+                    using (ManagementBaseObject outParams = service.InvokeMethod("RemoveResourceSettings", inParams, null))
                     {
                         if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Started)
                             result = JobCompleted(outParams, ref errors);

@@ -139,6 +139,39 @@ namespace LorreTro.Migration.Tests
 			Assert.Empty(provider.GetGuestConfiguration(config.Id).SCSIControllers);
 		}
 
+		// A step of CreateVM (machine, service, device, ref errors) run on machine 'name' as it stands.
+		bool Step(string method, string name, object device)
+		{
+			var flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+			object manager = typeof(HyperVProvider).GetField("manager", flags).GetValue(provider);
+			object vm = manager.GetType().GetMethod("FindVM").Invoke(manager, new object[] { name });
+			object service = manager.GetType().GetProperty("VirtualSystemService", flags).GetValue(manager);
+			return (bool)manager.GetType().GetMethod(method, flags).Invoke(manager, new[] { vm, service, device, "" });
+		}
+
+		[Fact]
+		public void TheDrivesAndAdaptersOfADeployedMachineAreChanged()
+		{
+			string name = "esx-" + Guid.NewGuid().ToString("N");
+			var config = EsxMachine(name, null);
+			config.IDEControllers[1].AddDisk(new GuestHardDiskDrive { Address = "1" });
+			Assert.True(provider.FixupGuestConfiguration(config));
+			Assert.True(provider.DeployGuest(config));
+
+			var disk = config.IDEControllers[0].Disks[1];
+			disk.Connection = Disk(name + "-2.vhdx");
+			Assert.True(Step("UpdateDisk", name, disk));
+			Assert.EndsWith(name + "-2.vhdx", provider.GetGuestConfiguration(config.Id).IDEControllers[0].Disks[1].HostResource);
+
+			var drive = config.IDEControllers[1].Disks[0];
+			var dvd = new GuestDVDDrive { Address = drive.Address, Path = drive.Path, Owner = drive.Owner };
+			Assert.True(Step("UpdateDisk", name, dvd));
+			Assert.Equal("1", new ManagementObject(provider.GetManagementScope(), dvd.Path, null)["AddressOnParent"]);
+
+			Assert.True(Step("DeleteAdapter", name, config.NetworkAdapters[0]));
+			Assert.Empty(provider.GetGuestConfiguration(config.Id).NetworkAdapters);
+		}
+
 		[Fact]
 		public void AMachineWithAMissingDiskIsNotLeftBehind()
 		{
