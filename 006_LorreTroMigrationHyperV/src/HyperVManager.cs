@@ -532,9 +532,9 @@ namespace LorreTro.Migration.HyperV
             if (string.IsNullOrEmpty(guestId))
                 return null;
 
-            // VirtualSystemIdentifier ties the settings to the machine's Name. Only the first
-            // match is returned, and the caller disposes it.
-            ObjectQuery systemSettingsQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE VirtualSystemIdentifier='{0}'", EscapeWql(guestId)));
+            // VirtualSystemIdentifier ties the settings to the machine's Name, which its snapshots
+            // share, so only the realized settings are taken. The caller disposes them.
+            ObjectQuery systemSettingsQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE VirtualSystemIdentifier='{0}' AND VirtualSystemType='Microsoft:Hyper-V:System:Realized'", EscapeWql(guestId)));
 
             using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, systemSettingsQuery))
             {
