@@ -934,7 +934,7 @@ namespace LorreTro.Migration.HyperV
                 // For ResourceType Other, the pool is matched on OtherResourceType with no
                 // subtype. For every other type it is matched on the subtype with no
                 // OtherResourceType.
-                resourcePool = string.Format("select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType = null and OtherResourceType = {1}",
+                resourcePool = string.Format("select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType = null and OtherResourceType = '{1}'",
                     (ushort)resourceType, otherResourceType);
             }
             else
@@ -1160,6 +1160,10 @@ namespace LorreTro.Migration.HyperV
         {
             if (definedSystem == null || vmSettings == null || managementService == null || bios == null)
                 return false;
+
+            // A generation 2 (UEFI) machine has no legacy BIOS boot order or NumLock to set.
+            if (isUEFI)
+                return true;
 
             // A null boot order is replaced with this fixed default order. A given order is
             // written as is.

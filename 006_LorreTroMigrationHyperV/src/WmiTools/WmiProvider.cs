@@ -98,17 +98,20 @@ namespace LorreTro.Migration.HyperV.WmiTools
             path = ProcessPath(path);
 
             var query = string.Format("SELECT * FROM CIM_DataFile Where Name='{0}'", path);
-            var searcher = new ManagementObjectSearcher(cimv2_scope, new ObjectQuery(query));
-            // SingleOrDefault throws if more than one file matches; no match gives null and the
-            // exception below.
-            var singleObject = searcher.Get().Cast<ManagementObject>().SingleOrDefault();
-
-            if (singleObject == null)
+            using (var searcher = new ManagementObjectSearcher(cimv2_scope, new ObjectQuery(query)))
+            using (var results = searcher.Get())
             {
-                throw new RemotePathNotAvailableException(address, path);
+                // SingleOrDefault throws if more than one file matches; no match gives null and the
+                // exception below.
+                var singleObject = results.Cast<ManagementObject>().SingleOrDefault();
+
+                if (singleObject == null)
+                {
+                    throw new RemotePathNotAvailableException(address, path);
+                }
+                // The path in the exception is the escaped form, not the one the caller passed.
+                return (ulong)singleObject["FileSize"];
             }
-            // The path in the exception is the escaped form, not the one the caller passed.
-            return (ulong)singleObject["FileSize"];
         }
 
         public System.Collections.Generic.IEnumerable<string> GetFiles(string path)
@@ -131,7 +134,7 @@ namespace LorreTro.Migration.HyperV.WmiTools
                 {
                     // ToList runs inside the using blocks so the results are read before the
                     // collection is disposed.
-                    return results.Cast<ManagementObject>().Select(file => file["FileName"] + "." + file["Extension"]).ToList();
+                    return results.Cast<ManagementObject>().Select(file => file["FileName"] + (string.IsNullOrEmpty((string)file["Extension"]) ? "" : "." + file["Extension"])).ToList();
                 }
             }
         }
@@ -143,8 +146,11 @@ namespace LorreTro.Migration.HyperV.WmiTools
             path = ProcessPath(path);
 
             var query = string.Format("SELECT * FROM Win32_Directory Where Name='{0}'", path);
-            var searcher = new ManagementObjectSearcher(cimv2_scope, new ObjectQuery(query));
-            return searcher.Get().Cast<ManagementObject>().SingleOrDefault();
+            using (var searcher = new ManagementObjectSearcher(cimv2_scope, new ObjectQuery(query)))
+            using (var results = searcher.Get())
+            {
+                return results.Cast<ManagementObject>().SingleOrDefault();
+            }
         }
 
         public uint DeleteDirectory(string path)
@@ -189,8 +195,11 @@ namespace LorreTro.Migration.HyperV.WmiTools
             // name.
             string escapedName = (vm_name ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             string query = "SELECT * FROM Msvm_ComputerSystem WHERE Name = '" + escapedName + "'";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(virt_scope, new ObjectQuery(query));
-            return searcher.Get().Cast<ManagementObject>().SingleOrDefault();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(virt_scope, new ObjectQuery(query)))
+            using (ManagementObjectCollection results = searcher.Get())
+            {
+                return results.Cast<ManagementObject>().SingleOrDefault();
+            }
         }
 
         /// <summary>
