@@ -437,11 +437,11 @@ namespace LorreTro.Migration.HyperV
 
                 using (ManagementBaseObject outParams = managementObject.InvokeMethod(RequestStateChangeMethod, inParams, null))
                 {
-                    // A started job is reported as success without being waited on. The machine
-                    // may still be changing state when this method returns.
+                    // A started job is waited on, so the machine has reached the new state (or
+                    // failed to) when this method returns.
                     if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Started)
                     {
-                        result = true;
+                        result = JobCompleted(outParams, ref errors);
                     }
                     else if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Completed)
                     {
