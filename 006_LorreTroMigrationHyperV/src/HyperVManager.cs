@@ -437,11 +437,11 @@ namespace LorreTro.Migration.HyperV
 
                 using (ManagementBaseObject outParams = managementObject.InvokeMethod(RequestStateChangeMethod, inParams, null))
                 {
-                    // A started job is reported as success without being waited on. The machine
-                    // may still be changing state when this method returns.
+                    // A started job is waited on, so the machine has reached the new state (or
+                    // failed to) when this method returns.
                     if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Started)
                     {
-                        result = true;
+                        result = JobCompleted(outParams, ref errors);
                     }
                     else if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Completed)
                     {
@@ -532,9 +532,9 @@ namespace LorreTro.Migration.HyperV
             if (string.IsNullOrEmpty(guestId))
                 return null;
 
-            // VirtualSystemIdentifier ties the settings to the machine's Name. Only the first
-            // match is returned, and the caller disposes it.
-            ObjectQuery systemSettingsQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE VirtualSystemIdentifier='{0}'", EscapeWql(guestId)));
+            // VirtualSystemIdentifier ties the settings to the machine's Name, which its snapshots
+            // share, so only the realized settings are taken. The caller disposes them.
+            ObjectQuery systemSettingsQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualSystemSettingData WHERE VirtualSystemIdentifier='{0}' AND VirtualSystemType='Microsoft:Hyper-V:System:Realized'", EscapeWql(guestId)));
 
             using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, systemSettingsQuery))
             {
@@ -934,7 +934,7 @@ namespace LorreTro.Migration.HyperV
                 // For ResourceType Other, the pool is matched on OtherResourceType with no
                 // subtype. For every other type it is matched on the subtype with no
                 // OtherResourceType.
-                resourcePool = string.Format("select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType = null and OtherResourceType = {1}",
+                resourcePool = string.Format("select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType = null and OtherResourceType = '{1}'",
                     (ushort)resourceType, otherResourceType);
             }
             else
@@ -1160,6 +1160,10 @@ namespace LorreTro.Migration.HyperV
         {
             if (definedSystem == null || vmSettings == null || managementService == null || bios == null)
                 return false;
+
+            // A generation 2 (UEFI) machine has no legacy BIOS boot order or NumLock to set.
+            if (isUEFI)
+                return true;
 
             // A null boot order is replaced with this fixed default order. A given order is
             // written as is.
@@ -1461,7 +1465,7 @@ namespace LorreTro.Migration.HyperV
                 {
                     using (ManagementObject diskAllocationRAD = new ManagementObject(scope, new ManagementPath(disk.ExtentPath), null))
                     {
-                        diskAllocationRAD["Connection"] = new string[] { disk.Connection };
+                        diskAllocationRAD["HostResource"] = new string[] { disk.Connection };
                         string[] settings = new string[] { diskAllocationRAD.GetText(TextFormat.CimDtd20) };
                         result = ModifySystemResources(managementService, definedSystem.Path.Path, settings, ref errors);
                     }
@@ -1477,7 +1481,7 @@ namespace LorreTro.Migration.HyperV
                         }
 
                         diskAllocationRAD["Parent"] = disk.Path;
-                        diskAllocationRAD["Connection"] = new string[] { disk.Connection };
+                        diskAllocationRAD["HostResource"] = new string[] { disk.Connection };
                         string[] settings = new string[] { diskAllocationRAD.GetText(TextFormat.CimDtd20) };
                         string[] resultingSettings = AddVirtualResource(managementService, definedSystem.Path.Path, settings, ref errors);
                         if (resultingSettings == null || resultingSettings.Length != 1)
@@ -1558,7 +1562,7 @@ namespace LorreTro.Migration.HyperV
                 }
 
                 diskRAD["Parent"] = disk.Owner.Path;
-                diskRAD["Address"] = disk.Address;
+                diskRAD["AddressOnParent"] = disk.Address;
 
                 if (disk.IsPhysicalDisk && disk is GuestHardDiskDrive && !string.IsNullOrEmpty(disk.HostResource))
                     diskRAD["HostResource"] = new string[] { disk.HostResource };
@@ -1626,8 +1630,9 @@ namespace LorreTro.Migration.HyperV
             Controller[] controllers,
             ref string errors)
         {
-            // A null or empty controller array counts as failure, which fails CreateVM.
-            if (definedSystem == null || managementService == null || controllers == null || controllers.Length == 0)
+            // A null controller array counts as failure, which fails CreateVM. An empty one has
+            // nothing to change.
+            if (definedSystem == null || managementService == null || controllers == null)
                 return false;
 
             // Controllers are processed in array order, and the first failure stops the rest.
@@ -1751,19 +1756,20 @@ namespace LorreTro.Migration.HyperV
                 return true;
 
             bool result = false;
-            using (ManagementObject service = GetManagementService("Msvm_VirtualSwitchManagementService"))
+            using (ManagementObject service = GetManagementService("Msvm_VirtualSystemManagementService"))
             {
                 if (service == null)
                 {
-                    Tracer.TraceError("HyperVManager.DeleteVirtualNICSwitchPort: failed to obtain Msvm_VirtualSwitchManagementService");
+                    Tracer.TraceError("HyperVManager.DeleteVirtualNICSwitchPort: failed to obtain Msvm_VirtualSystemManagementService");
                     return false;
                 }
 
-                using (ManagementBaseObject inParams = service.GetMethodParameters("DeleteSwitchPort"))
+                // The port is the adapter's Ethernet connection setting, removed as a resource.
+                using (ManagementBaseObject inParams = service.GetMethodParameters("RemoveResourceSettings"))
                 {
-                    inParams["SwitchPort"] = adapter.VirtualSwitchPortPath;
+                    inParams["ResourceSettings"] = new string[] { adapter.VirtualSwitchPortPath };
 
-                    using (ManagementBaseObject outParams = service.InvokeMethod("DeleteSwitchPort", inParams, null))
+                    using (ManagementBaseObject outParams = service.InvokeMethod("RemoveResourceSettings", inParams, null))
                     {
                         if ((ReturnCode)outParams[ReturnValueParam] == ReturnCode.Started)
                             result = JobCompleted(outParams, ref errors);

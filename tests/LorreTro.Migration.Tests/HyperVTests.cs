@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Management;
+using System.Reflection;
 using LorreTro.Migration.HyperV;
 using LorreTro.Migration.ManagementModelV2;
 using Xunit;
@@ -45,6 +47,9 @@ namespace LorreTro.Migration.Tests
 			Assert.Equal(8, host.TotalPhysicalCores);
 			Assert.Equal("Microsoft Windows Server 2016 Datacenter", host.OSCaption);
 			Assert.True(host.AvailableSpaceMB > 0);
+			ulong free = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\cimv2"), new ObjectQuery("SELECT * FROM Win32_LogicalDisk")).Get()
+				.Cast<ManagementObject>().Aggregate(0UL, (sum, disk) => sum + (ulong)disk["FreeSpace"]);
+			Assert.Equal(free / (1024 * 1024), (ulong)host.AvailableSpaceMB);
 			Assert.EndsWith("Hyper-V", host.DefaultVMLocation);
 			Assert.Equal(provider.GetDefaultSettings().DefaultGuestDiskLocation, host.DefaultVHDLocation);
 			var network = host.VirtualNetworks.Single();
@@ -120,6 +125,51 @@ namespace LorreTro.Migration.Tests
 			var deployed = provider.GetGuestConfiguration(config.Id);
 			Assert.Empty(deployed.IDEControllers);
 			Assert.Equal(2, deployed.SCSIControllers.Single().Disks.Count);
+		}
+
+		[Fact]
+		public void AGeneration1MachineWithoutScsiControllersIsDeployed()
+		{
+			string name = "esx-" + Guid.NewGuid().ToString("N");
+			var config = EsxMachine(name, Disk(name + "-2.vhdx"));
+			Assert.True(provider.FixupGuestConfiguration(config));
+			config.SCSIControllers = new Controller[0];
+
+			Assert.True(provider.DeployGuest(config));
+			Assert.Empty(provider.GetGuestConfiguration(config.Id).SCSIControllers);
+		}
+
+		// A step of CreateVM (machine, service, device, ref errors) run on machine 'name' as it stands.
+		bool Step(string method, string name, object device)
+		{
+			var flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+			object manager = typeof(HyperVProvider).GetField("manager", flags).GetValue(provider);
+			object vm = manager.GetType().GetMethod("FindVM").Invoke(manager, new object[] { name });
+			object service = manager.GetType().GetProperty("VirtualSystemService", flags).GetValue(manager);
+			return (bool)manager.GetType().GetMethod(method, flags).Invoke(manager, new[] { vm, service, device, "" });
+		}
+
+		[Fact]
+		public void TheDrivesAndAdaptersOfADeployedMachineAreChanged()
+		{
+			string name = "esx-" + Guid.NewGuid().ToString("N");
+			var config = EsxMachine(name, null);
+			config.IDEControllers[1].AddDisk(new GuestHardDiskDrive { Address = "1" });
+			Assert.True(provider.FixupGuestConfiguration(config));
+			Assert.True(provider.DeployGuest(config));
+
+			var disk = config.IDEControllers[0].Disks[1];
+			disk.Connection = Disk(name + "-2.vhdx");
+			Assert.True(Step("UpdateDisk", name, disk));
+			Assert.EndsWith(name + "-2.vhdx", provider.GetGuestConfiguration(config.Id).IDEControllers[0].Disks[1].HostResource);
+
+			var drive = config.IDEControllers[1].Disks[0];
+			var dvd = new GuestDVDDrive { Address = drive.Address, Path = drive.Path, Owner = drive.Owner };
+			Assert.True(Step("UpdateDisk", name, dvd));
+			Assert.Equal("1", new ManagementObject(provider.GetManagementScope(), dvd.Path, null)["AddressOnParent"]);
+
+			Assert.True(Step("DeleteAdapter", name, config.NetworkAdapters[0]));
+			Assert.Empty(provider.GetGuestConfiguration(config.Id).NetworkAdapters);
 		}
 
 		[Fact]
