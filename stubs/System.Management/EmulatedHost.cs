@@ -128,9 +128,11 @@ namespace System.Management
 			foreach (XElement d in host.Elements("physicalDisk"))
 			{
 				ulong size = (ulong)d.Attribute("sizeMB") * 1024 * 1024;
+				// Its volume is a folder under the host root, so what is written to it lands on this machine.
+				string drive = Directory.CreateDirectory(Path.Combine(root, (string)d.Attribute("folder"))).FullName;
 				disk = Add("Win32_DiskDrive", "DeviceID", @"\\.\PHYSICALDRIVE" + n, "Index", n, "Size", size);
 				partition = Add("Win32_DiskPartition", "DeviceID", "Disk #" + n++ + ", Partition #0", "Size", size);
-				logical = Add("Win32_LogicalDisk", "DeviceID", (string)d.Attribute("drive"), "Name", (string)d.Attribute("drive"), "DriveType", 3, "Size", size, "FreeSpace", (ulong)d.Attribute("freeMB") * 1024 * 1024);
+				logical = Add("Win32_LogicalDisk", "DeviceID", drive, "Name", drive, "DriveType", 3, "Size", size, "FreeSpace", (ulong)d.Attribute("freeMB") * 1024 * 1024);
 				Link("Win32_DiskDriveToDiskPartition", disk, partition);
 				Link("Win32_LogicalDiskToPartition", partition, logical);
 			}
