@@ -253,5 +253,30 @@ namespace LorreTro.Migration.Tests
 		{
 			form.BeginInvoke((Action)((Button)form.Controls.Find(button, true)[0]).PerformClick);
 		}
+
+		// A source larger than the page allows (1-4 processors, at most 32768 MB) shows at the maximum;
+		// the processors and memory set on the page go to the new machine.
+		[Fact]
+		public void TheSimpleWizardTakesProcessorsAndMemoryFromItsPage()
+		{
+			Open(WizardType.MigrateFromESXToHyperVSimple);
+			SignIn("Esx-Passw0rd");
+			ListViewItem db01 = Find<ListView>("lvVMs").Items.Cast<ListViewItem>().Single(vm => vm.Text == "db01");
+			db01.Selected = true;
+			ManagedEntity vm = (ManagedEntity)db01.Tag;
+			GuestConfiguration source = context.Engine.GetGuestConfiguration(context.SourceSession, vm.Id);
+			source.CPU.LogicalProcessors = 8;
+			source.Memory = 65536;
+			vm.Properties["GuestConfiguration"] = source;
+			Next();
+
+			Assert.Equal(4, Find<NumericUpDown>("nupProcessors").Value);
+			Assert.Equal(32768, Find<NumericUpDown>("nupMemory").Value);
+			Find<NumericUpDown>("nupProcessors").Value = 2;
+			Find<NumericUpDown>("nupMemory").Value = 1024;
+			Next();
+			Assert.Equal(2, context.TargetVmConfiguration.CPU.LogicalProcessors);
+			Assert.Equal(1024, context.TargetVmConfiguration.Memory);
+		}
 	}
 }

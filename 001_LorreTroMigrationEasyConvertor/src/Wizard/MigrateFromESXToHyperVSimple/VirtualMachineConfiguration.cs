@@ -105,9 +105,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				txtStartupDelay.Text = configuration.StartupDelay.ToString();
 
 				// NumericUpDown throws if the value falls outside Minimum and Maximum (1 to 32768
-				// for memory, 1 to 4 for processors).
-				nupMemory.Value = configuration.Memory;
-				nupProcessors.Value = configuration.CPU.LogicalProcessors;
+				// for memory, 1 to 4 for processors), so a larger source shows at the maximum.
+				nupMemory.Value = Math.Max(nupMemory.Minimum, Math.Min(nupMemory.Maximum, configuration.Memory));
+				nupProcessors.Value = Math.Max(nupProcessors.Minimum, Math.Min(nupProcessors.Maximum, configuration.CPU.LogicalProcessors));
 
 				// Out-of-range action values are ignored, leaving the current combo selection in
 				// place.
@@ -152,6 +152,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			{
 				configuration.StartupDelay = delay;
 			}
+
+			configuration.Memory = (long)nupMemory.Value;
+			configuration.CPU.LogicalProcessors = (long)nupProcessors.Value;
 
 			// Relies on the index-to-enum mapping of the name arrays above.
 			configuration.AutomaticStartupAction = (StartupAction)(short)cbxStartAction.SelectedIndex;
