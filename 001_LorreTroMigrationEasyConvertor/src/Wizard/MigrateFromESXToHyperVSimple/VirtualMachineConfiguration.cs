@@ -105,7 +105,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				txtStartupDelay.Text = configuration.StartupDelay.ToString();
 
 				// NumericUpDown throws if the value falls outside Minimum and Maximum (1 to 32768
-				// for memory, 1 to 4 for processors), so a larger source shows at the maximum.
+				// for memory, 1 to 4 for processors), so the value is brought within them.
 				nupMemory.Value = Math.Max(nupMemory.Minimum, Math.Min(nupMemory.Maximum, configuration.Memory));
 				nupProcessors.Value = Math.Max(nupProcessors.Minimum, Math.Min(nupProcessors.Maximum, configuration.CPU.LogicalProcessors));
 
