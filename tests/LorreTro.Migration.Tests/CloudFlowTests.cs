@@ -336,5 +336,52 @@ namespace LorreTro.Migration.Tests
 				Assert.True(run.Context.TargetVmsConfiguration[0].MakeSnapshot);
 			}
 		}
+
+		/// <summary>
+		/// Hyper-V -> AWS with both machines: on the Amazon page each keeps the subnet shown for it and
+		/// the adapters shown checked, and the first its instance type and adapters through the
+		/// summary and back, with the subnets listed once.
+		/// </summary>
+		[Fact]
+		public void AwsConfigurationKeepsEachMachinesChoicesThroughTheSummaryAndBack()
+		{
+			using (var run = new WizardRun(WizardType.MigrateFromHyperVToAws))
+			{
+				run.Type("txtAddress", "localhost").Next();
+				run.CheckAll("lvVMs");
+				run.Next();
+				run.Control<RadioButton>("rbSnapshot").Checked = true;
+				run.Next();
+				SignInToAws(run);
+				List<GuestConfiguration> machines = run.Context.TargetVmsConfiguration;
+				ComboBox subnets = run.Control<ComboBox>("comboBoxSubnets");
+				CheckBox adapters = run.Control<CheckBox>("checkBoxUseNetworkAdapters");
+				ListView rows = run.Control<ListView>("lvNetworks");
+				int count = subnets.Items.Count;
+
+				run.Control<ComboBox>("comboBoxInstanceTypes").SelectedValue = Migration.Amazon.AmazonInstanceTypes.M4Large;
+				adapters.Checked = true;
+				rows.Items[0].Checked = true;
+				adapters.Checked = false;
+				adapters.Checked = true;
+				Assert.Equal(rows.CheckedItems.Count, machines[0].AwsNetworkAdapters == null ? 0 : machines[0].AwsNetworkAdapters.Length);
+				rows.Items[0].Checked = true;
+				run.Control<ComboBox>("cbxSelectForReview").SelectedIndex = 1;
+				Assert.Equal(subnets.Text, machines[1].EC2Subnet);
+				run.Control<ComboBox>("cbxSelectForReview").SelectedIndex = 0;
+
+				run.Next();
+				run.CheckAll("lvDisks", "cbxSelectForReview");
+				run.Next();
+				run.Control<ListView>("lvAvailalbleTempDisks").Items[0].Selected = true;
+				run.Next();
+				for (int i = 0; i < 3; i++)
+					((Button)run.Wizard.Controls.Find("butPrevious", true)[0]).PerformClick();
+				Assert.Equal(count, subnets.Items.Count);
+				Assert.Equal(Migration.Amazon.AmazonInstanceTypes.M4Large, machines[0].EC2InstanceType);
+				Assert.True(adapters.Checked);
+				Assert.Single(machines[0].AwsNetworkAdapters);
+			}
+		}
 }
 }

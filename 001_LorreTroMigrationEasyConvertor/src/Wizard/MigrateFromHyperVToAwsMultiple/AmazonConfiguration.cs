@@ -59,8 +59,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
         #region WizardPage overrides
 
         /// <summary>
-        /// Continuing stays disabled until every machine's configuration is built. If the context
-        /// is incomplete, the early return leaves it disabled.
+        /// Continuing stays disabled until every machine's configuration is built, and then needs
+        /// what UpdateCanContinue asks. If the context is incomplete, the early return leaves it
+        /// disabled.
         /// </summary>
         protected override void OnPageActivated()
         {
@@ -124,15 +125,20 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 // cast throw.
                 object[] tmpSubnets = ((List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Subnets, new object[0])).ToArray<object>();
 
+                subnetsItems.Clear();
                 subnetsItems.AddRange(tmpSubnets);
                 cbxSelectForReview.DataSource = vmsNames;
                 comboBoxBuckets.DataSource = context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Buckets, new object[0]);
                 // Binds the dictionary's values as display text and its keys as SelectedValue. The
                 // keys are what comboBoxInstanceTypes_SelectedIndexChanged casts to
-                // AmazonInstanceTypes.
-                comboBoxInstanceTypes.DisplayMember = "Value";
-                comboBoxInstanceTypes.ValueMember = "Key";
-                comboBoxInstanceTypes.DataSource = new BindingSource(Migration.Amazon.AmazonInstanceTypesCollection.Instance.Dictionary, null);
+                // AmazonInstanceTypes. Bound on the first activation only: binding selects the
+                // first entry, which the handler would write over the shown machine's type.
+                if (comboBoxInstanceTypes.DataSource == null)
+                {
+                    comboBoxInstanceTypes.DisplayMember = "Value";
+                    comboBoxInstanceTypes.ValueMember = "Key";
+                    comboBoxInstanceTypes.DataSource = new BindingSource(Migration.Amazon.AmazonInstanceTypesCollection.Instance.Dictionary, null);
+                }
             }
             finally
             {
@@ -141,7 +147,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 Wizard.Cursor = oldCursor;
             }
 
-            Wizard.SetCanContinue(true, false);
+            UpdateCanContinue();
         }
 
         /// <summary>
@@ -234,13 +240,14 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
 
             txtName.Text = targetConfiguration.Name;
             comboBoxInstanceTypes.SelectedValue = targetConfiguration.EC2InstanceType;
-            // A machine with no subnet yet gets the first available one. That selection is then
-            // written back to it through comboBoxSubnets_SelectedValueChanged.
+            // A machine with no subnet yet gets the first available one. That selection is
+            // written to it here, as no change event fires when the combo already shows it.
             if (String.IsNullOrEmpty(targetConfiguration.EC2Subnet))
             {
                 if (comboBoxSubnets.Items.Count > 0)
                 {
                     comboBoxSubnets.SelectedIndex = 0;
+                    targetConfiguration.EC2Subnet = (string)comboBoxSubnets.SelectedItem;
                 }
             }
             else
@@ -424,9 +431,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             // Stored as the text "True" or "False", which updateControls reads back.
             configuration.UseNetwork = checkBoxUseNetworkAdapters.Checked.ToString();
 
-            // Clear list of network adapters
+            // Clear list of network adapters, the rows shown checked too
             if (!checkBoxUseNetworkAdapters.Checked)
             {
+                foreach (ListViewItem network in lvNetworks.Items)
+                {
+                    network.Checked = false;
+                }
                 configuration.AwsNetworkAdapters = null;
             }
         }

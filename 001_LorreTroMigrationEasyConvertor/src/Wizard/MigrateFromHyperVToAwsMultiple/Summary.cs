@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor.Controls;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
+using LorreTro.Migration.ManagementModelV2;
 
 namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
 {
@@ -153,7 +154,14 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             if (context == null || context.TargetVirtualNetworks == null)
                 return null;
 
+            // The Amazon pages choose no target networks: the machine keeps the "True" or "False"
+            // that AmazonConfiguration stored and reads back.
+            if (selected >= context.TargetVirtualNetworks.Count)
+                return context.TargetVmsConfiguration[selected].UseNetwork;
+
             string strTargetVirtualNetworks = string.Empty;
+            foreach (VirtualNetwork network in context.TargetVirtualNetworks[selected])
+                strTargetVirtualNetworks += network.Name + ",";
 
             if (!strTargetVirtualNetworks.Contains(","))
             {
