@@ -229,18 +229,19 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
             
             // Let the user select a directory on the target server.
             ManagementScope scope = Context.Engine.GetManagementScope(Context.TargetSession);
-            var selectDlg = new SelectFileDlg();
-
-            selectDlg.Options = SelectFileOptions.SelectDirectory;
-            // The dialog browses the target host remotely, reusing the connection options of the
-            // session's management scope when there is one.
-            selectDlg.TargetConnection = new TargetConnection(Host.Name, scope == null ? null : scope.Options);
-            selectDlg.StartPosition = FormStartPosition.CenterParent;
-
-            if (selectDlg.ShowDialog(this) == DialogResult.OK)
+            using (var selectDlg = new SelectFileDlg())
             {
-                path = selectDlg.SelectedEntry;
-                return true;
+                selectDlg.Options = SelectFileOptions.SelectDirectory;
+                // The dialog browses the target host remotely, reusing the connection options of the
+                // session's management scope when there is one.
+                selectDlg.TargetConnection = new TargetConnection(Host.Name, scope == null ? null : scope.Options);
+                selectDlg.StartPosition = FormStartPosition.CenterParent;
+
+                if (selectDlg.ShowDialog(this) == DialogResult.OK)
+                {
+                    path = selectDlg.SelectedEntry;
+                    return true;
+                }
             }
 
 

@@ -219,17 +219,19 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 		private bool GetCredentials(string host, ref string user, ref string password)
 		{
 			// Show Presentation Server credentials dialog
-			GetHyperVCredentialsDlg dlg = new GetHyperVCredentialsDlg()
+			using (GetHyperVCredentialsDlg dlg = new GetHyperVCredentialsDlg()
 			{
 				Host = host,
 				StartPosition = FormStartPosition.CenterParent
-			};
-			// Get user and password
-			if (dlg.ShowDialog(Wizard) != DialogResult.OK) return false;
-			// The caller's user and password stay unchanged when the dialog is cancelled.
-			user = dlg.User;
-			password = dlg.Password;
-			return true;
+			})
+			{
+				// Get user and password
+				if (dlg.ShowDialog(Wizard) != DialogResult.OK) return false;
+				// The caller's user and password stay unchanged when the dialog is cancelled.
+				user = dlg.User;
+				password = dlg.Password;
+				return true;
+			}
 		}
 		#endregion
 
@@ -315,7 +317,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 					status = Wizard.ShowBackgroundMessage(Resource.BackgroundStatusCheckingHostConfiguration);
 
 					// Load and add host
-					AddHost(cbxHostAddress.Text, session);
+					AddHost(hostAddress, session);
 				}
 				finally
 				{

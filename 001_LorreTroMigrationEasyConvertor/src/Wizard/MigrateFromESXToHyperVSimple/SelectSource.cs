@@ -102,29 +102,30 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 
 			try
 			{
-				BackgroundHyperVActionDlg test = new BackgroundHyperVActionDlg();
-
-				// Field values are captured here on the UI thread; StartSession runs from the
-				// background dialog and only sees this object.
-				ESXConnectionContext d = new ESXConnectionContext { MigrationContext = context, Host = txtAddress.Text, User = txtUserName.Text, Password = txtPassword.Text };
-
-				// Run background action
-				test.SetAction(StartSession, d, Resource.BackgroundStatusConnectingVMWareHost);
-				test.Location = Wizard.GetBackgroundMessageLocation(test);
-				test.StartPosition = FormStartPosition.Manual;
-				// Any result other than OK counts as a failed connection, including the user
-				// closing the dialog.
-				if (test.ShowDialog(Wizard) != DialogResult.OK)
+				using (BackgroundHyperVActionDlg test = new BackgroundHyperVActionDlg())
 				{
-					is_session_created = false;	
-				}
-				else
-				{
-					is_session_created = true;
-				}
+					// Field values are captured here on the UI thread; StartSession runs from the
+					// background dialog and only sees this object.
+					ESXConnectionContext d = new ESXConnectionContext { MigrationContext = context, Host = txtAddress.Text, User = txtUserName.Text, Password = txtPassword.Text };
 
-				// Read even on failure, since it picks which error message is shown.
-				is_esxi_configured = test.is_esxi_configured;
+					// Run background action
+					test.SetAction(StartSession, d, Resource.BackgroundStatusConnectingVMWareHost);
+					test.Location = Wizard.GetBackgroundMessageLocation(test);
+					test.StartPosition = FormStartPosition.Manual;
+					// Any result other than OK counts as a failed connection, including the user
+					// closing the dialog.
+					if (test.ShowDialog(Wizard) != DialogResult.OK)
+					{
+						is_session_created = false;	
+					}
+					else
+					{
+						is_session_created = true;
+					}
+
+					// Read even on failure, since it picks which error message is shown.
+					is_esxi_configured = test.is_esxi_configured;
+				}
 			}
 			catch (Exception exc)
 			{

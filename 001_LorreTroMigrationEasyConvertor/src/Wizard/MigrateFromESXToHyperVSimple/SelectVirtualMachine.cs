@@ -453,6 +453,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				else
 					this.Wizard.SetCanContinue(true, false);
 			}
+			else
+				this.Wizard.SetCanContinue(false, false);
 		}
 
 		private void OnAfterContainerSelect(object sender, TreeViewEventArgs e)

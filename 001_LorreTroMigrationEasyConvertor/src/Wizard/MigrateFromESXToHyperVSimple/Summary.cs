@@ -52,8 +52,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			InitializeSettingsList(context);
 
 			// Finish is enabled only once the settings list has been built from a complete
-			// context.
-			Wizard.SetCanFinish(true);
+			// context; it stays empty when the target host gives no configuration.
+			Wizard.SetCanFinish(lvSettings.Items.Count > 0);
 		}
 
 		protected override void OnNextPage(bool isCancelable, CancelEventArgs e)
