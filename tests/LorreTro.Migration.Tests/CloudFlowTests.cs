@@ -347,7 +347,8 @@ namespace LorreTro.Migration.Tests
 			using (var run = new WizardRun(WizardType.MigrateFromHyperVToAws))
 			{
 				run.Type("txtAddress", "localhost").Next();
-				run.CheckAll("lvVMs");
+				foreach (ListViewItem item in run.Control<ListView>("lvVMs").Items)
+					item.Checked = item.Text == "web01" || item.Text == "db01";
 				run.Next();
 				run.Control<RadioButton>("rbSnapshot").Checked = true;
 				run.Next();
