@@ -336,5 +336,47 @@ namespace LorreTro.Migration.Tests
 				Assert.True(run.Context.TargetVmsConfiguration[0].MakeSnapshot);
 			}
 		}
+
+		/// <summary>
+		/// Hyper-V -> AWS with both machines: on the Amazon page each keeps the subnet shown for it and
+		/// the adapters shown checked, and the first its adapters through the summary and back.
+		/// </summary>
+		[Fact]
+		public void AwsConfigurationKeepsEachMachinesChoicesThroughTheSummaryAndBack()
+		{
+			using (var run = new WizardRun(WizardType.MigrateFromHyperVToAws))
+			{
+				run.Type("txtAddress", "localhost").Next();
+				foreach (ListViewItem item in run.Control<ListView>("lvVMs").Items)
+					item.Checked = item.Text == "web01" || item.Text == "db01";
+				run.Next();
+				run.Control<RadioButton>("rbSnapshot").Checked = true;
+				run.Next();
+				SignInToAws(run);
+				List<GuestConfiguration> machines = run.Context.TargetVmsConfiguration;
+				ComboBox subnets = run.Control<ComboBox>("comboBoxSubnets");
+				CheckBox adapters = run.Control<CheckBox>("checkBoxUseNetworkAdapters");
+				ListView rows = run.Control<ListView>("lvNetworks");
+				adapters.Checked = true;
+				rows.Items[0].Checked = true;
+				adapters.Checked = false;
+				adapters.Checked = true;
+				Assert.Equal(rows.CheckedItems.Count, machines[0].AwsNetworkAdapters == null ? 0 : machines[0].AwsNetworkAdapters.Length);
+				rows.Items[0].Checked = true;
+				run.Control<ComboBox>("cbxSelectForReview").SelectedIndex = 1;
+				Assert.Equal(subnets.Text, machines[1].EC2Subnet);
+				run.Control<ComboBox>("cbxSelectForReview").SelectedIndex = 0;
+
+				run.Next();
+				run.CheckAll("lvDisks", "cbxSelectForReview");
+				run.Next();
+				run.Control<ListView>("lvAvailalbleTempDisks").Items[0].Selected = true;
+				run.Next();
+				for (int i = 0; i < 3; i++)
+					((Button)run.Wizard.Controls.Find("butPrevious", true)[0]).PerformClick();
+				Assert.True(adapters.Checked);
+				Assert.Single(machines[0].AwsNetworkAdapters);
+			}
+		}
 }
 }
