@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,6 +130,25 @@ namespace LorreTro.Migration.Tests
 				return false;
 			};
 			Assert.Equal(DialogResult.Cancel, Run(waitForCancel, tracker, dlg => ((Button)dlg.Controls.Find("butCancel", true)[0]).PerformClick(), out errors));
+		}
+
+		[Fact]
+		public void SidePanelHighlightsEachStepAfterAPlatformStepThatIsNotFirst()
+		{
+			WizardPage[] steps = { new WizardPage { StepName = "Intro" }, new WizardPage { StepName = EasyConvertor.AssemblyResources.MultipleResource.ConvertWizardSelectePlatformHeader },
+				new WizardPage { StepName = "Source" }, new WizardPage { StepName = "Summary" } };
+			using (V2VWizard wizard = new V2VWizard(new WizardDefinition { Steps = steps }))
+			{
+				wizard.Show();
+				for (int step = 1; step < steps.Length; step++)
+				{
+					Click(wizard, "butNext");
+					Assert.True(steps[step].Visible);
+					// Only the platform step and those after it have a panel; the current one shows its arrow.
+					Panel shown = wizard.Controls.Find("pState", true)[0].Controls.OfType<Panel>().Single(panel => panel.Controls.Find("pictureBox", true)[0].Visible);
+					Assert.Equal(steps[step].StepName, shown.Controls.Find("label", true)[0].Text);
+				}
+			}
 		}
 	}
 }

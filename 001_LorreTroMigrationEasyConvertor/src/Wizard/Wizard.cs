@@ -341,7 +341,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
             listSteps.SuspendLayout();
             try
             {
-                if (!pWizardPage.Controls.Contains(previousPage))
+                if (pWizardPage.Controls.Contains(previousPage))
                 {
                     pWizardPage.Controls.Remove(previousPage);
                 }
@@ -382,7 +382,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
                     if (ItemWithSubpageIndex >= 0)
                         listSteps.Items.RemoveAt(ItemWithSubpageIndex);
 
-                    if (!pWizardPage.Controls.Contains(page))
+                    if (pWizardPage.Controls.Contains(page))
                         pWizardPage.Controls.Remove(page);
                     
                     page.Dispose();
@@ -577,7 +577,11 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
                     }
                 }
 
-                this.current_item = index;
+                // Panels start at the platform header step (AddSteps clears the earlier ones), so a
+                // step listed before it has no panel and the later ones sit that many places lower.
+                index -= listSteps.Items.Count - all_items.Count;
+                if (index >= 0)
+                    this.current_item = index;
 
                 currentStep.ActivatePage();
                 currentStep.Visible = true;
