@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Windows.Forms;
 using LorreTro.Migration.EasyConvertor;
 using LorreTro.Migration.EasyConvertor.AssemblyResources;
@@ -252,6 +254,74 @@ namespace LorreTro.Migration.Tests
 		static void Click(Form form, string button)
 		{
 			form.BeginInvoke((Action)((Button)form.Controls.Find(button, true)[0]).PerformClick);
+		}
+
+		[Fact]
+		public void AMachineWithMoreProcessorsAndMemoryThanThePageOffersIsReviewedAtItsLimits()
+		{
+			Open(WizardType.MigrateFromESXToHyperVMultiple);
+			SignIn("Esx-Passw0rd");
+			foreach (ListViewItem vm in Find<ListView>("lvVMs").Items)
+				vm.Checked = true;
+			Next();
+
+			GuestConfiguration second = context.TargetVmsConfiguration[1];
+			second.CPU.LogicalProcessors = 8;
+			second.Memory = 65536;
+			Find<ComboBox>("cbxSelectForReview").SelectedIndex = 1;
+			Assert.Equal(4, Find<NumericUpDown>("nupProcessors").Value);
+			Assert.Equal(32768, Find<NumericUpDown>("nupMemory").Value);
+			Assert.Equal(4, second.CPU.LogicalProcessors);
+			Assert.Equal(32768, second.Memory);
+		}
+
+		[Fact]
+		public void AVolumeWhereTheTemporaryFolderCantBeMadeIsReportedAndKeepsNextOff()
+		{
+			wizard = new ESXToHyperVSimpleWizard(new WizardDefinition { Context = context,
+				Steps = new WizardPage[] { new EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple.SelectTempPath(), new WizardPage() } });
+			wizard.Show();
+
+			// /proc takes no new folder, not even from root.
+			Find<ListView>("lvAvailalbleTempDisks").Items.Add(new ListViewItem("/proc") { Tag = "/proc/lorretro" }).Selected = true;
+			Assert.Single(messages);
+			Assert.False(Find<Button>("butNext").Enabled);
+		}
+
+		[Fact]
+		public void AMachineWithoutAConfigurationKeepsTheConfigurationPageFromGoingOn()
+		{
+			Open(WizardType.MigrateFromESXToHyperVMultiple);
+			SignIn("Esx-Passw0rd");
+			Find<ListView>("lvVMs").Items.Cast<ListViewItem>().Single(vm => vm.Text == "db01").Checked = true;
+			context.SourceSession.provider = NoConfiguration.For(context.SourceSession.provider);
+			Next();
+
+			Assert.Empty(context.TargetVmsConfiguration);
+			Assert.False(Find<Button>("butNext").Enabled);
+		}
+	}
+
+	// A source that gives no machine's configuration, as a host that fails to read it.
+	sealed class NoConfiguration : RealProxy
+	{
+		readonly IPlatformProvider provider;
+
+		NoConfiguration(IPlatformProvider provider) : base(typeof(IPlatformProvider))
+		{
+			this.provider = provider;
+		}
+
+		public static IPlatformProvider For(IPlatformProvider provider)
+		{
+			return (IPlatformProvider)new NoConfiguration(provider).GetTransparentProxy();
+		}
+
+		public override IMessage Invoke(IMessage message)
+		{
+			IMethodCallMessage call = (IMethodCallMessage)message;
+			object result = call.MethodName == "GetGuestConfiguration" ? null : call.MethodBase.Invoke(provider, call.Args);
+			return new ReturnMessage(result, call.Args, call.ArgCount, call.LogicalCallContext, call);
 		}
 	}
 }

@@ -246,19 +246,21 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 
         private bool GetCredentials(string host, ref string user, ref string password)
         {
-            var dlg = new GetHyperVCredentialsDlg()
+            using (var dlg = new GetHyperVCredentialsDlg()
             {
                 Host = host,
                 StartPosition = FormStartPosition.CenterParent
-            };
-            if (dlg.ShowDialog(this.Wizard) != DialogResult.OK)
+            })
             {
-                return false;
-            }
+                if (dlg.ShowDialog(this.Wizard) != DialogResult.OK)
+                {
+                    return false;
+                }
 
-            user = dlg.User;
-            password = dlg.Password;
-            return true;
+                user = dlg.User;
+                password = dlg.Password;
+                return true;
+            }
         }
 
         private void OnAssess(object sender, EventArgs e)

@@ -104,10 +104,10 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 		private void GetAvailableDisks( ulong needFreeSpace )
 		{
 			// DriveType 3 and 4 are local and network drives in Win32_LogicalDisk.
-			ManagementObjectSearcher search = new ManagementObjectSearcher(
-				"SELECT * FROM Win32_LogicalDisk WHERE DriveType='3' OR DriveType='4'" );
-
-			foreach ( ManagementObject moLogicalDisk in search.Get() )
+			using ( ManagementObjectSearcher search = new ManagementObjectSearcher(
+				"SELECT * FROM Win32_LogicalDisk WHERE DriveType='3' OR DriveType='4'" ) )
+			using ( ManagementObjectCollection logicalDisks = search.Get() )
+			foreach ( ManagementObject moLogicalDisk in logicalDisks )
 			{
 				int rating = GetDiskRating( moLogicalDisk, needFreeSpace );
 
@@ -125,6 +125,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 					{	Tag = moLogicalDisk["Name"].ToString() }
 				);
 
+				moLogicalDisk.Dispose();
 			}
 
 			tempDiskHeader.AdjustColumnWidths();
@@ -139,10 +140,11 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 			// 10,485,760 bytes gives 10240, and with needFreeSpace 4096 the rating is 2.
 			ulong rating = 1;
 			ulong mbFreeSpace = ( ulong )( Math.Round( Convert.ToDouble( moLogicalDisk[ "FreeSpace" ] ) / 1024, 2 ) );
-			// When the computed free space is 0 the division is skipped, so such a disk keeps
-			// rating 1.
+			// A volume without free space rates 0, so it is never ranked above one with some.
 			if ( mbFreeSpace > 0 )
 				rating = rating * mbFreeSpace / needFreeSpace;
+			else
+				rating = 0;
 
 			if ( rating > 5 )
 				rating = 5;
@@ -167,10 +169,20 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 				// C:\V2V.
 				tbSelectedPath.Text = ( string )lvAvailalbleTempDisks.SelectedItems[ 0 ].Tag + "\\V2V";
 
-				DirectoryInfo tempDirectory = new DirectoryInfo( tbSelectedPath.Text );
-				if ( !tempDirectory.Exists )
+				try
+				{
+					DirectoryInfo tempDirectory = new DirectoryInfo( tbSelectedPath.Text );
+					if ( !tempDirectory.Exists )
+						tempDirectory.Create();
 					tempDirectory.Create();
-				tempDirectory.Create();
+				}
+				catch ( Exception ex )
+				{
+					// A volume where the folder can't be made (read-only, no rights) keeps Next off.
+					ShowMessage( ex.Message );
+					Wizard.SetCanContinue( false, false );
+					return;
+				}
 			}
 
 			// Next is enabled only while a volume row is selected. Choosing a folder through the

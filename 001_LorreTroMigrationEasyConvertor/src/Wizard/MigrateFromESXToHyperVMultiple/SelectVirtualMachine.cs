@@ -172,6 +172,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 			ShutdownOrConnectVCenterDlg shutdownOrConnect = new ShutdownOrConnectVCenterDlg();
 			shutdownOrConnect.StartPosition = FormStartPosition.CenterParent;
 			shutdownOrConnect.ShowDialog(Wizard);
+			// Result is kept after the dialog's window is released.
+			shutdownOrConnect.Dispose();
 
 			if (shutdownOrConnect.Result == ShutdownOrConnectVCenterDlg.ResultEnum.ConnectvCenter)
 			{
@@ -188,6 +190,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 					if (getvCenterCredDlg.ShowDialog(Wizard) != DialogResult.OK)
 					{
 						// cancel conversion
+						getvCenterCredDlg.Dispose();
 						return false;
 					}
 
@@ -209,6 +212,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 					dlg.Location = this.Wizard.GetBackgroundMessageLocation(dlg);
 					dlg.StartPosition = FormStartPosition.Manual;
 					DialogResult backgroundThreadStatus = dlg.ShowDialog(Wizard);
+					dlg.Dispose();
+					getvCenterCredDlg.Dispose();
 
 					if (backgroundThreadStatus == DialogResult.OK)
 					{

@@ -144,12 +144,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 {
                     virtualMachinesNameList[i] = context.SourceVms[i].Name;
                     
-                    // A null configuration is skipped, which shifts later entries down; the
-                    // handlers index TargetVmsConfiguration by the combo box index, so one missing
-                    // VM misaligns every VM after it.
+                    // The handlers and later pages index TargetVmsConfiguration by the VM's
+                    // position, so a VM without a configuration stops the page here: skipping it
+                    // would misalign every VM after it. Next stays disabled.
                     var targetVmConfig = createTargetVmConfiguration(i);
-                    if(targetVmConfig != null)
-                        context.TargetVmsConfiguration.Add(targetVmConfig);
+                    if (targetVmConfig == null)
+                        return;
+                    context.TargetVmsConfiguration.Add(targetVmConfig);
                 }
 
                 // Setting DataSource raises SelectedIndexChanged, which calls updateControls for
@@ -162,9 +163,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 this.Wizard.Cursor = cursor;
             }
 
-            // Enables Next without checking the current name and delay; UpdateCanContinue only
-            // runs once one of them is edited.
-            this.Wizard.SetCanContinue(true, false);
+            // Next follows the name and delay shown for the first VM.
+            this.UpdateCanContinue();
 		}
 
         /// <inheritdoc />
@@ -264,8 +264,11 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             }
             txtName.Text = selectedConfig.Name;
             txtStartupDelay.Text = selectedConfig.StartupDelay.ToString();
-            // NumericUpDown throws ArgumentOutOfRangeException if Memory is outside 1..32768 or
-            // processors outside 1..4, as set in InitializeComponent.
+            // Values outside the controls' ranges (memory 1..32768, processors 1..4, as set in
+            // InitializeComponent) are first brought to the nearest limit, so the VM gets what
+            // the page shows.
+            selectedConfig.Memory = (long)Math.Min(Math.Max(selectedConfig.Memory, nupMemory.Minimum), nupMemory.Maximum);
+            selectedConfig.CPU.LogicalProcessors = (long)Math.Min(Math.Max(selectedConfig.CPU.LogicalProcessors, nupProcessors.Minimum), nupProcessors.Maximum);
             nupMemory.Value = selectedConfig.Memory;
             nupProcessors.Value = selectedConfig.CPU.LogicalProcessors;            
             // Out-of-range action values leave the combo box on its previous choice, which that VM
