@@ -336,5 +336,24 @@ namespace LorreTro.Migration.Tests
 				Assert.True(run.Context.TargetVmsConfiguration[0].MakeSnapshot);
 			}
 		}
+
+		[Fact]
+		public void AMachineWithoutAConfigurationKeepsTheAzureResourcesPageFromGoingOn()
+		{
+			using (var run = new WizardRun(WizardType.MigrateFromESXToAzure))
+			{
+				run.Type("txtAddress", EsxHost).Type("txtUserName", "root").Type("txtPassword", "Esx-Passw0rd").Next();
+				run.Control<ListView>("lvVMs").Items.Cast<ListViewItem>().Single(item => item.Text == "db01").Checked = true;
+				run.Next();
+				run.Type("txtTenant", AzuriteFixture.Tenant).Type("txtClientId", AzuriteFixture.ClientId).Type("txtSecret", AzuriteFixture.Secret).Next();
+				run.Next();
+				run.Context.SourceSession.provider = NoConfiguration.For(run.Context.SourceSession.provider);
+				run.Next();
+
+				Assert.IsType<EasyConvertor.Wizard.Azure.AzureResources>(run.Page);
+				Assert.Empty(run.Context.TargetVmsConfiguration);
+				Assert.False(run.Wizard.Controls.Find("butNext", true)[0].Enabled);
+			}
+		}
 }
 }

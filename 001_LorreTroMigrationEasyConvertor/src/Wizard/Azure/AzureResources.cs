@@ -87,6 +87,14 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
                     // The same cached object is reused on each activation. Fields the loop does
                     // not assign, such as AzureNICName, keep what was entered earlier.
                     var guestConfiguration = createTargetVmConfiguration(index);
+                    // Without a configuration the VM can't be set up, and skipping it would shift
+                    // the VMs after it, so the page stops here with continue disabled (binding the
+                    // networks above may have enabled it).
+                    if (null == guestConfiguration)
+                    {
+                        this.Wizard.SetCanContinue(false, false);
+                        return;
+                    }
                     guestConfiguration.Name = context.SourceVms[index].Name;
                     guestConfiguration.AzureStorageContainerName = (string)_comboBoxStorageContainer.SelectedValue;
                     guestConfiguration.AzureVMSize = (string)_comboBoxVMSizes.SelectedValue;

@@ -45,6 +45,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                 {
                     result = true;
                 }
+                dlg.Dispose();
             }
             catch (Exception ex)
             {
