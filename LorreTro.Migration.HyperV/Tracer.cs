@@ -5,7 +5,7 @@ using LorreTro.Migration.Diagnostic.Logging;
 namespace LorreTro.Migration.HyperV
 {
 	/// <summary>
-	/// This assembly's own tracer (005's is internal to it); messages go to the "HyperV" category.
+	/// This assembly's own tracer (the model's is internal to it); messages go to the "HyperV" category.
 	/// </summary>
 	internal static class Tracer
 	{

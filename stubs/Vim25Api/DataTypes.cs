@@ -1,5 +1,5 @@
 // Stand-in for the vim25 SOAP proxy data types (generated from VMware's vim25 WSDL, not served):
-// only the types and fields that 007 and 004 use. See VimPortTypeClient.cs and the README.
+// only the types and fields that LorreTro.Migration.VMware and LorreTro.Migration use. See VimPortTypeClient.cs and the README.
 namespace LorreTro.Migration.VMware.Vim25Api
 {
 	public class ManagedObjectReference

@@ -1,5 +1,5 @@
 // Stands in for the IAM client of the package AWSSDK.IdentityManagement (not served): only the
-// calls AmazonIAMManager (002) makes, sent through AWSSDK.Core's pipeline (SigV4, retries, XML
+// calls AmazonIAMManager (LorreTro.Migration.Aws) makes, sent through AWSSDK.Core's pipeline (SigV4, retries, XML
 // errors) as IAM query requests to AWS_ENDPOINT_URL (moto on 127.0.0.1), or to IAM itself when
 // that is not set.
 using System;

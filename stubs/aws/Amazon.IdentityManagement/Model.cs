@@ -1,5 +1,5 @@
 // Stands in for the request and response classes of AWSSDK.IdentityManagement (not served) that
-// AmazonIAMManager (002) uses.
+// AmazonIAMManager (LorreTro.Migration.Aws) uses.
 using System.Collections.Generic;
 using Amazon.Runtime;
 
