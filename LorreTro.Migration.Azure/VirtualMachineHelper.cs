@@ -48,7 +48,7 @@ namespace LorreTro.Migration.Azure
                 Name = subnetName,
                 AddressPrefix = "10.0.0.0/24"
             };
-            AddressSpace addSpace = new AddressSpace()
+            AddressSpace addressSpace = new AddressSpace()
             {
                 AddressPrefixes = new List<string>()
                 {
@@ -60,7 +60,7 @@ namespace LorreTro.Migration.Azure
                 new VirtualNetwork()
                 {
                     Location = location,
-                    AddressSpace = addSpace,
+                    AddressSpace = addressSpace,
                     Subnets = new List<Subnet>() { subnet }
                 });
         }
@@ -224,7 +224,7 @@ namespace LorreTro.Migration.Azure
             return profile;
         }
 
-        private static int GetGbFromButes(long bytes)
+        private static int GetGbFromBytes(long bytes)
         {
             const int oneGbInBytes = 1024 * 1024 * 1024;
             return (int)(bytes / oneGbInBytes);
