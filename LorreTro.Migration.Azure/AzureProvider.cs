@@ -130,7 +130,7 @@ namespace LorreTro.Migration.Azure
         /// </summary>
         public void Import(GuestConfiguration config, BackgroundWorker worker)
         {
-            CloudBlobContainer container = (CloudBlobContainer)BlobUpload.ConnectToContainer(String.Format(_baseUriTemplate, _accountName), _accountName, config.AzureStorageContainerName, _accountKey);
+            CloudBlobContainer container = BlobUpload.ConnectToContainer(String.Format(_baseUriTemplate, _accountName), _accountName, config.AzureStorageContainerName, _accountKey);
             List<VirtualDiskBlob> disksUploaded = new List<VirtualDiskBlob>();
             // IDE disks are uploaded before SCSI disks, and disksUploaded keeps that order when it
             // is handed to CreateStorageProfile.

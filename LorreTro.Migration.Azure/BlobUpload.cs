@@ -27,7 +27,7 @@ namespace LorreTro.Migration.Azure.BlobConnector
         /// The container is created when it does not exist yet: the wizard lets the user type a
         /// new container name.
         /// </summary>
-        public static object ConnectToContainer(string baseUri, string accountName, string containerName, string accountKey)
+        public static CloudBlobContainer ConnectToContainer(string baseUri, string accountName, string containerName, string accountKey)
         {
             var client = new CloudBlobClient(new Uri(baseUri), new StorageCredentials(accountName, accountKey));
             CloudBlobContainer container = client.GetContainerReference(containerName);
