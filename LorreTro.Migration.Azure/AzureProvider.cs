@@ -138,16 +138,14 @@ namespace LorreTro.Migration.Azure
             {
                 foreach (DiskDrive disk in controller.Disks.OfType<GuestHardDiskDrive>())
                 {
-                    VirtualDiskBlob s = BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker);
-                    disksUploaded.Add(s);
+                    disksUploaded.Add(BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker));
                 }
             }
             foreach (Controller controller in config.SCSIControllers)
             {
                 foreach (DiskDrive disk in controller.Disks.OfType<GuestHardDiskDrive>())
                 {
-                    VirtualDiskBlob s = BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker);
-                    disksUploaded.Add(s);
+                    disksUploaded.Add(BlobUpload.UploadDiskToContainer(controller.Name, disk.Connection, container, worker));
                 }
             }
             // This is reached only after every upload has run. An empty list means the

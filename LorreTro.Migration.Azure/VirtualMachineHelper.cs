@@ -150,7 +150,7 @@ namespace LorreTro.Migration.Azure
         /// </summary>
         public static VirtualMachine CreateVirtualMachineModel(string location, string vmSize, string storageName, List<string> nicIds, StorageProfile storageProfile)
         {
-            VirtualMachine vm = new VirtualMachine()
+            return new VirtualMachine()
             {
                 Location = location,
                 HardwareProfile = new HardwareProfile()
@@ -164,8 +164,6 @@ namespace LorreTro.Migration.Azure
                 },
                 StorageProfile = storageProfile
             };
-
-            return vm;
         }
 
         private static OSDisk CreateOSDisk(string name, string uri, string platform)
