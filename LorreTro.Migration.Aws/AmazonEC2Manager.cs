@@ -62,7 +62,6 @@ namespace LorreTro.Migration.Aws
         /// </summary>
         public List<string> GetKeyNames()
         {
-            var request = new DescribeKeyPairsRequest();
             return Client.DescribeKeyPairs().KeyPairs
                          .Select(p => p.KeyName)
                          .ToList();
