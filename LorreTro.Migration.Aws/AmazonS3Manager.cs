@@ -47,8 +47,8 @@ namespace LorreTro.Migration.Aws
         {
             // Empty when the account has no buckets.
             var list = new List<string>();
-            var response = Client.ListBuckets().Buckets;
-            foreach (var bucket in response)
+            var buckets = Client.ListBuckets().Buckets;
+            foreach (var bucket in buckets)
             {
                 list.Add(bucket.BucketName);
             }
@@ -87,7 +87,7 @@ namespace LorreTro.Migration.Aws
             // streams the size grows to Length / 9999, keeping the count at most 10000. A 5 GiB
             // stream gives 1024 parts of 5 MiB. A 100 GiB stream gives parts of 10,738,492 bytes
             // and 10000 parts.
-            long chunkSize = Math.Max((long)(5 * (long)Math.Pow(2, 20)), stream.Length / 9999);
+            long chunkSize = Math.Max(5 * (long)Math.Pow(2, 20), stream.Length / 9999);
 
             // A stream smaller than one part, including an empty one, goes up as a single part.
             int fileParts = CalculatePartsCount(stream.Length, chunkSize);
