@@ -173,13 +173,12 @@ namespace LorreTro.Migration.Aws
                 var importTask = importResponse.ImportImageTasks.First();
                 if (importTask.Status == "active")
                 {
-                    var progr = importTask.Progress;
-                    int p;
+                    int progress;
                     // Progress arrives as text. An empty or non-numeric value is skipped without a
                     // report.
-                    if (int.TryParse(progr, out p))
+                    if (int.TryParse(importTask.Progress, out progress))
                     {
-                        iterationAction(p);
+                        iterationAction(progress);
                     }
                     // Polls every 30 seconds, so a cancel can take up to that long to be noticed.
                     System.Threading.Thread.Sleep(30000);
