@@ -57,7 +57,7 @@ namespace LorreTro.Migration.HyperV
             Unknown = 32771,
             Timeout = 32772,
             InvalidParameter = 32773,
-            SystemInUser = 32774,
+            SystemInUse = 32774,
             InvalidState = 32775,
             IncorrectDataType = 32776,
             SystemNotAvailable = 32777,

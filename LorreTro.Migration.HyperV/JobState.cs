@@ -11,7 +11,7 @@ namespace LorreTro.Migration.HyperV
         New = 2,
         Starting = 3,
         Running = 4,
-        Suspened = 5,
+        Suspended = 5,
         ShuttingDown = 6,
         Completed = 7,
         Terminated = 8,
