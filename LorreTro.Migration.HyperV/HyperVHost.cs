@@ -10,7 +10,7 @@ namespace LorreTro.Migration.HyperV
     /// </summary>
     internal sealed class HyperVHost
     {
-        public UInt32 LogicalCPUs { get; private set; }
+        public UInt32 TotalPhysicalCores { get; private set; }
 
         public String FullDNSName { get; private set; }
 
@@ -180,7 +180,7 @@ namespace LorreTro.Migration.HyperV
                 cpus = 0;
             }
 
-            LogicalCPUs = cpus;
+            TotalPhysicalCores = cpus;
             // This lookup runs outside the try block, so a resolution failure reaches the caller
             // even when WMI errors were swallowed. "." is this machine, which not every resolver knows
             // by that name.

@@ -216,11 +216,11 @@ namespace LorreTro.Migration.HyperV
 
         #region Public methods
         /// <summary>
-        /// This returns the host's logical CPU count, despite the method's name.
+        /// The cores of all the host's processors together (NumberOfCores summed).
         /// </summary>
         public ulong GetTotalPhysicalCores()
         {
-            return this.host.LogicalCPUs;
+            return this.host.TotalPhysicalCores;
         }
 
         /// <summary>
