@@ -310,9 +310,7 @@ namespace LorreTro.Migration.HyperV
                 // by the Update* calls.
                 inParams["ResourceSettings"] = null;
 
-                string diskSettings = GetVirtualSystemGlobalSettingDataInstance(config);
-
-                inParams["SystemSettings"] = diskSettings;
+                inParams["SystemSettings"] = GetVirtualSystemGlobalSettingDataInstance(config);
 
                 using (ManagementBaseObject outParams = this.VirtualSystemService.InvokeMethod("DefineSystem", inParams, null))
                 {
@@ -1123,9 +1121,9 @@ namespace LorreTro.Migration.HyperV
                 {
                     // A new floppy image is added as a child of the machine's diskette drive.
                     // Without that drive the add cannot proceed, so the method fails.
-                    using (ManagementObject fdcRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
+                    using (ManagementObject floppyDiskRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
                     {
-                        if (fdcRAD == null)
+                        if (floppyDiskRAD == null)
                         {
                             Tracer.TraceError("HyperVManager.UpdateFloppy: failed to obtain resource allocation settings.");
                             return false;
@@ -1138,9 +1136,9 @@ namespace LorreTro.Migration.HyperV
                             return false;
                         }
 
-                        fdcRAD["Parent"] = drivePath;
-                        fdcRAD["Connection"] = new string[] { virtualFloppy };
-                        string[] settings = new string[] { fdcRAD.GetText(TextFormat.CimDtd20) };
+                        floppyDiskRAD["Parent"] = drivePath;
+                        floppyDiskRAD["Connection"] = new string[] { virtualFloppy };
+                        string[] settings = new string[] { floppyDiskRAD.GetText(TextFormat.CimDtd20) };
                         string[] resultingSettings = AddVirtualResource(managementService, definedSystem.Path.Path, settings, ref errors);
                         if (resultingSettings == null || resultingSettings.Length != 1)
                         {
@@ -2161,9 +2159,9 @@ namespace LorreTro.Migration.HyperV
                 return;
 
             // Settings whose ElementName is "Ethernet Port" are excluded from the map.
-            ObjectQuery syntheticSettingsQuery = new ObjectQuery(string.Format("SELECT * FROM {0} WHERE ElementName!='Ethernet Port'", settingsClassName));
+            ObjectQuery settingsQuery = new ObjectQuery(string.Format("SELECT * FROM {0} WHERE ElementName!='Ethernet Port'", settingsClassName));
 
-            using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, syntheticSettingsQuery))
+            using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, settingsQuery))
             {
                 foreach (ManagementObject settingsData in searchProcedure.Get())
                 {
@@ -2374,11 +2372,10 @@ namespace LorreTro.Migration.HyperV
         public List<ManagedEntity> GetVMs()
         {
             // The filter keeps only systems that report an on-time value.
-            string sql = string.Format("SELECT * FROM Msvm_ComputerSystem WHERE OnTimeInMilliseconds != NULL");
-            ObjectQuery procesQuery = new ObjectQuery(sql);
+            ObjectQuery virtualSystemQuery = new ObjectQuery("SELECT * FROM Msvm_ComputerSystem WHERE OnTimeInMilliseconds != NULL");
             List<ManagedEntity> vmList = new List<ManagedEntity>();
 
-            using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, procesQuery))
+            using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher(scope, virtualSystemQuery))
             {
                 foreach (ManagementObject system in searchProcedure.Get())
                 {
@@ -2592,10 +2589,10 @@ namespace LorreTro.Migration.HyperV
 
             // Synthetic adapters are listed first, then emulated ones. Only the address and the
             // name are filled in.
-            ObjectQuery synheticPortQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_SyntheticEthernetPort WHERE SystemName = '{0}'", EscapeWql(id)));
-            using (ManagementObjectSearcher synheticPortSearcher = new ManagementObjectSearcher(scope, synheticPortQuery))
+            ObjectQuery syntheticPortQuery = new ObjectQuery(string.Format("SELECT * FROM Msvm_SyntheticEthernetPort WHERE SystemName = '{0}'", EscapeWql(id)));
+            using (ManagementObjectSearcher syntheticPortSearcher = new ManagementObjectSearcher(scope, syntheticPortQuery))
             {
-                foreach (ManagementObject managementObject in synheticPortSearcher.Get())
+                foreach (ManagementObject managementObject in syntheticPortSearcher.Get())
                 {
                     ManagementModelV2.GuestNetworkAdapter adapter = new ManagementModelV2.GuestNetworkAdapter()
                                                                     {Address = managementObject["PermanentAddress"] as string,
