@@ -323,7 +323,7 @@ namespace LorreTro.Migration.HyperV
                 return;
 
             uint result = Manager.wmiProvider.DeleteDirectory(path);
-            if (result != 0)
+            if (result != WmiTools.ReturnCode.Completed)
                 Tracer.TraceError("HyperVProvider.DeleteExportDirectory: '{0}' not deleted, code {1}", path, result);
         }
 
