@@ -1734,7 +1734,7 @@ namespace LorreTro.Migration.HyperV
                 }
             }
 
-            adapter.Status = DeviceStatus.Enabled; ;
+            adapter.Status = DeviceStatus.Enabled;
             return true;
         }
 
@@ -1856,7 +1856,7 @@ namespace LorreTro.Migration.HyperV
             // one found is used.
             if (string.IsNullOrEmpty(switchPath))
             {
-                Tracer.TraceError("HyperVManager.CreateNewVirtualSwitchPort: failed to locate switch '{0}'", Convert.ToString(adapter.VirtualSwitchName));
+                Tracer.TraceError("HyperVManager.CreateNewVirtualSwitchPort: failed to locate switch '{0}'", adapter.VirtualSwitchName);
                 return false;
             }
 
@@ -2390,7 +2390,6 @@ namespace LorreTro.Migration.HyperV
                             // "1".
                             item.Properties["convertable"] = ((string)objSettingData.Properties["VirtualSystemSubType"].Value).Contains("1");
                             item.Properties["State"] = (GuestState)(ushort)system.Properties["EnabledState"].Value;
-                            var h = system.Properties["Status"].Value;
                         }
                     vmList.Add(item);
                 }
@@ -2515,7 +2514,7 @@ namespace LorreTro.Migration.HyperV
                 // The state is read only when the machine is still found. Otherwise State keeps
                 // its default.
                 if (vm != null)
-                    config.State = (GuestState)((int)(ushort)vm.Properties["EnabledState"].Value);
+                    config.State = (GuestState)(ushort)vm.Properties["EnabledState"].Value;
             }
 
             return config;

@@ -209,8 +209,7 @@ namespace LorreTro.Migration.HyperV.WmiTools
         {
             ManagementPath servicePath = new ManagementPath(serviceName);
             ManagementClass serviceClass = new ManagementClass(scope, servicePath, null);
-            ManagementObject serviceObject = serviceClass.GetInstances().Cast<ManagementObject>().SingleOrDefault();
-            return serviceObject;
+            return serviceClass.GetInstances().Cast<ManagementObject>().SingleOrDefault();
         }
 
         /// <summary>
