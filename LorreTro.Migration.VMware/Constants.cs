@@ -52,7 +52,7 @@ namespace LorreTro.Migration.VMware
         /// against them must keep that case.
         /// </summary>
         public const string PowerStateOff = "poweredOff";
-        public const string PowerState = "poweredOn";
+        public const string PowerStateOn = "poweredOn";
         public const string PowerStateSuspended = "suspended";
     }
 }

@@ -52,11 +52,11 @@ namespace LorreTro.Migration.VMware
             }
             if (typeName1.Equals(Constants.ComputeResourceType, System.StringComparison.OrdinalIgnoreCase))
             {
-                return crTree.Where(cr => string.Equals(cr, typeName2, System.StringComparison.OrdinalIgnoreCase)).Count() > 0; ;
+                return crTree.Where(cr => string.Equals(cr, typeName2, System.StringComparison.OrdinalIgnoreCase)).Count() > 0;
             }
             if (typeName1.Equals(Constants.HistoryCollectorType, System.StringComparison.OrdinalIgnoreCase))
             {
-                return hcTree.Where(hc => string.Equals(hc, typeName2, System.StringComparison.OrdinalIgnoreCase)).Count() > 0; ;
+                return hcTree.Where(hc => string.Equals(hc, typeName2, System.StringComparison.OrdinalIgnoreCase)).Count() > 0;
             }
 
             return false;
