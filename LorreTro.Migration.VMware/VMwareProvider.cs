@@ -487,14 +487,14 @@ namespace LorreTro.Migration.VMware
 					this.proxy.CancelTask(task_mor);
 					return null;
 				}
-				var taskProp = this.GetObjectProperties(task_mor, new[] { "info.state", "info.progress" })[0].propSet;
-				foreach (var taskProp1 in taskProp)
+				var taskProps = this.GetObjectProperties(task_mor, new[] { "info.state", "info.progress" })[0].propSet;
+				foreach (var taskProp in taskProps)
 				{
-					if (taskProp1.name == "info.state")
-						state = (TaskInfoState)taskProp1.val;
-					else if (taskProp1.name == "info.progress")
+					if (taskProp.name == "info.state")
+						state = (TaskInfoState)taskProp.val;
+					else if (taskProp.name == "info.progress")
 					{
-						percent = (int)taskProp1.val;
+						percent = (int)taskProp.val;
 						if (worker != null && report != null)
 						{
 							worker.ReportProgress(percent, string.Format("{0}: {1}%", report, percent));
@@ -817,9 +817,9 @@ namespace LorreTro.Migration.VMware
                         new[] { "VirtualMachine", "name", "parent" }
                 };
                 // Recursively retreive objects' contents.
-                var r = GetContentsRecursively(null, null, typeInfo, true);
+                var contents = GetContentsRecursively(null, null, typeInfo, true);
 
-                var rootFolder = r.Where(item => string.Equals(item.obj.Value, provider.serviceContent.rootFolder.Value, StringComparison.OrdinalIgnoreCase))
+                var rootFolder = contents.Where(item => string.Equals(item.obj.Value, provider.serviceContent.rootFolder.Value, StringComparison.OrdinalIgnoreCase))
                     .SingleOrDefault();
                 ManagedObjectReference[] computeResourceConts;
                 if (rootFolder == null || (computeResourceConts = GetProperty(rootFolder, @"childEntity") as ManagedObjectReference[]) == null)
@@ -827,9 +827,9 @@ namespace LorreTro.Migration.VMware
                     return null;
                 }
                 var resultItems = new List<ManagedEntity>(computeResourceConts.Length);
-                foreach (var computeResultRef in computeResourceConts)
+                foreach (var computeResourceRef in computeResourceConts)
                 {
-                    var item = GetManagedEntityContent(computeResultRef, r, null);
+                    var item = GetManagedEntityContent(computeResourceRef, contents, null);
                     if (item != null)
                         resultItems.Add(item);
                 }
@@ -1130,16 +1130,16 @@ namespace LorreTro.Migration.VMware
 
 				// Include hosts of the ComputeResource
 				// Find compute resources that use this datacenter
-				foreach (var resources in ocary.Where(cr => cr.obj != null && string.Equals(cr.obj.type, "ComputeResource", StringComparison.OrdinalIgnoreCase)
+				foreach (var hosts in ocary.Where(cr => cr.obj != null && string.Equals(cr.obj.type, "ComputeResource", StringComparison.OrdinalIgnoreCase)
 					&& GetOwnerContent(cr, ocary) == content)
 					.Select(cr => GetProperty(cr, @"host") as ManagedObjectReference[]))
 				{
 					// Add hosts to Datacenter
-					if (resources != null)
+					if (hosts != null)
 					{
-						for (int hi = 0; hi < resources.Length; hi++)
+						for (int hi = 0; hi < hosts.Length; hi++)
 						{
-							GetManagedEntityContent(resources[hi], ocary, entity);
+							GetManagedEntityContent(hosts[hi], ocary, entity);
 						}
 					}
 				}
@@ -1440,7 +1440,7 @@ namespace LorreTro.Migration.VMware
 
                 // Traverse through devices updating hardware configuration.
                 var ideControllers = new List<Controller>();
-                var scsiController = new List<Controller>();
+                var scsiControllers = new List<Controller>();
                 var adapters = new List<NetworkAdapter>();
                 var disks = new List<DiskDrive>();
 
@@ -1450,26 +1450,26 @@ namespace LorreTro.Migration.VMware
                     if (device is VirtualIDEController)
                     {
                         var ideCtrlDevice = (VirtualIDEController)device;
-                        var ideControlller = new GuestIDEController()
+                        var ideController = new GuestIDEController()
                         {
                             Address = ideCtrlDevice.busNumber.ToString(),
                             Name = ideCtrlDevice.deviceInfo.label,
                             Value = ideCtrlDevice.key.ToString()
                         };
 
-                        ideControllers.Add(ideControlller);
+                        ideControllers.Add(ideController);
                     }
                     else if (device is VirtualSCSIController)
                     {
                         var scsiCtrlDevice = (VirtualSCSIController)device;
-                        var scsiControleller = new GuestSCSIController()
+                        var scsiController = new GuestSCSIController()
                         {
                             Address = scsiCtrlDevice.busNumber.ToString(),
                             Name = scsiCtrlDevice.deviceInfo.label,
                             Value = scsiCtrlDevice.key.ToString()
                         };
 
-                        scsiController.Add(scsiControleller);
+                        scsiControllers.Add(scsiController);
                     }
                     else if (device is VirtualEthernetCard)
                     {
@@ -1545,18 +1545,18 @@ namespace LorreTro.Migration.VMware
                     // Add placeholder entry for the other IDE controller.
                     for (int n = ideControllers.Count; n < 2; n++)
                     {
-                        var ideControlller = new GuestIDEController();
-                        ideControlller.Address = n.ToString();
-                        ideControlller.Status = DeviceStatus.NotPresent;
-                        ideControllers.Add(ideControlller);
+                        var ideController = new GuestIDEController();
+                        ideController.Address = n.ToString();
+                        ideController.Status = DeviceStatus.NotPresent;
+                        ideControllers.Add(ideController);
                     }
                 }
 
                 // Update controllesr.
-                FixupDisks(disks, ideControllers, scsiController);
+                FixupDisks(disks, ideControllers, scsiControllers);
 
                 configuration.IDEControllers = ideControllers.ToArray();
-                configuration.SCSIControllers = scsiController.ToArray();
+                configuration.SCSIControllers = scsiControllers.ToArray();
                 configuration.NetworkAdapters = adapters.ToArray();
             }
 
@@ -1573,7 +1573,7 @@ namespace LorreTro.Migration.VMware
             /// <summary>
             /// Associates disks with their controllers using the controller keys and clears the keys afterwards.
             /// </summary>
-            private static void FixupDisks(List<DiskDrive> disks, List<Controller> ideControllers, List<Controller> scsiController)
+            private static void FixupDisks(List<DiskDrive> disks, List<Controller> ideControllers, List<Controller> scsiControllers)
             {
                 if (disks == null || disks.Count == 0)
                 {
@@ -1596,8 +1596,8 @@ namespace LorreTro.Migration.VMware
                         owner.AddDisk(disk);
                         continue;
                     }
-                    if (scsiController != null
-                        && (owner = scsiController.Find(c => string.Equals(((Resource)c).Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
+                    if (scsiControllers != null
+                        && (owner = scsiControllers.Find(c => string.Equals(((Resource)c).Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
                     {
                         owner.AddDisk(disk);
                         continue;
@@ -1614,9 +1614,9 @@ namespace LorreTro.Migration.VMware
                 {
                     ideControllers.ForEach(c => ((Resource)c).Value = null);
                 }
-                if (scsiController != null)
+                if (scsiControllers != null)
                 {
-                    scsiController.ForEach(c => ((Resource)c).Value = null);
+                    scsiControllers.ForEach(c => ((Resource)c).Value = null);
                 }
             }
 
@@ -1632,16 +1632,16 @@ namespace LorreTro.Migration.VMware
                     return true;
                 }
 
-                foreach (var ideController in controllers)
+                foreach (var controller in controllers)
                 {
                     // Check for good measure
-                    if (ideController.Disks == null || ideController.Disks.Count == 0)
+                    if (controller.Disks == null || controller.Disks.Count == 0)
                     {
                         continue;
                     }
 
                     // Attemp to download disks.
-                    foreach (var disk in ideController.Disks)
+                    foreach (var disk in controller.Disks)
                     {
                         if (worker != null && worker.CancellationPending)
                         {
