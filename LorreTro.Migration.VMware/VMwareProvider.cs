@@ -519,11 +519,10 @@ namespace LorreTro.Migration.VMware
         /// </summary>
         public PlatformDefaults GetDefaultSettings()
         {
-            var platformDefaults = new PlatformDefaults()
+            return new PlatformDefaults()
             {
                 VirtualDiskFormat = DiskFormat.Vmdk6
             };
-            return platformDefaults;
         }
 
         public ImpersonationContext Impersonate()
@@ -1582,7 +1581,7 @@ namespace LorreTro.Migration.VMware
 
                 foreach (var disk in disks)
                 {
-                    var ownerKey = ((Resource)disk).Value as string;
+                    var ownerKey = disk.Value as string;
                     if (string.IsNullOrEmpty(ownerKey))
                     {
                         Tracer.TraceError("VMwareProvider.GuestConfig.FixupDisks: can't locate controller information.");
@@ -1591,13 +1590,13 @@ namespace LorreTro.Migration.VMware
 
                     Controller owner;
                     if (ideControllers != null
-                        && (owner = ideControllers.Find(c => string.Equals(((Resource)c).Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
+                        && (owner = ideControllers.Find(c => string.Equals(c.Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
                     {
                         owner.AddDisk(disk);
                         continue;
                     }
                     if (scsiControllers != null
-                        && (owner = scsiControllers.Find(c => string.Equals(((Resource)c).Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
+                        && (owner = scsiControllers.Find(c => string.Equals(c.Value as string, ownerKey, StringComparison.OrdinalIgnoreCase))) != null)
                     {
                         owner.AddDisk(disk);
                         continue;
@@ -1608,15 +1607,15 @@ namespace LorreTro.Migration.VMware
                 // Clear the temporary controller keys.
                 foreach (var disk in disks)
                 {
-                    ((Resource)disk).Value = null;
+                    disk.Value = null;
                 }
                 if (ideControllers != null)
                 {
-                    ideControllers.ForEach(c => ((Resource)c).Value = null);
+                    ideControllers.ForEach(c => c.Value = null);
                 }
                 if (scsiControllers != null)
                 {
-                    scsiControllers.ForEach(c => ((Resource)c).Value = null);
+                    scsiControllers.ForEach(c => c.Value = null);
                 }
             }
 
@@ -1785,7 +1784,7 @@ namespace LorreTro.Migration.VMware
 
                 disk.Connection = Path.Combine(targetPath, fileName);
 
-				((Resource)disk).Value = newFiles;
+				disk.Value = newFiles;
                 return true;
             }
 
