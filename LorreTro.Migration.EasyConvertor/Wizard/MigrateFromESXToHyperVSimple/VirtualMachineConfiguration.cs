@@ -163,7 +163,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			context.TargetVmConfiguration = configuration;
 		}
 
-		private void UpdateCanContitue()
+		private void UpdateCanContinue()
 		{
 			int delay;
 			// Continue needs a non-negative integer delay and a non-empty name; for example "5"
@@ -190,7 +190,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				isValid = true;
 			}
 
-			UpdateCanContitue();
+			UpdateCanContinue();
 			return isValid;
 		}
 
@@ -201,7 +201,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				return;
 			}
 
-			UpdateCanContitue();
+			UpdateCanContinue();
 		}
 
 		private void OnDelayChanged(object sender, EventArgs e)
