@@ -12,14 +12,14 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
     {
         public static bool ConvertFromWizard(Wizard wizardObtained, out object result)
         {
-            return Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConvertion), 
+            return Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConversion), 
                                                out result);
         }
 
         /// <summary>
         /// Converts the VM at index i of the batch; returns false only on user cancel.
         /// </summary>
-        private static bool PerformConvertion(object context, int i)
+        private static bool PerformConversion(object context, int i)
         {
             // A context that is not an IBackgroundJobTracker makes jobTracker null, and the next
             // line throws.
@@ -37,7 +37,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 
             Converter.RemoveUnnerssaryDisks(ref guestCfg);
 
-            string vhddxPath = null;
+            string vhdPath = null;
             // The target path is passed on only when it is not under the guest's own location; a
             // path inside that location goes as null.
             if (string.IsNullOrEmpty(ctx.MigrationContext.TargetVHDPaths[i]) ||
@@ -45,7 +45,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 ctx.MigrationContext.TargetVHDPaths[i]
                        .StartsWith(guestCfg.Location, StringComparison.OrdinalIgnoreCase) == false)
             {
-                vhddxPath = ctx.MigrationContext.TargetVHDPaths[i];
+                vhdPath = ctx.MigrationContext.TargetVHDPaths[i];
             }
 
             string resultError;
@@ -56,7 +56,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             {
                 isSuccess = ctx.MigrationContext.Engine.ConvertFromEsxToHyperV(
                                                 ctx.MigrationContext.TargetVmsConfiguration[i],
-                                                vhddxPath,
+                                                vhdPath,
                                                 ctx.MigrationContext.SourceSession,
                                                 ctx.MigrationContext.TargetSession,
                                                 ctx.MigrationContext.TempPath,
