@@ -139,10 +139,10 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 			// The rating is FreeSpace / 1024 divided by needFreeSpace, capped at 5. For example,
 			// 10,485,760 bytes gives 10240, and with needFreeSpace 4096 the rating is 2.
 			ulong rating = 1;
-			ulong mbFreeSpace = ( ulong )( Math.Round( Convert.ToDouble( moLogicalDisk[ "FreeSpace" ] ) / 1024, 2 ) );
+			ulong kbFreeSpace = ( ulong )( Math.Round( Convert.ToDouble( moLogicalDisk[ "FreeSpace" ] ) / 1024, 2 ) );
 			// A volume without free space rates 0, so it is never ranked above one with some.
-			if ( mbFreeSpace > 0 )
-				rating = rating * mbFreeSpace / needFreeSpace;
+			if ( kbFreeSpace > 0 )
+				rating = rating * kbFreeSpace / needFreeSpace;
 			else
 				rating = 0;
 
