@@ -238,13 +238,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 					string osType = null;
                     // A VM with no "OperatingSystem" property shows the unknown text; a present
                     // but non-string value gives a null OS cell.
-                    if (vm.Properties.TryGetValue("OperatingSystem", out object hyp) == false)
+                    if (vm.Properties.TryGetValue("OperatingSystem", out object os) == false)
 					{
 						osType = Resource.ConvertWizardSelectVMOSUnknown;
 					}
 					else
 					{
-						osType = hyp as string;
+						osType = os as string;
 					}
 
 					this.lvVMs.Items.Add(new ListViewItem(
@@ -275,13 +275,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 		private static int GetImageIndexForVM(ManagedEntity entity)
 		{
 			if (entity != null &&
-				entity.Properties.TryGetValue("State", out object hyp) &&
-				hyp != null &&
-				hyp.GetType().IsEnum)
+				entity.Properties.TryGetValue("State", out object state) &&
+				state != null &&
+				state.GetType().IsEnum)
 			{
 				// Only an enum State whose name is "poweredOn" counts as running; any other or
 				// missing state is shown with the powered-off icon and status.
-				if (hyp.ToString() == "poweredOn")
+				if (state.ToString() == "poweredOn")
 					return (int)ImageIndex.ESXGuestRunningImage;
 			}
 
