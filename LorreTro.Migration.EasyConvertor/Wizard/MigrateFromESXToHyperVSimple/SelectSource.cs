@@ -102,19 +102,19 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 
 			try
 			{
-				using (BackgroundHyperVActionDlg test = new BackgroundHyperVActionDlg())
+				using (BackgroundHyperVActionDlg dlg = new BackgroundHyperVActionDlg())
 				{
 					// Field values are captured here on the UI thread; StartSession runs from the
 					// background dialog and only sees this object.
-					ESXConnectionContext d = new ESXConnectionContext { MigrationContext = context, Host = txtAddress.Text, User = txtUserName.Text, Password = txtPassword.Text };
+					ESXConnectionContext connectionContext = new ESXConnectionContext { MigrationContext = context, Host = txtAddress.Text, User = txtUserName.Text, Password = txtPassword.Text };
 
 					// Run background action
-					test.SetAction(StartSession, d, Resource.BackgroundStatusConnectingVMWareHost);
-					test.Location = Wizard.GetBackgroundMessageLocation(test);
-					test.StartPosition = FormStartPosition.Manual;
+					dlg.SetAction(StartSession, connectionContext, Resource.BackgroundStatusConnectingVMWareHost);
+					dlg.Location = Wizard.GetBackgroundMessageLocation(dlg);
+					dlg.StartPosition = FormStartPosition.Manual;
 					// Any result other than OK counts as a failed connection, including the user
 					// closing the dialog.
-					if (test.ShowDialog(Wizard) != DialogResult.OK)
+					if (dlg.ShowDialog(Wizard) != DialogResult.OK)
 					{
 						is_session_created = false;	
 					}
@@ -124,7 +124,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 					}
 
 					// Read even on failure, since it picks which error message is shown.
-					is_esxi_configured = test.is_esxi_configured;
+					is_esxi_configured = dlg.is_esxi_configured;
 				}
 			}
 			catch (Exception exc)
