@@ -333,7 +333,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             }
 
 			context.TargetVmsConfiguration[cbxSelectForReview.SelectedIndex].AutomaticStartupAction =
-                (LorreTro.Migration.ManagementModelV2.StartupAction)(short)this.cbxStartAction.SelectedIndex;
+                (LorreTro.Migration.ManagementModelV2.StartupAction)this.cbxStartAction.SelectedIndex;
 		}
 
 		private void cbxShutdownAction_SelectedIndexChanged(object sender, EventArgs e)
@@ -346,7 +346,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             }
 
 			context.TargetVmsConfiguration[cbxSelectForReview.SelectedIndex].AutomaticShutdownAction =
-                (LorreTro.Migration.ManagementModelV2.ShutdownAction)(short)this.cbxShutdownAction.SelectedIndex;
+                (LorreTro.Migration.ManagementModelV2.ShutdownAction)this.cbxShutdownAction.SelectedIndex;
 		}
 
 		private void OnDelayChanged(object sender, EventArgs e)

@@ -157,8 +157,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			configuration.CPU.LogicalProcessors = (long)nupProcessors.Value;
 
 			// Relies on the index-to-enum mapping of the name arrays above.
-			configuration.AutomaticStartupAction = (StartupAction)(short)cbxStartAction.SelectedIndex;
-			configuration.AutomaticShutdownAction = (ShutdownAction)(short)cbxShutdownAction.SelectedIndex;
+			configuration.AutomaticStartupAction = (StartupAction)cbxStartAction.SelectedIndex;
+			configuration.AutomaticShutdownAction = (ShutdownAction)cbxShutdownAction.SelectedIndex;
 
 			context.TargetVmConfiguration = configuration;
 		}
