@@ -237,11 +237,6 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 context.SourceVms[selected].Properties["GuestConfiguration"] = sourceVmConfiguration;
             }
              
-            if (sourceVmConfiguration == null)
-            {
-                return null;
-            }
-
             return sourceVmConfiguration;
         }
 
