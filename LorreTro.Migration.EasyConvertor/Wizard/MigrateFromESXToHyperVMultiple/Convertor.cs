@@ -95,8 +95,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 try
                 {
                     ctx.MigrationContext.Engine.SetGuestState(ctx.MigrationContext.TargetSession,
-                                                              ((PropertyContainer)
-                                                                ctx.MigrationContext.TargetVmsConfiguration[i]).Id,
+                                                              ctx.MigrationContext.TargetVmsConfiguration[i].Id,
                                                               GuestState.Running);
                 }
                 catch ( Exception ex )
