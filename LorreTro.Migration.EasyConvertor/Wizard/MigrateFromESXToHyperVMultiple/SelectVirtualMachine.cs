@@ -496,7 +496,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 		{
 			List<ListViewItem> itemsChecked = new List<ListViewItem>();
 			IEnumerable<ListViewItem> listViewItems = from ListViewItem item in this.lvVMs.Items
-																	  where (item as ListViewItem).Checked
+																	  where item.Checked
 																	  select item;
 			itemsChecked.AddRange(listViewItems);
 			if (itemsChecked.Count == 0)
