@@ -180,7 +180,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			// Init rationg
 			int rating = 1;
 			// Add rating for available space
-			int spaceRating = (int)((float)hostConfiguration.AvailableSpaceMB / (float)102400);
+			int spaceRating = (int)(hostConfiguration.AvailableSpaceMB / 102400f);
 			// Space rating is whole 100 GB units (102400 MB), truncated: 250000 MB gives 2. Under
 			// 100 GB leaves the factor at 1 rather than zeroing the rating.
 			if (spaceRating > 0) rating *= spaceRating;
