@@ -218,7 +218,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 
 		private bool GetCredentials(string host, ref string user, ref string password)
 		{
-			// Show Presentation Server credentials dialog
+			// Show Hyper-V credentials dialog
 			using (GetHyperVCredentialsDlg dlg = new GetHyperVCredentialsDlg()
 			{
 				Host = host,
