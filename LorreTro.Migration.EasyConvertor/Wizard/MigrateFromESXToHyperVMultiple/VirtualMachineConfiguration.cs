@@ -237,11 +237,6 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
                 context.SourceVms[selected].Properties["GuestConfiguration"] = sourceVmConfiguration;
             }
              
-            if (sourceVmConfiguration == null)
-            {
-                return null;
-            }
-
             return sourceVmConfiguration;
         }
 
@@ -333,7 +328,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             }
 
 			context.TargetVmsConfiguration[cbxSelectForReview.SelectedIndex].AutomaticStartupAction =
-                (LorreTro.Migration.ManagementModelV2.StartupAction)(short)this.cbxStartAction.SelectedIndex;
+                (LorreTro.Migration.ManagementModelV2.StartupAction)this.cbxStartAction.SelectedIndex;
 		}
 
 		private void cbxShutdownAction_SelectedIndexChanged(object sender, EventArgs e)
@@ -346,7 +341,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             }
 
 			context.TargetVmsConfiguration[cbxSelectForReview.SelectedIndex].AutomaticShutdownAction =
-                (LorreTro.Migration.ManagementModelV2.ShutdownAction)(short)this.cbxShutdownAction.SelectedIndex;
+                (LorreTro.Migration.ManagementModelV2.ShutdownAction)this.cbxShutdownAction.SelectedIndex;
 		}
 
 		private void OnDelayChanged(object sender, EventArgs e)

@@ -157,13 +157,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			configuration.CPU.LogicalProcessors = (long)nupProcessors.Value;
 
 			// Relies on the index-to-enum mapping of the name arrays above.
-			configuration.AutomaticStartupAction = (StartupAction)(short)cbxStartAction.SelectedIndex;
-			configuration.AutomaticShutdownAction = (ShutdownAction)(short)cbxShutdownAction.SelectedIndex;
+			configuration.AutomaticStartupAction = (StartupAction)cbxStartAction.SelectedIndex;
+			configuration.AutomaticShutdownAction = (ShutdownAction)cbxShutdownAction.SelectedIndex;
 
 			context.TargetVmConfiguration = configuration;
 		}
 
-		private void UpdateCanContitue()
+		private void UpdateCanContinue()
 		{
 			int delay;
 			// Continue needs a non-negative integer delay and a non-empty name; for example "5"
@@ -190,7 +190,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				isValid = true;
 			}
 
-			UpdateCanContitue();
+			UpdateCanContinue();
 			return isValid;
 		}
 
@@ -201,7 +201,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 				return;
 			}
 
-			UpdateCanContitue();
+			UpdateCanContinue();
 		}
 
 		private void OnDelayChanged(object sender, EventArgs e)
