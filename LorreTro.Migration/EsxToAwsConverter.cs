@@ -21,7 +21,7 @@ namespace LorreTro.Migration
         #region Variables
 
         private readonly ProviderSession _sourceProviderSession;
-        private readonly ProviderSession _taragetProviderSession;
+        private readonly ProviderSession _targetProviderSession;
         private string _tempPath;
         private readonly BackgroundWorker _worker;
 
@@ -34,7 +34,7 @@ namespace LorreTro.Migration
             string tempPath, BackgroundWorker worker)
         {
             _sourceProviderSession = sourceProviderSession;
-            _taragetProviderSession = targetProviderSession;
+            _targetProviderSession = targetProviderSession;
             _config = config;
             _tempPath = tempPath;
             _worker = worker;
@@ -56,7 +56,7 @@ namespace LorreTro.Migration
             }
 
             // Checked before any download so a wrong target fails without copying disks.
-            var streaming = _taragetProviderSession.Provider as AmazonProvider;
+            var streaming = _targetProviderSession.Provider as AmazonProvider;
             if (streaming == null)
             {
                 errors = "Invalid target provider";

@@ -19,7 +19,7 @@ namespace LorreTro.Migration
         #region Variables
 
         private readonly ProviderSession _sourceProviderSession;
-        private readonly ProviderSession _taragetProviderSession;
+        private readonly ProviderSession _targetProviderSession;
         private string _tempPath;
         private readonly BackgroundWorker _worker;
 
@@ -32,7 +32,7 @@ namespace LorreTro.Migration
             string tempPath, BackgroundWorker worker)
         {
             _sourceProviderSession = sourceProviderSession;
-            _taragetProviderSession = targetProviderSession;
+            _targetProviderSession = targetProviderSession;
             _config = config;
             _tempPath = tempPath;
             _worker = worker;
@@ -53,7 +53,7 @@ namespace LorreTro.Migration
             }
 
             // Target type is checked before download so a wrong provider costs no disk copy.
-            var provider = _taragetProviderSession.Provider as AzureProvider;
+            var provider = _targetProviderSession.Provider as AzureProvider;
             if (provider == null)
             {
                 errors = "Invalid target provider";
