@@ -56,8 +56,8 @@ namespace LorreTro.Migration
             }
 
             // Checked before any download so a wrong target fails without copying disks.
-            var streaming = _targetProviderSession.Provider as AmazonProvider;
-            if (streaming == null)
+            var awsProvider = _targetProviderSession.Provider as AmazonProvider;
+            if (awsProvider == null)
             {
                 errors = "Invalid target provider";
                 Tracer.TraceError(errors);
@@ -100,7 +100,7 @@ namespace LorreTro.Migration
             }
 
             List<string> s3Keys =
-                AwsConverter.Upload(streaming, _config, temporaryPath, _worker);
+                AwsConverter.Upload(awsProvider, _config, temporaryPath, _worker);
 
             // Local copies are removed right after upload, whether it succeeded or not; S3 now
             // holds the only converted data.
@@ -113,7 +113,7 @@ namespace LorreTro.Migration
             }
 
             string importResultId =
-                AwsConverter.Import(streaming, _config, s3Keys, _worker);
+                AwsConverter.Import(awsProvider, _config, s3Keys, _worker);
 
             if (string.IsNullOrEmpty(importResultId))
             {
@@ -123,7 +123,7 @@ namespace LorreTro.Migration
 
             // The instance id is discarded; success here means the import finished, not that the
             // instance started.
-            AwsConverter.Run(streaming, importResultId,_config);
+            AwsConverter.Run(awsProvider, importResultId,_config);
 
             return true;
         }
