@@ -177,10 +177,10 @@ namespace LorreTro.Migration
                     try
                     {
                         // deletes original disk file
-                        var fakeFileList = device.Value as List<string>;
-                        if (fakeFileList != null)
+                        var downloadedFiles = device.Value as List<string>;
+                        if (downloadedFiles != null)
                         {
-                            foreach (var f in fakeFileList)
+                            foreach (var f in downloadedFiles)
                             {
                                 Tracer.TraceVerbose("ConversionEngine.ConvertControllerDisks: deleting '{0}'.", f);
                                 File.Delete(f);
