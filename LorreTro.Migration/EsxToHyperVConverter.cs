@@ -77,10 +77,10 @@ namespace LorreTro.Migration
                 }
             }
 
-            // Despite its name, sourceDefaults holds the target (Hyper-V) defaults; the target
+            // This holds the target (Hyper-V) defaults; the target
             // disk format and default guest location come from it.
-            PlatformDefaults sourceDefaults = sessionTargetProvider.Provider.GetDefaultSettings();
-            if (sourceDefaults == null)
+            PlatformDefaults targetDefaults = sessionTargetProvider.Provider.GetDefaultSettings();
+            if (targetDefaults == null)
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to obtain target host defaults"));
             }
@@ -89,14 +89,14 @@ namespace LorreTro.Migration
             {
                 // VHDX overrides the target default format; otherwise the host's default format is
                 // used as is.
-                sourceDefaults.VirtualDiskFormat = useDynamicDisks ?
+                targetDefaults.VirtualDiskFormat = useDynamicDisks ?
                     DiskFormat.DynamicHardDiskV2: DiskFormat.FixedHardDiskV2;
             }
 
             // The source defaults supply the "from" disk format, which ConvertDisks accepts only
             // as a VMDK type.
-            PlatformDefaults hostDefaults = sessionSourceProvider.Provider.GetDefaultSettings();
-            if (hostDefaults == null)
+            PlatformDefaults sourceDefaults = sessionSourceProvider.Provider.GetDefaultSettings();
+            if (sourceDefaults == null)
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to obtain source host defaults"));
             }
@@ -113,7 +113,7 @@ namespace LorreTro.Migration
 
                 if (String.IsNullOrEmpty(config.Location))
                 {
-                    config.Location = sourceDefaults.DefaultGuestLocation;
+                    config.Location = targetDefaults.DefaultGuestLocation;
                 }
 
                 // Ensures exactly one separator before the guest folder name is appended.
@@ -249,7 +249,7 @@ namespace LorreTro.Migration
                             Tracer.TraceInformation("pathDisks: " + destinationPath);
 
                             // # Convert every single disk
-                            if(!ConvertDisks(hostDefaults.VirtualDiskFormat, sourceDefaults.VirtualDiskFormat,
+                            if(!ConvertDisks(sourceDefaults.VirtualDiskFormat, targetDefaults.VirtualDiskFormat,
                                 uncRemoteSharePath, destinationPath, worker))
                             {
                                 errors = "Failed to obtain and convert virtual hard disks.";
