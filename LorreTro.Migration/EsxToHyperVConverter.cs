@@ -134,7 +134,7 @@ namespace LorreTro.Migration
 
                 config.Location += guestFolderName;
 
-                bool createDisksConvertedPath = false;
+                bool disksConverted = false;
 
                 uncRemoteSharePath = null;
 
@@ -217,7 +217,7 @@ namespace LorreTro.Migration
 
                     // This flag becomes the overall success flag for the disk phase; every failure
                     // path below clears it.
-                    createDisksConvertedPath = true;
+                    disksConverted = true;
 
                     try
                     {
@@ -241,7 +241,7 @@ namespace LorreTro.Migration
                                     + ". Error: " + ex1.ToString());
                             }
 
-                            createDisksConvertedPath = false;
+                            disksConverted = false;
                         }
                         else
                         {
@@ -267,7 +267,7 @@ namespace LorreTro.Migration
                                         + ". Error: " + ex1.ToString());
                                 }
 
-                                createDisksConvertedPath = false;
+                                disksConverted = false;
                             }
                             Tracer.TraceInformation("After conversion");
                         }
@@ -283,7 +283,7 @@ namespace LorreTro.Migration
                         Tracer.TraceError(errors);
                         Tracer.TraceError(ex.ToString());
 
-                        createDisksConvertedPath = false;
+                        disksConverted = false;
                     }
                     finally
                     {
@@ -314,13 +314,13 @@ namespace LorreTro.Migration
                                 errors = String.Format("Canceled!!!");
                                 Tracer.TraceError(errors);
 
-                                createDisksConvertedPath = false;
+                                disksConverted = false;
                             }
                         }
                     }
                 }
 
-                if(!createDisksConvertedPath)
+                if(!disksConverted)
                 {
                     return false;
                 }
