@@ -140,7 +140,7 @@ namespace LorreTro.Migration
 
                 String destinationPath = virtualDiskLocation;
 
-                DirectoryInfo diOfDirectoryThatContainsConvertedVHDs = null;
+                DirectoryInfo guestTempDirectory = null;
 
                 HyperV.HyperVProvider hvProvider = (HyperV.HyperVProvider)sessionTargetProvider.Provider;
 
@@ -190,20 +190,20 @@ namespace LorreTro.Migration
                     Tracer.TraceInformation(progressStringInfo);
                 }
 
-                string uncRemoteTempPath = "";
+                string guestTempPath = "";
 
                 // create temporary path
-                uncRemoteTempPath = tempLocalPath 
+                guestTempPath = tempLocalPath 
                     + @"\" + Uri.EscapeDataString(config.Name);
 
-                diOfDirectoryThatContainsConvertedVHDs = new DirectoryInfo(uncRemoteTempPath);
+                guestTempDirectory = new DirectoryInfo(guestTempPath);
 
-                if (!diOfDirectoryThatContainsConvertedVHDs.Exists)
+                if (!guestTempDirectory.Exists)
                 {
-                    diOfDirectoryThatContainsConvertedVHDs.Create();
+                    guestTempDirectory.Create();
                 }
 
-                Tracer.TraceInformation("Temp Path created in {0}", uncRemoteTempPath);
+                Tracer.TraceInformation("Temp Path created in {0}", guestTempPath);
 
                 // Convert virtual hard disks into temporary local path
                 {
@@ -221,7 +221,7 @@ namespace LorreTro.Migration
 
                     try
                     {
-                        if (!sessionSourceProvider.Provider.GetGuestHardDisks(config, uncRemoteTempPath, worker))
+                        if (!sessionSourceProvider.Provider.GetGuestHardDisks(config, guestTempPath, worker))
                         {
                             errors = "Failed to obtain and convert virtual hard disks.";
                             Tracer.TraceError(errors);
@@ -291,12 +291,12 @@ namespace LorreTro.Migration
                         {
                             // The local staging folder is always deleted, whether conversion
                             // succeeded, failed or threw; a delete failure is only logged.
-                            diOfDirectoryThatContainsConvertedVHDs.Delete(true);
+                            guestTempDirectory.Delete(true);
                         }
                         catch (Exception ex1)
                         {
                             Tracer.TraceError(
-                                    "Failed to delete temporary dir: " + diOfDirectoryThatContainsConvertedVHDs.FullName
+                                    "Failed to delete temporary dir: " + guestTempDirectory.FullName
                                     + ". Error: " + ex1.ToString());
                         }
 
