@@ -247,7 +247,7 @@ namespace LorreTro.Migration
             string vhdFullName = Path.Combine(folder, vhdName);
 
             Tracer.TraceInformation(
-                string.Format("Converting image from VHDX to VHD format."));
+                "Converting image from VHDX to VHD format.");
 
             if (diskManager.Convert(
                 DiskFormat.VHDX_THICK, DiskFormat.VHD_THICK,
