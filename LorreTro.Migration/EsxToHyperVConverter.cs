@@ -311,7 +311,7 @@ namespace LorreTro.Migration
                             // cancel that arrives after its conversion.
                             if (worker.CancellationPending)
                             {
-                                errors = String.Format("Canceled!!!");
+                                errors = "Canceled!!!";
                                 Tracer.TraceError(errors);
 
                                 disksConverted = false;
