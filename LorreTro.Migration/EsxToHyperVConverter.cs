@@ -427,8 +427,8 @@ namespace LorreTro.Migration
 
             // converter must invoke on Target host
             DiskManager converter = new DiskManager(sessionTargetProvider.HostAddress,
-                sessionTargetProvider.provider.GetUsername(),
-                sessionTargetProvider.provider.GetPassword());
+                sessionTargetProvider.Provider.GetUsername(),
+                sessionTargetProvider.Provider.GetPassword());
 
             // HYPERV ONLY: hyper-v server guarantee that passed .VHD filename have to be added 'seq' as prefix
             //              'seq' is sequential number of disks per VM
