@@ -163,13 +163,13 @@ namespace LorreTro.Migration
             ReportProgress(0, msg, worker);
             Tracer.TraceInformation(msg);
 
-            string importStatus = string.Empty;
+            string imageId = string.Empty;
 
             try
             {
                 // The format string "vhd" matches the conversion above, which always leaves thick
                 // VHD files.
-                importStatus = provider.Import(
+                imageId = provider.Import(
                     "vhd",
                     config.S3Bucket,
                     s3Keys,
@@ -183,7 +183,7 @@ namespace LorreTro.Migration
 
             // Empty string means the import produced no result; the caller checks for it before
             // running an instance.
-            return importStatus;
+            return imageId;
         }
 
         public static string Run(AmazonProvider provider, 

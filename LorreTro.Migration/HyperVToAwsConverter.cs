@@ -109,14 +109,14 @@ namespace LorreTro.Migration
                 return false;
             }
 
-            var taskId = AwsConverter.Import(awsProvider, _config, uploadedFiles, _worker);
-            if (string.IsNullOrEmpty(taskId))
+            var imageId = AwsConverter.Import(awsProvider, _config, uploadedFiles, _worker);
+            if (string.IsNullOrEmpty(imageId))
             {
                 errors = "Failed to import virtual hard disks.";
                 return false;
             }
 
-            AwsConverter.Run(awsProvider, taskId, _config);
+            AwsConverter.Run(awsProvider, imageId, _config);
 
             return true;
         }
