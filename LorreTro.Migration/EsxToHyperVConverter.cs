@@ -77,10 +77,10 @@ namespace LorreTro.Migration
                 }
             }
 
-            // Despite its name, sourceDefaults holds the target (Hyper-V) defaults; the target
+            // This holds the target (Hyper-V) defaults; the target
             // disk format and default guest location come from it.
-            PlatformDefaults sourceDefaults = sessionTargetProvider.Provider.GetDefaultSettings();
-            if (sourceDefaults == null)
+            PlatformDefaults targetDefaults = sessionTargetProvider.Provider.GetDefaultSettings();
+            if (targetDefaults == null)
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to obtain target host defaults"));
             }
@@ -89,14 +89,14 @@ namespace LorreTro.Migration
             {
                 // VHDX overrides the target default format; otherwise the host's default format is
                 // used as is.
-                sourceDefaults.VirtualDiskFormat = useDynamicDisks ?
+                targetDefaults.VirtualDiskFormat = useDynamicDisks ?
                     DiskFormat.DynamicHardDiskV2: DiskFormat.FixedHardDiskV2;
             }
 
             // The source defaults supply the "from" disk format, which ConvertDisks accepts only
             // as a VMDK type.
-            PlatformDefaults hostDefaults = sessionSourceProvider.Provider.GetDefaultSettings();
-            if (hostDefaults == null)
+            PlatformDefaults sourceDefaults = sessionSourceProvider.Provider.GetDefaultSettings();
+            if (sourceDefaults == null)
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to obtain source host defaults"));
             }
@@ -113,7 +113,7 @@ namespace LorreTro.Migration
 
                 if (String.IsNullOrEmpty(config.Location))
                 {
-                    config.Location = sourceDefaults.DefaultGuestLocation;
+                    config.Location = targetDefaults.DefaultGuestLocation;
                 }
 
                 // Ensures exactly one separator before the guest folder name is appended.
@@ -134,13 +134,13 @@ namespace LorreTro.Migration
 
                 config.Location += guestFolderName;
 
-                bool createDisksConvertedPath = false;
+                bool disksConverted = false;
 
                 uncRemoteSharePath = null;
 
                 String destinationPath = virtualDiskLocation;
 
-                DirectoryInfo diOfDirectoryThatContainsConvertedVHDs = null;
+                DirectoryInfo guestTempDirectory = null;
 
                 HyperV.HyperVProvider hvProvider = (HyperV.HyperVProvider)sessionTargetProvider.Provider;
 
@@ -190,20 +190,20 @@ namespace LorreTro.Migration
                     Tracer.TraceInformation(progressStringInfo);
                 }
 
-                string uncRemoteTempPath = "";
+                string guestTempPath = "";
 
                 // create temporary path
-                uncRemoteTempPath = tempLocalPath 
+                guestTempPath = tempLocalPath 
                     + @"\" + Uri.EscapeDataString(config.Name);
 
-                diOfDirectoryThatContainsConvertedVHDs = new DirectoryInfo(uncRemoteTempPath);
+                guestTempDirectory = new DirectoryInfo(guestTempPath);
 
-                if (!diOfDirectoryThatContainsConvertedVHDs.Exists)
+                if (!guestTempDirectory.Exists)
                 {
-                    diOfDirectoryThatContainsConvertedVHDs.Create();
+                    guestTempDirectory.Create();
                 }
 
-                Tracer.TraceInformation("Temp Path created in {0}", uncRemoteTempPath);
+                Tracer.TraceInformation("Temp Path created in {0}", guestTempPath);
 
                 // Convert virtual hard disks into temporary local path
                 {
@@ -217,11 +217,11 @@ namespace LorreTro.Migration
 
                     // This flag becomes the overall success flag for the disk phase; every failure
                     // path below clears it.
-                    createDisksConvertedPath = true;
+                    disksConverted = true;
 
                     try
                     {
-                        if (!sessionSourceProvider.Provider.GetGuestHardDisks(config, uncRemoteTempPath, worker))
+                        if (!sessionSourceProvider.Provider.GetGuestHardDisks(config, guestTempPath, worker))
                         {
                             errors = "Failed to obtain and convert virtual hard disks.";
                             Tracer.TraceError(errors);
@@ -241,7 +241,7 @@ namespace LorreTro.Migration
                                     + ". Error: " + ex1.ToString());
                             }
 
-                            createDisksConvertedPath = false;
+                            disksConverted = false;
                         }
                         else
                         {
@@ -249,7 +249,7 @@ namespace LorreTro.Migration
                             Tracer.TraceInformation("pathDisks: " + destinationPath);
 
                             // # Convert every single disk
-                            if(!ConvertDisks(hostDefaults.VirtualDiskFormat, sourceDefaults.VirtualDiskFormat,
+                            if(!ConvertDisks(sourceDefaults.VirtualDiskFormat, targetDefaults.VirtualDiskFormat,
                                 uncRemoteSharePath, destinationPath, worker))
                             {
                                 errors = "Failed to obtain and convert virtual hard disks.";
@@ -267,7 +267,7 @@ namespace LorreTro.Migration
                                         + ". Error: " + ex1.ToString());
                                 }
 
-                                createDisksConvertedPath = false;
+                                disksConverted = false;
                             }
                             Tracer.TraceInformation("After conversion");
                         }
@@ -283,7 +283,7 @@ namespace LorreTro.Migration
                         Tracer.TraceError(errors);
                         Tracer.TraceError(ex.ToString());
 
-                        createDisksConvertedPath = false;
+                        disksConverted = false;
                     }
                     finally
                     {
@@ -291,12 +291,12 @@ namespace LorreTro.Migration
                         {
                             // The local staging folder is always deleted, whether conversion
                             // succeeded, failed or threw; a delete failure is only logged.
-                            diOfDirectoryThatContainsConvertedVHDs.Delete(true);
+                            guestTempDirectory.Delete(true);
                         }
                         catch (Exception ex1)
                         {
                             Tracer.TraceError(
-                                    "Failed to delete temporary dir: " + diOfDirectoryThatContainsConvertedVHDs.FullName
+                                    "Failed to delete temporary dir: " + guestTempDirectory.FullName
                                     + ". Error: " + ex1.ToString());
                         }
 
@@ -311,16 +311,16 @@ namespace LorreTro.Migration
                             // cancel that arrives after its conversion.
                             if (worker.CancellationPending)
                             {
-                                errors = String.Format("Canceled!!!");
+                                errors = "Canceled!!!";
                                 Tracer.TraceError(errors);
 
-                                createDisksConvertedPath = false;
+                                disksConverted = false;
                             }
                         }
                     }
                 }
 
-                if(!createDisksConvertedPath)
+                if(!disksConverted)
                 {
                     return false;
                 }
@@ -427,8 +427,8 @@ namespace LorreTro.Migration
 
             // converter must invoke on Target host
             DiskManager converter = new DiskManager(sessionTargetProvider.HostAddress,
-                sessionTargetProvider.provider.GetUsername(),
-                sessionTargetProvider.provider.GetPassword());
+                sessionTargetProvider.Provider.GetUsername(),
+                sessionTargetProvider.Provider.GetPassword());
 
             // HYPERV ONLY: hyper-v server guarantee that passed .VHD filename have to be added 'seq' as prefix
             //              'seq' is sequential number of disks per VM
