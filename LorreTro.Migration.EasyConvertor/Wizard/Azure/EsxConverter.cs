@@ -44,7 +44,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             // in the finally block below.
             string cloneInESXi = Common.Converter.CloneVMThroughESXi(ctx, currentJob, i);
             currentJob.Worker.ReportProgress(30, string.Format(MultipleResource.ConvertWizardProgress30, configuration.Name));
-            Common.Converter.RemoveUnnerssaryDisks(ref configuration);
+            Common.Converter.RemoveUnnecessaryDisks(ref configuration);
             bool result = false;
             string error = "Conversion failed.";
             try

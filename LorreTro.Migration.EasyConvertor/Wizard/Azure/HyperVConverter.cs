@@ -52,7 +52,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             currentJob.Worker.ReportProgress(30, string.Format(MultipleResource.ConvertWizardProgress30, ctx.MigrationContext.TargetVmsConfiguration[i].Name));
 
             GuestConfiguration tmp = ctx.MigrationContext.TargetVmsConfiguration[i];
-            Common.Converter.RemoveUnnerssaryDisks(ref tmp);
+            Common.Converter.RemoveUnnecessaryDisks(ref tmp);
 
             var error = "Conversion failed.";
             // The engine reads the source directly, which is why the VM was stopped or snapshotted

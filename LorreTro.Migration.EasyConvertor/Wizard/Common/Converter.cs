@@ -99,7 +99,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         /// Remove disks not marked for conversion from specified config
         /// </summary>
         /// <param name="config">Configuration that must changed</param>
-        public static void RemoveUnnerssaryDisks(ref GuestConfiguration config)
+        public static void RemoveUnnecessaryDisks(ref GuestConfiguration config)
         {
             foreach (Controller c in config.IDEControllers)
             {

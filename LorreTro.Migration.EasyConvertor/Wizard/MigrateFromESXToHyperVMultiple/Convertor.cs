@@ -35,7 +35,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
             string cloneVM = Converter.CloneVMThroughESXi(ctx, jobTracker, i);
             jobTracker.Worker.ReportProgress(30, string.Format(MultipleResource.ConvertWizardProgress30, guestCfg.Name));
 
-            Converter.RemoveUnnerssaryDisks(ref guestCfg);
+            Converter.RemoveUnnecessaryDisks(ref guestCfg);
 
             string vhddxPath = null;
             // The target path is passed on only when it is not under the guest's own location; a

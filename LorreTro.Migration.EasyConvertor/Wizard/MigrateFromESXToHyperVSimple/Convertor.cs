@@ -68,7 +68,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			}
 
 			ReportProgress(ctx, 30, String.Format(MultipleResource.ConvertWizardProgress30, config.Name));
-			Converter.RemoveUnnerssaryDisks(ref config);
+			Converter.RemoveUnnecessaryDisks(ref config);
 
 			// As in the Multiple flow, a disk folder inside the machine's folder is left to the engine.
 			string vhdPath = String.IsNullOrEmpty(config.Location) || String.IsNullOrEmpty(migrationContext.TargetVHDPath) ||

@@ -55,7 +55,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromEsxToAws
             GuestConfiguration convert_vm_configuration = convetorContext.MigrationContext.TargetVmsConfiguration[i];
             // Disks not marked for conversion are dropped from the stored configuration itself, so
             // going back in the wizard no longer shows them.
-            ConverterCommon.RemoveUnnerssaryDisks(ref convert_vm_configuration);
+            ConverterCommon.RemoveUnnecessaryDisks(ref convert_vm_configuration);
             string errorMessage1;
             convertionRes = convetorContext.MigrationContext.Engine.ConvertFromEsxToAws(
                                  convetorContext.MigrationContext.TargetVmsConfiguration[i],

@@ -59,7 +59,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             GuestConfiguration config = converterParams.MigrationContext.TargetVmsConfiguration[i];
             // This trims config, which is a copy of the reference, but the engine below is passed
             // the list entry. The two differ only if the call replaces config.
-            Common.Converter.RemoveUnnerssaryDisks(ref config);
+            Common.Converter.RemoveUnnecessaryDisks(ref config);
             Boolean isConvertSuccess = false;
             String errorMessage;
             isConvertSuccess = converterParams.MigrationContext.Engine.ConvertFromHyperVToAws(
