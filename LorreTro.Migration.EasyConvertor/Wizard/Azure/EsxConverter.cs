@@ -22,14 +22,14 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
         /// <returns>Boolean value that shows if disks are successfully converted.</returns>
         public static bool ConvertFromWizard(Wizard wizardObtained, out object result)
         {
-            return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConvertion), out result);
+            return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConversion), out result);
         }
 
         /// <summary>
         /// Converts disks using data in ESX converter Wizard forms.
         /// </summary>
         /// <param name="i">VM index</param>
-        private static bool PerformConvertion(object context, int i)
+        private static bool PerformConversion(object context, int i)
         {
             // The context must implement IBackgroundJobTracker, because it is used for progress
             // before CheckContext runs.

@@ -48,8 +48,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                     BackgroundHyperVMultipleActionDlg backgroundTask = new BackgroundHyperVMultipleActionDlg();
                     // A fresh ConverterContext per machine keeps one machine's cancel flag from
                     // reaching the next.
-                    ConverterContext convetorContext = new ConverterContext { MigrationContext = context, CanCancel = true };
-                    backgroundTask.SetAction(performer.Invoke, convetorContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
+                    ConverterContext converterContext = new ConverterContext { MigrationContext = context, CanCancel = true };
+                    backgroundTask.SetAction(performer.Invoke, converterContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
                     backgroundTask.Location = wizard.GetBackgroundMessageLocation(backgroundTask);
                     backgroundTask.StartPosition = FormStartPosition.Manual;
                     String messageTobeAdded;
@@ -126,26 +126,26 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         /// </summary>
         public static ConverterContext CheckContext(object context)
         {
-            ConverterContext convetorContext = context as ConverterContext;
-            if (convetorContext == null || convetorContext.MigrationContext == null || convetorContext.MigrationContext.TargetVmsConfiguration == null)
+            ConverterContext converterContext = context as ConverterContext;
+            if (converterContext == null || converterContext.MigrationContext == null || converterContext.MigrationContext.TargetVmsConfiguration == null)
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid context", "context"));
             }
-            return convetorContext;
+            return converterContext;
         }
 
         /// <summary>
         /// For a running machine, clones it when connected to vCenter and otherwise shuts it down;
         /// returns the clone name, or null if no clone was made.
         /// </summary>
-        public static string CloneVMThroughESXi(ConverterContext convetorContext, IBackgroundJobTracker jobTracker, int i) 
+        public static string CloneVMThroughESXi(ConverterContext converterContext, IBackgroundJobTracker jobTracker, int i) 
         {
             string clone_name = null;
-            ConversionEngine conversionEngine = convetorContext.MigrationContext.Engine;
-            ProviderSession sessionToSource = convetorContext.MigrationContext.SourceSession;
-            GuestConfiguration convert_vm_configuration = convetorContext.MigrationContext.TargetVmsConfiguration[i];
+            ConversionEngine conversionEngine = converterContext.MigrationContext.Engine;
+            ProviderSession sessionToSource = converterContext.MigrationContext.SourceSession;
+            GuestConfiguration convert_vm_configuration = converterContext.MigrationContext.TargetVmsConfiguration[i];
             // The cast throws when the source session does not use the VMware provider.
-            VMware.VMwareProvider provider = (VMware.VMwareProvider)convetorContext.MigrationContext.SourceSession.provider;
+            VMware.VMwareProvider provider = (VMware.VMwareProvider)converterContext.MigrationContext.SourceSession.provider;
 
             if (convert_vm_configuration.State != GuestState.PoweredOff)
             {

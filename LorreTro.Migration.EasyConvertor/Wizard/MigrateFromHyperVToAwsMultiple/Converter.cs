@@ -9,23 +9,23 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
     static class Converter
     {
         /// <summary>
-        /// Common.Converter drives the run and calls PerformConvertion with a VM index.
+        /// Common.Converter drives the run and calls PerformConversion with a VM index.
         /// </summary>
         public static bool ConvertFromWizard(Wizard wizardObtained, out Object result)
         {
-            return Common.Converter.ConvertFromWizard(wizardObtained, PerformConvertion, out result);
+            return Common.Converter.ConvertFromWizard(wizardObtained, PerformConversion, out result);
         }
 
         /// <summary>
         /// Converts the VM at index i. Returns false only when cancellation was requested after the
         /// engine call. Other failures go through ExceptionPolicy.
         /// </summary>
-        private static bool PerformConvertion(Object context, int i)
+        private static bool PerformConversion(Object context, int i)
         {
-            IBackgroundJobTracker controller = context as IBackgroundJobTracker;
+            IBackgroundJobTracker jobTracker = context as IBackgroundJobTracker;
             // Progress is reported before the context is validated, so the context must already be
             // an IBackgroundJobTracker here.
-            controller.Worker.ReportProgress(10, MultipleResource.ConvertWizardProgress10);
+            jobTracker.Worker.ReportProgress(10, MultipleResource.ConvertWizardProgress10);
 
             Common.ConverterContext converterParams = context as LorreTro.Migration.EasyConvertor.Wizard.Common.ConverterContext;
             // TargetVmsConfiguration and StartVmsAfterMigration must both hold an entry at index
@@ -34,7 +34,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid context", "context"));
             }
-            controller.Worker.ReportProgress(20, String.Format(MultipleResource.ConvertWizardProgress20,
+            jobTracker.Worker.ReportProgress(20, String.Format(MultipleResource.ConvertWizardProgress20,
                 converterParams.MigrationContext.TargetVmsConfiguration[i].Name));
 
             Boolean isShutdownSuccess = false;
@@ -53,7 +53,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 }
             }
 
-            controller.Worker.ReportProgress(30, String.Format(MultipleResource.ConvertWizardProgress30,
+            jobTracker.Worker.ReportProgress(30, String.Format(MultipleResource.ConvertWizardProgress30,
                 converterParams.MigrationContext.TargetVmsConfiguration[i].Name));
 
             GuestConfiguration config = converterParams.MigrationContext.TargetVmsConfiguration[i];
@@ -67,9 +67,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 converterParams.MigrationContext.SourceSession,
                 converterParams.MigrationContext.TargetSession,
                 converterParams.MigrationContext.TempPath,
-                controller.Worker,
+                jobTracker.Worker,
                 out errorMessage);
-            controller.Worker.ReportProgress(90, MultipleResource.ConvertWizardProgress90);
+            jobTracker.Worker.ReportProgress(90, MultipleResource.ConvertWizardProgress90);
 
             // Checked after the engine returns, so a cancelled job skips the error, the VM start
             // and the conversion registration.
@@ -104,7 +104,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 }
             }
 
-            controller.Worker.ReportProgress(100, MultipleResource.ConvertWizardProgress100);
+            jobTracker.Worker.ReportProgress(100, MultipleResource.ConvertWizardProgress100);
 
             // Counted only after success. This call is never reached on cancellation or on a
             // raised failure.
