@@ -49,31 +49,27 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                     // A fresh ConverterContext per machine keeps one machine's cancel flag from
                     // reaching the next.
                     ConverterContext converterContext = new ConverterContext { MigrationContext = context, CanCancel = true };
-                    backgroundTask.SetAction(performer.Invoke, converterContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
+                    backgroundTask.SetAction(performer, converterContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
                     backgroundTask.Location = wizard.GetBackgroundMessageLocation(backgroundTask);
                     backgroundTask.StartPosition = FormStartPosition.Manual;
-                    String messageTobeAdded;
                     // The dialog result tells the outcome: OK for success, No for a failure with
                     // collected errors, Cancel for a user cancel.
-                    DialogResult created = backgroundTask.ShowDialog(wizard);
-                    if (created == DialogResult.OK)
+                    DialogResult dialogResult = backgroundTask.ShowDialog(wizard);
+                    if (dialogResult == DialogResult.OK)
                     {
-                        messageTobeAdded = string.Format(AssemblyResources.MultipleResource.ConversionSuccessFormat, context.TargetVmsConfiguration[i].Name);
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(string.Format(AssemblyResources.MultipleResource.ConversionSuccessFormat, context.TargetVmsConfiguration[i].Name));
                         result = true;
                     }
-                    else if (created == DialogResult.No)
+                    else if (dialogResult == DialogResult.No)
                     {
-                        messageTobeAdded = string.Format(AssemblyResources.MultipleResource.ErrorConversionFailedFormat, context.TargetVmsConfiguration[i].Name, backgroundTask.Errors);
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(string.Format(AssemblyResources.MultipleResource.ErrorConversionFailedFormat, context.TargetVmsConfiguration[i].Name, backgroundTask.Errors));
                         result = false;
                     }
-                    else if (created == DialogResult.Cancel)
+                    else if (dialogResult == DialogResult.Cancel)
                     {
                         // The cancel text does not name the machine, so several cancels read the
                         // same in the summary.
-                        messageTobeAdded = AssemblyResources.MultipleResource.ConvertWizardProgressCanceled;
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(AssemblyResources.MultipleResource.ConvertWizardProgressCanceled);
                         result = false;
                     }
                 }
