@@ -36,8 +36,6 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             IBackgroundJobTracker currentJob = context as IBackgroundJobTracker;
             currentJob.Worker.ReportProgress(10, MultipleResource.ConvertWizardProgress10);
             var ctx = Common.Converter.CheckContext(context);
-            var engine = ctx.MigrationContext.Engine;
-            var source = ctx.MigrationContext.SourceSession;
             GuestConfiguration configuration = ctx.MigrationContext.TargetVmsConfiguration[i];
             VMwareProvider providerSrc = (VMwareProvider)ctx.MigrationContext.SourceSession.provider;
             // The clone is made before conversion so the engine reads from it, and it is deleted

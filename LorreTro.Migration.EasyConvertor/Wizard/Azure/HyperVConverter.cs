@@ -51,8 +51,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
 
             currentJob.Worker.ReportProgress(30, string.Format(MultipleResource.ConvertWizardProgress30, ctx.MigrationContext.TargetVmsConfiguration[i].Name));
 
-            GuestConfiguration tmp = ctx.MigrationContext.TargetVmsConfiguration[i];
-            Common.Converter.RemoveUnnecessaryDisks(ref tmp);
+            Common.Converter.RemoveUnnecessaryDisks(ref configuration);
 
             var error = "Conversion failed.";
             // The engine reads the source directly, which is why the VM was stopped or snapshotted
