@@ -268,7 +268,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
             Panel panel = new Panel();
             // Panels stack downwards, one item_height (47) apart, so the third panel sits at y =
             // 94.
-            panel.Location = new Point(0, amount_of_items * 47);
+            panel.Location = new Point(0, amount_of_items * item_height);
             panel.Size = new Size(item_width, item_height);
             panel.BackColor = item_back_color;
 
@@ -472,7 +472,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
             if (Definition.Steps == null)
                 return;
 
-            // Intiailize the Wizard pages.
+            // Initialize the Wizard pages.
             listSteps.Items.Clear();
             AddSteps(Definition.Steps);
 
@@ -601,7 +601,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
 
         private int GetListItemIndex(WizardPage page)
         {
-            ListViewItem item = listSteps.Items.Cast<ListViewItem>().Where(i => (i as ListViewItem).Tag == page).FirstOrDefault();
+            ListViewItem item = listSteps.Items.Cast<ListViewItem>().Where(i => i.Tag == page).FirstOrDefault();
             return item != null ? listSteps.Items.IndexOf(item) : -1;
         }
 

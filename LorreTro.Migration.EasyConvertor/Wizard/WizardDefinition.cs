@@ -63,7 +63,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard
                     // GetWizardCompletionCallback returns null for it.
                     return new WizardPage[] { new SelectPlatform() };
 
-                #region EstToHyperV
+                #region EsxToHyperV
                 case WizardType.MigrateFromESXToHyperVSimple:
                     return new WizardPage[] {
                         new MigrateFromESXToHyperVSimple.SelectSource(), 
