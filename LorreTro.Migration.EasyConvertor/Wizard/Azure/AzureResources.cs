@@ -154,7 +154,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
                 context.SourceVms[selected].Properties["GuestConfiguration"] = guestConfiguration;
             }
 
-            return null == guestConfiguration ? null : guestConfiguration;
+            return guestConfiguration;
         }
 
         private void SelectForReviewSelectedIndexChanged(object sender, EventArgs e)
@@ -232,9 +232,9 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             // SelectedValue is the dictionary Key and is what the engine is queried with, while
             // Text, stored below, is the displayed Value. For an entry with Key "a" and Value "b",
             // the lookup uses "a" and AzureSubnet gets "b".
-            string network = (string)this._comboBoxSubnets.SelectedValue;
+            string subnet = (string)this._comboBoxSubnets.SelectedValue;
 
-            if (string.IsNullOrEmpty(network))
+            if (string.IsNullOrEmpty(subnet))
                 return;
 
             if (0 <= this._comboBoxSelectForReview.SelectedIndex)
@@ -245,7 +245,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             var oldCursor = this.Wizard.Cursor;
             this.Wizard.Cursor = Cursors.WaitCursor;
 
-            List<string> interfaces = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureNetworkInterfaces, network);
+            List<string> interfaces = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureNetworkInterfaces, subnet);
 
             // The prompt is placed at index 0 so it is the initial entry. The combo box is
             // editable, so the user can type a new name in its place.

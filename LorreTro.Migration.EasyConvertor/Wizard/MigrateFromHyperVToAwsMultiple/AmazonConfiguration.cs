@@ -123,10 +123,10 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
 
                 // The engine is expected to return a List<string> here. Any other type makes this
                 // cast throw.
-                object[] tmpSubnets = ((List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Subnets, new object[0])).ToArray<object>();
+                object[] subnets = ((List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Subnets, new object[0])).ToArray<object>();
 
                 subnetsItems.Clear();
-                subnetsItems.AddRange(tmpSubnets);
+                subnetsItems.AddRange(subnets);
                 cbxSelectForReview.DataSource = vmsNames;
                 comboBoxBuckets.DataSource = context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Buckets, new object[0]);
                 // Binds the dictionary's values as display text and its keys as SelectedValue. The
@@ -211,11 +211,6 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 // Caching the object on the source machine's Properties keeps it, along with all
                 // edits made through this page, across page activations.
                 context.SourceVms[selected].Properties["GuestConfiguration"] = guestConfiguration;
-            }
-
-            if (guestConfiguration == null)
-            {
-                return null;
             }
 
             return guestConfiguration;
@@ -343,7 +338,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                     ListViewItem item = new ListViewItem(new[]
                                     {
                                         new ListViewItem.ListViewSubItem(null, networkAdapter.Name), 
-                                        new ListViewItem.ListViewSubItem(null, BeatifyMacAddress(networkAdapter.Address))
+                                        new ListViewItem.ListViewSubItem(null, BeautifyMacAddress(networkAdapter.Address))
                                     }, 0)
                     {
                         Tag = networkAdapter
@@ -364,7 +359,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
         /// "00155D0A0B0C" gives "00:15:5D:0A:0B:0C". Any other length, or null, shows as an empty
         /// string.
         /// </summary>
-        private string BeatifyMacAddress(string source)
+        private string BeautifyMacAddress(string source)
         {
             if (string.IsNullOrEmpty(source) || source.Length != 12)
             {
