@@ -22,29 +22,27 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
         /// <returns>Boolean value that shows if disks are successfully converted.</returns>
         public static bool ConvertFromWizard(Wizard wizardObtained, out object result)
         {
-            return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConvertion), out result);
+            return Common.Converter.ConvertFromWizard(wizardObtained, new HyperVMultipleActionDelegate(PerformConversion), out result);
         }
 
         /// <summary>
         /// Converts disks using data in ESX converter Wizard forms.
         /// </summary>
         /// <param name="i">VM index</param>
-        private static bool PerformConvertion(object context, int i)
+        private static bool PerformConversion(object context, int i)
         {
             // The context must implement IBackgroundJobTracker, because it is used for progress
             // before CheckContext runs.
             IBackgroundJobTracker currentJob = context as IBackgroundJobTracker;
             currentJob.Worker.ReportProgress(10, MultipleResource.ConvertWizardProgress10);
             var ctx = Common.Converter.CheckContext(context);
-            var engine = ctx.MigrationContext.Engine;
-            var source = ctx.MigrationContext.SourceSession;
             GuestConfiguration configuration = ctx.MigrationContext.TargetVmsConfiguration[i];
             VMwareProvider providerSrc = (VMwareProvider)ctx.MigrationContext.SourceSession.provider;
             // The clone is made before conversion so the engine reads from it, and it is deleted
             // in the finally block below.
             string cloneInESXi = Common.Converter.CloneVMThroughESXi(ctx, currentJob, i);
             currentJob.Worker.ReportProgress(30, string.Format(MultipleResource.ConvertWizardProgress30, configuration.Name));
-            Common.Converter.RemoveUnnerssaryDisks(ref configuration);
+            Common.Converter.RemoveUnnecessaryDisks(ref configuration);
             bool result = false;
             string error = "Conversion failed.";
             try

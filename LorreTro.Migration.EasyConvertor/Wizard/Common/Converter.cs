@@ -48,32 +48,28 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                     BackgroundHyperVMultipleActionDlg backgroundTask = new BackgroundHyperVMultipleActionDlg();
                     // A fresh ConverterContext per machine keeps one machine's cancel flag from
                     // reaching the next.
-                    ConverterContext convetorContext = new ConverterContext { MigrationContext = context, CanCancel = true };
-                    backgroundTask.SetAction(performer.Invoke, convetorContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
+                    ConverterContext converterContext = new ConverterContext { MigrationContext = context, CanCancel = true };
+                    backgroundTask.SetAction(performer, converterContext, i, AssemblyResources.MultipleResource.BackgroundStatusConverting);
                     backgroundTask.Location = wizard.GetBackgroundMessageLocation(backgroundTask);
                     backgroundTask.StartPosition = FormStartPosition.Manual;
-                    String messageTobeAdded;
                     // The dialog result tells the outcome: OK for success, No for a failure with
                     // collected errors, Cancel for a user cancel.
-                    DialogResult created = backgroundTask.ShowDialog(wizard);
-                    if (created == DialogResult.OK)
+                    DialogResult dialogResult = backgroundTask.ShowDialog(wizard);
+                    if (dialogResult == DialogResult.OK)
                     {
-                        messageTobeAdded = string.Format(AssemblyResources.MultipleResource.ConversionSuccessFormat, context.TargetVmsConfiguration[i].Name);
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(string.Format(AssemblyResources.MultipleResource.ConversionSuccessFormat, context.TargetVmsConfiguration[i].Name));
                         result = true;
                     }
-                    else if (created == DialogResult.No)
+                    else if (dialogResult == DialogResult.No)
                     {
-                        messageTobeAdded = string.Format(AssemblyResources.MultipleResource.ErrorConversionFailedFormat, context.TargetVmsConfiguration[i].Name, backgroundTask.Errors);
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(string.Format(AssemblyResources.MultipleResource.ErrorConversionFailedFormat, context.TargetVmsConfiguration[i].Name, backgroundTask.Errors));
                         result = false;
                     }
-                    else if (created == DialogResult.Cancel)
+                    else if (dialogResult == DialogResult.Cancel)
                     {
                         // The cancel text does not name the machine, so several cancels read the
                         // same in the summary.
-                        messageTobeAdded = AssemblyResources.MultipleResource.ConvertWizardProgressCanceled;
-                        context.MessageAfterMigration.Add(messageTobeAdded);
+                        context.MessageAfterMigration.Add(AssemblyResources.MultipleResource.ConvertWizardProgressCanceled);
                         result = false;
                     }
                 }
@@ -99,7 +95,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         /// Remove disks not marked for conversion from specified config
         /// </summary>
         /// <param name="config">Configuration that must changed</param>
-        public static void RemoveUnnerssaryDisks(ref GuestConfiguration config)
+        public static void RemoveUnnecessaryDisks(ref GuestConfiguration config)
         {
             foreach (Controller c in config.IDEControllers)
             {
@@ -126,26 +122,26 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
         /// </summary>
         public static ConverterContext CheckContext(object context)
         {
-            ConverterContext convetorContext = context as ConverterContext;
-            if (convetorContext == null || convetorContext.MigrationContext == null || convetorContext.MigrationContext.TargetVmsConfiguration == null)
+            ConverterContext converterContext = context as ConverterContext;
+            if (converterContext == null || converterContext.MigrationContext == null || converterContext.MigrationContext.TargetVmsConfiguration == null)
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid context", "context"));
             }
-            return convetorContext;
+            return converterContext;
         }
 
         /// <summary>
         /// For a running machine, clones it when connected to vCenter and otherwise shuts it down;
         /// returns the clone name, or null if no clone was made.
         /// </summary>
-        public static string CloneVMThroughESXi(ConverterContext convetorContext, IBackgroundJobTracker jobTracker, int i) 
+        public static string CloneVMThroughESXi(ConverterContext converterContext, IBackgroundJobTracker jobTracker, int i) 
         {
             string clone_name = null;
-            ConversionEngine conversionEngine = convetorContext.MigrationContext.Engine;
-            ProviderSession sessionToSource = convetorContext.MigrationContext.SourceSession;
-            GuestConfiguration convert_vm_configuration = convetorContext.MigrationContext.TargetVmsConfiguration[i];
+            ConversionEngine conversionEngine = converterContext.MigrationContext.Engine;
+            ProviderSession sessionToSource = converterContext.MigrationContext.SourceSession;
+            GuestConfiguration convert_vm_configuration = converterContext.MigrationContext.TargetVmsConfiguration[i];
             // The cast throws when the source session does not use the VMware provider.
-            VMware.VMwareProvider provider = (VMware.VMwareProvider)convetorContext.MigrationContext.SourceSession.provider;
+            VMware.VMwareProvider provider = (VMware.VMwareProvider)converterContext.MigrationContext.SourceSession.provider;
 
             if (convert_vm_configuration.State != GuestState.PoweredOff)
             {
