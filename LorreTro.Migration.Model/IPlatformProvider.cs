@@ -42,7 +42,6 @@ namespace LorreTro.Migration
 		HyperV,
 		Aws,
 		Azure,
-		Hyperv = HyperV
 	}
 
 	public enum PlatformProperties

@@ -273,7 +273,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 					if (session == null || defined)
 					{
 						// Create session to update host configuration
-						session = context.Engine.CreateSession(Platform.Hyperv, hostAddress, user, password);
+						session = context.Engine.CreateSession(Platform.HyperV, hostAddress, user, password);
 					}
 
 					// All done
