@@ -59,12 +59,6 @@ namespace LorreTro.Migration
 		VMSizes,
 		VirtualNetworks,
 		NetworkInterfaces,
-		// The wizard's names for the same values.
-		AzureStorageContainers = Containers,
-		AzureVMSizes = VMSizes,
-		AzureVirtualNetworks = VirtualNetworks,
-		AzureSubnetsList = Subnets,
-		AzureNetworkInterfaces = NetworkInterfaces
 	}
 
 	/// <summary>

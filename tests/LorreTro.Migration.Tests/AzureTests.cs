@@ -104,10 +104,10 @@ namespace LorreTro.Migration.Tests
 		{
 			string key;
 			var provider = SignInAndSelect(out key);
-			Assert.Contains("Standard_A1", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureVMSizes));
-			Assert.Equal("lorretro-vnet", ((List<string>)provider.GetPropertyValue(PlatformProperties.AzureVirtualNetworks)).Single());
-			var subnet = ((Dictionary<string, string>)provider.GetPropertyValue(PlatformProperties.AzureSubnetsList, "lorretro-vnet")).Single();
-			Assert.Equal(new[] { "lorretro-nic1" }, (List<string>)provider.GetPropertyValue(PlatformProperties.AzureNetworkInterfaces, subnet.Key));
+			Assert.Contains("Standard_A1", (List<string>)provider.GetPropertyValue(PlatformProperties.VMSizes));
+			Assert.Equal("lorretro-vnet", ((List<string>)provider.GetPropertyValue(PlatformProperties.VirtualNetworks)).Single());
+			var subnet = ((Dictionary<string, string>)provider.GetPropertyValue(PlatformProperties.Subnets, "lorretro-vnet")).Single();
+			Assert.Equal(new[] { "lorretro-nic1" }, (List<string>)provider.GetPropertyValue(PlatformProperties.NetworkInterfaces, subnet.Key));
 
 			var ide = new GuestIDEController { Name = "IDE Controller 0" };
 			var os = azurite.MakeFixedVhd("os.vhd", "6M", 1);
@@ -129,7 +129,7 @@ namespace LorreTro.Migration.Tests
 			worker.ProgressChanged += (s, e) => reports++;
 			provider.Import(config, worker);
 
-			Assert.Contains("vhds", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureStorageContainers));
+			Assert.Contains("vhds", (List<string>)provider.GetPropertyValue(PlatformProperties.Containers));
 			var blobs = Container(key, "vhds").ListBlobs().Cast<CloudPageBlob>().ToList();
 			Assert.Equal(3, blobs.Count);
 			// The VHDX goes up as a fixed VHD of its size: the stand-in takes no other disk for a VM.
@@ -141,7 +141,7 @@ namespace LorreTro.Migration.Tests
 				Assert.Equal(File.ReadAllBytes(pair.Item1), stored.ToArray());
 			}
 			Assert.True(reports > 2);
-			Assert.Contains("web01-nic", (List<string>)provider.GetPropertyValue(PlatformProperties.AzureNetworkInterfaces, subnet.Key));
+			Assert.Contains("web01-nic", (List<string>)provider.GetPropertyValue(PlatformProperties.NetworkInterfaces, subnet.Key));
 		}
 
 		static CloudBlobContainer Container(string key, string name)

@@ -325,7 +325,7 @@ namespace LorreTro.Migration.Tests
 			config.AzureVMSize = "Standard_A1";
 			config.AzureTargetPlatform = "Linux";
 			config.AzureVirtualNetwork = "lorretro-vnet";
-			config.AzureSubnet = ((Dictionary<string, string>)engine.GetPropertyValue(azure, PlatformProperties.AzureSubnetsList, "lorretro-vnet")).Single().Value;
+			config.AzureSubnet = ((Dictionary<string, string>)engine.GetPropertyValue(azure, PlatformProperties.Subnets, "lorretro-vnet")).Single().Value;
 			config.AzureNICName = "lorretro-nic1";
 			return config;
 		}

@@ -68,7 +68,6 @@ namespace LorreTro.Migration.Tests
 		{
 			Assert.Equal(DiskFormat.VMDK_THICK, DiskFormat.Vmdk6);
 			Assert.Equal(DiskFormat.VHDX_THIN, DiskFormat.DynamicHardDiskV2);
-			Assert.Equal(PlatformProperties.Containers, PlatformProperties.AzureStorageContainers);
 			Assert.Equal(GuestState.Off, GuestState.PoweredOff);
 		}
 

@@ -57,13 +57,13 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
 
             try
             {
-                List<string> containers = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureStorageContainers);
+                List<string> containers = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Containers);
                 this._comboBoxStorageContainer.DataSource = new BindingSource(containers, null);
 
-                List<string> sizes = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureVMSizes);
+                List<string> sizes = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.VMSizes);
                 this._comboBoxVMSizes.DataSource = new BindingSource(sizes, null);
 
-                List<string> networks = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureVirtualNetworks);
+                List<string> networks = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.VirtualNetworks);
                 // Binding the networks raises VirtualNetworksSelectedIndexChanged, which fills
                 // subnets and then interfaces. So, when the list is not empty, the subnet text
                 // read in the loop below is already set.
@@ -245,7 +245,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             var oldCursor = this.Wizard.Cursor;
             this.Wizard.Cursor = Cursors.WaitCursor;
 
-            List<string> interfaces = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureNetworkInterfaces, network);
+            List<string> interfaces = (List<string>)context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.NetworkInterfaces, network);
 
             // The prompt is placed at index 0 so it is the initial entry. The combo box is
             // editable, so the user can type a new name in its place.
@@ -284,7 +284,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Azure
             var oldCursor = this.Wizard.Cursor;
             this.Wizard.Cursor = Cursors.WaitCursor;
 
-            var subnets = (Dictionary<string, string>) context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.AzureSubnetsList, vn);
+            var subnets = (Dictionary<string, string>) context.Engine.GetPropertyValue(context.TargetSession, PlatformProperties.Subnets, vn);
 
             // These are set before the data source so the events raised by binding already see
             // SelectedValue as the string Key. Otherwise the cast in SubnetsSelectedIndexChanged
