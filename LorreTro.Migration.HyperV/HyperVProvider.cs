@@ -254,7 +254,7 @@ namespace LorreTro.Migration.HyperV
         {
             return new PlatformDefaults()
             {
-                VirtualDiskFormat = DiskFormat.DynamicHardDisk,
+                VirtualDiskFormat = DiskFormat.VHD_THIN,
                 DefaultGuestLocation = Manager.GetDefaultVMLocation(),
                 DefaultGuestDiskLocation = Manager.GetDefaultVHDLocation()
             };

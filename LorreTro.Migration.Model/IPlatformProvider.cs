@@ -61,23 +61,13 @@ namespace LorreTro.Migration
 		NetworkInterfaces,
 	}
 
-	/// <summary>
-	/// Two naming families for the same formats: the Hyper-V one and the one the ESX routes use.
-	/// </summary>
 	public enum DiskFormat
 	{
-		Vmdk6,
-		DynamicVmdk,
-		FixedHardDisk,
-		DynamicHardDisk,
-		FixedHardDiskV2,
-		DynamicHardDiskV2,
-		FixedVmdk = Vmdk6,
-		VMDK_THICK = Vmdk6,
-		VMDK_THIN = DynamicVmdk,
-		VHD_THICK = FixedHardDisk,
-		VHD_THIN = DynamicHardDisk,
-		VHDX_THICK = FixedHardDiskV2,
-		VHDX_THIN = DynamicHardDiskV2
+		VMDK_THICK,
+		VMDK_THIN,
+		VHD_THICK,
+		VHD_THIN,
+		VHDX_THICK,
+		VHDX_THIN
 	}
 }

@@ -521,7 +521,7 @@ namespace LorreTro.Migration.VMware
         {
             var platformDefaults = new PlatformDefaults()
             {
-                VirtualDiskFormat = DiskFormat.Vmdk6
+                VirtualDiskFormat = DiskFormat.VMDK_THICK
             };
             return platformDefaults;
         }

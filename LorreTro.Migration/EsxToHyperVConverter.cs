@@ -90,7 +90,7 @@ namespace LorreTro.Migration
                 // VHDX overrides the target default format; otherwise the host's default format is
                 // used as is.
                 sourceDefaults.VirtualDiskFormat = useDynamicDisks ?
-                    DiskFormat.DynamicHardDiskV2: DiskFormat.FixedHardDiskV2;
+                    DiskFormat.VHDX_THIN: DiskFormat.VHDX_THICK;
             }
 
             // The source defaults supply the "from" disk format, which ConvertDisks accepts only
@@ -395,13 +395,13 @@ namespace LorreTro.Migration
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Invalid guest configuration."));
             }
 
-            if ((fromFormat != DiskFormat.FixedVmdk) && (fromFormat != DiskFormat.DynamicVmdk))
+            if ((fromFormat != DiskFormat.VMDK_THICK) && (fromFormat != DiskFormat.VMDK_THIN))
             {
                 ExceptionPolicy.RaiseException(new ArgumentOutOfRangeException("fromFormat"));
             }
 
-            if ((toFormat != DiskFormat.FixedHardDisk) && (toFormat != DiskFormat.DynamicHardDisk) &&
-                (toFormat != DiskFormat.FixedHardDiskV2) && (toFormat != DiskFormat.DynamicHardDiskV2))
+            if ((toFormat != DiskFormat.VHD_THICK) && (toFormat != DiskFormat.VHD_THIN) &&
+                (toFormat != DiskFormat.VHDX_THICK) && (toFormat != DiskFormat.VHDX_THIN))
             {
                 ExceptionPolicy.RaiseException(new ArgumentOutOfRangeException("toFormat"));
             }
@@ -558,10 +558,10 @@ namespace LorreTro.Migration
         /// <returns>File name with the extension of the target format.</returns>
         private static string GetRelativeOutputPath(string fileUrl, DiskFormat toFormat)
         {
-            if (toFormat != DiskFormat.DynamicHardDisk &&
-                toFormat != DiskFormat.FixedHardDisk &&
-                toFormat != DiskFormat.DynamicHardDiskV2 &&
-                toFormat != DiskFormat.FixedHardDiskV2)
+            if (toFormat != DiskFormat.VHD_THIN &&
+                toFormat != DiskFormat.VHD_THICK &&
+                toFormat != DiskFormat.VHDX_THIN &&
+                toFormat != DiskFormat.VHDX_THICK)
             {
                 ExceptionPolicy.RaiseException(new NotImplementedException(string.Format("Conversion to format '{0}' is not supported.", toFormat)));
             }
@@ -575,13 +575,13 @@ namespace LorreTro.Migration
             }
 
             string extVHD = ".vhd";
-            if ((toFormat == DiskFormat.DynamicHardDisk) ||
-                (toFormat == DiskFormat.FixedHardDisk))
+            if ((toFormat == DiskFormat.VHD_THIN) ||
+                (toFormat == DiskFormat.VHD_THICK))
             { // v1.0
                 extVHD = ".vhd";
             }
-            if ((toFormat == DiskFormat.DynamicHardDiskV2) ||
-                (toFormat == DiskFormat.FixedHardDiskV2))
+            if ((toFormat == DiskFormat.VHDX_THIN) ||
+                (toFormat == DiskFormat.VHDX_THICK))
             { // v2.0
                 extVHD = ".vhdx";
             }

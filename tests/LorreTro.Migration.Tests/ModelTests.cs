@@ -66,8 +66,6 @@ namespace LorreTro.Migration.Tests
 		[Fact]
 		public void AliasesLetEachRouteAcceptTheOtherSidesNames()
 		{
-			Assert.Equal(DiskFormat.VMDK_THICK, DiskFormat.Vmdk6);
-			Assert.Equal(DiskFormat.VHDX_THIN, DiskFormat.DynamicHardDiskV2);
 			Assert.Equal(GuestState.Off, GuestState.PoweredOff);
 		}
 
