@@ -9,7 +9,7 @@ namespace LorreTro.Migration.ManagementModelV2
     /// </summary>
     public enum GuestState : int
     {
-        None=0,
+        Unknown=0,
         Running = 2,
         Off = 3,
         Reboot = 10,
@@ -21,9 +21,6 @@ namespace LorreTro.Migration.ManagementModelV2
         Stopping=32774,
         Pausing=32776,
         Resuming=32777,
-        Unknown = None,
-        PoweredOff = Off,
-        On = Running
     }
     public enum VPortConnectionType : int //  http://msdn.microsoft.com/en-us/library/cc136910(v=PROT.10).aspx (OfferingMode Field of The VIH_PORT_TABLE Structure)
     {

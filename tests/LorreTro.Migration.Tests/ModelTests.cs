@@ -17,7 +17,7 @@ namespace LorreTro.Migration.Tests
 
 			Assert.Equal("web", config.OldName);
 			Assert.Equal("web-3", config.Name);
-			Assert.Equal(GuestState.None, config.State);
+			Assert.Equal(GuestState.Unknown, config.State);
 			Assert.Null(config.S3Bucket);
 		}
 
@@ -61,12 +61,6 @@ namespace LorreTro.Migration.Tests
 			var error = new InvalidOperationException("Canceled");
 			Assert.Same(error, Assert.Throws<InvalidOperationException>(() => ExceptionPolicy.RaiseException(error)));
 			Assert.False(ExceptionPolicy.HandleException(error));
-		}
-
-		[Fact]
-		public void AliasesLetEachRouteAcceptTheOtherSidesNames()
-		{
-			Assert.Equal(GuestState.Off, GuestState.PoweredOff);
 		}
 
 		[Fact]

@@ -147,7 +147,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
             // The cast throws when the source session does not use the VMware provider.
             VMware.VMwareProvider provider = (VMware.VMwareProvider)convetorContext.MigrationContext.SourceSession.provider;
 
-            if (convert_vm_configuration.State != GuestState.PoweredOff)
+            if (convert_vm_configuration.State != GuestState.Off)
             {
                 // Through vCenter the source keeps running and the clone is converted in its
                 // place.
@@ -168,7 +168,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.Common
                         convert_vm_configuration.Name));
                     if (!conversionEngine.SetGuestState(sessionToSource,
                                                        convert_vm_configuration.Id,
-                                                       GuestState.PoweredOff))
+                                                       GuestState.Off))
                     {
                         ExceptionPolicy.RaiseException(new InvalidOperationException(string.Format(
                             "Failed to shutdown of VM '{0}'", convert_vm_configuration.Name)));

@@ -61,8 +61,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
 			GuestConfiguration config = migrationContext.TargetVmConfiguration;
 
 			ReportProgress(ctx, 20, String.Format(MultipleResource.ConvertWizardProgress20, config.Name));
-			if (config.State != GuestState.PoweredOff &&
-				!migrationContext.Engine.SetGuestState(migrationContext.SourceSession, config.Id, GuestState.PoweredOff))
+			if (config.State != GuestState.Off &&
+				!migrationContext.Engine.SetGuestState(migrationContext.SourceSession, config.Id, GuestState.Off))
 			{
 				ExceptionPolicy.RaiseException(new InvalidOperationException(String.Format("Failed to shutdown of VM '{0}'", config.Name)));
 			}

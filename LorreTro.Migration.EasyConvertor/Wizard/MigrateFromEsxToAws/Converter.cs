@@ -44,8 +44,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromEsxToAws
             bool convertionRes = false;
             // A machine already powered off is converted as is; otherwise a failed shutdown aborts
             // this machine before any disk is touched.
-            if (convetorContext.MigrationContext.TargetVmsConfiguration[i].State != GuestState.PoweredOff &&
-                !convetorContext.MigrationContext.Engine.SetGuestState(convetorContext.MigrationContext.SourceSession, convetorContext.MigrationContext.TargetVmsConfiguration[i].Id, GuestState.PoweredOff))
+            if (convetorContext.MigrationContext.TargetVmsConfiguration[i].State != GuestState.Off &&
+                !convetorContext.MigrationContext.Engine.SetGuestState(convetorContext.MigrationContext.SourceSession, convetorContext.MigrationContext.TargetVmsConfiguration[i].Id, GuestState.Off))
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException(string.Format("Failed to shutdown of VM '{0}'", convetorContext.MigrationContext.TargetVmsConfiguration[i])));
             }

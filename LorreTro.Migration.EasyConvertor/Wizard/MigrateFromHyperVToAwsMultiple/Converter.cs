@@ -93,7 +93,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromHyperVToAwsMultiple
                 {
                     converterParams.MigrationContext.Engine.SetGuestState(converterParams.MigrationContext.TargetSession,
                     converterParams.MigrationContext.TargetVmsConfiguration[i].Id,
-                    GuestState.On);
+                    GuestState.Running);
                 }
                 catch (Exception ex)
                 {
