@@ -2184,9 +2184,9 @@ namespace LorreTro.Migration.HyperV
                                 PortConnection connectionInfo = new PortConnection();
 
                                 if (string.Equals(settingsClassName, SyntheticEthernetPortSettingDataName, StringComparison.OrdinalIgnoreCase))
-                                    connectionInfo.ConnectionType = VPortConnectionType.NIC;
+                                    connectionInfo.ConnectionType = VPortConnectionType.PrivateSynthetic;
                                 else
-                                    connectionInfo.ConnectionType = VPortConnectionType.LegacyNIC;
+                                    connectionInfo.ConnectionType = VPortConnectionType.PrivateEmulated;
 
                                 connectionInfo.Connection = connection[0];
                                 connectionInfo.ConnectionEndPoint = system["ElementName"] as string;
@@ -2293,11 +2293,11 @@ namespace LorreTro.Migration.HyperV
                     {
                         if (string.Equals(InternalEthernetPortName, className, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            port.ConnectionType = VPortConnectionType.VirtualNetwork;
+                            port.ConnectionType = VPortConnectionType.Internal;
                         }
                         else
                         {
-                            port.ConnectionType = VPortConnectionType.ExternalNetwork;
+                            port.ConnectionType = VPortConnectionType.External;
                         }
 
                         // The ElementName is used, with Name as the fallback when ElementName is

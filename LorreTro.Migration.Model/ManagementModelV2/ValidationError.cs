@@ -29,15 +29,6 @@ namespace LorreTro.Migration.ManagementModelV2
         PrivateSynthetic = 2, //VIRTUAL_PORT_NO_CONTROL = 2
         Internal = 3, //VIRTUAL_PORT_SHARED = 3
         External = 4, //VIRTUAL_PORT_ENTERPRISE = 4
-        // Hyper-V's names: a guest adapter's port (synthetic or legacy), an internal and an external switch port
-        NIC = PrivateSynthetic,
-        LegacyNIC = PrivateEmulated,
-        VirtualNetwork = Internal,
-        ExternalNetwork = External,
-        // The wizard's names
-        eNotConnected = None,
-        eInternalOnly = Internal,
-        eDirectConnectivityToLocalNic = External
     }
     /// <summary>
     /// Declared as short to match the width of the reported value; members are not in numeric

@@ -33,9 +33,9 @@ namespace LorreTro.Migration.ManagementModelV2
 			foreach (VirtualSwitchPort port in ports)
 			{
 				if (port.ConnectionType == VPortConnectionType.External)
-					return new VirtualNetworkBindingInfo { ConnectionType = VPortConnectionType.eDirectConnectivityToLocalNic };
+					return new VirtualNetworkBindingInfo { ConnectionType = VPortConnectionType.External };
 				if (port.ConnectionType == VPortConnectionType.Internal)
-					info = new VirtualNetworkBindingInfo { ConnectionType = VPortConnectionType.eInternalOnly };
+					info = new VirtualNetworkBindingInfo { ConnectionType = VPortConnectionType.Internal };
 			}
 			return info;
 		}

@@ -54,7 +54,7 @@ namespace LorreTro.Migration.Tests
 			Assert.Equal(provider.GetDefaultSettings().DefaultGuestDiskLocation, host.DefaultVHDLocation);
 			var network = host.VirtualNetworks.Single();
 			Assert.Equal("External Switch", network.Name);
-			Assert.Equal(VPortConnectionType.eDirectConnectivityToLocalNic, network.GetBindingInfo().ConnectionType);
+			Assert.Equal(VPortConnectionType.External, network.GetBindingInfo().ConnectionType);
 		}
 
 		[Fact]

@@ -68,9 +68,9 @@ namespace LorreTro.Migration.Tests
 		{
 			Assert.Null(new VirtualNetwork(new[] { new VirtualSwitchPort() }).GetBindingInfo());
 			var external = new VirtualNetwork(new[] {
-				new VirtualSwitchPort { ConnectionType = VPortConnectionType.VirtualNetwork },
-				new VirtualSwitchPort { ConnectionType = VPortConnectionType.ExternalNetwork } });
-			Assert.Equal(VPortConnectionType.eDirectConnectivityToLocalNic, external.GetBindingInfo().ConnectionType);
+				new VirtualSwitchPort { ConnectionType = VPortConnectionType.Internal },
+				new VirtualSwitchPort { ConnectionType = VPortConnectionType.External } });
+			Assert.Equal(VPortConnectionType.External, external.GetBindingInfo().ConnectionType);
 		}
 	}
 }

@@ -83,7 +83,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 				foreach (VirtualNetwork virtualNetwork in hostConfiguration.VirtualNetworks ?? new VirtualNetwork[0])
 				{
 					VirtualNetwork.VirtualNetworkBindingInfo bindingInfo = virtualNetwork.GetBindingInfo();
-					VPortConnectionType connectionType = bindingInfo == null ? VPortConnectionType.eNotConnected : bindingInfo.ConnectionType;
+					VPortConnectionType connectionType = bindingInfo == null ? VPortConnectionType.None : bindingInfo.ConnectionType;
 					lvNetworks.Items.Add(new ListViewItem(new[] { virtualNetwork.Name, GetConnectionTypeName(connectionType) }) { Tag = virtualNetwork });
 				}
 
@@ -130,8 +130,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVMultiple
 		{
 			switch (connectionType)
 			{
-				case VPortConnectionType.eInternalOnly: return MultipleResource.InternalNetwork;
-				case VPortConnectionType.eDirectConnectivityToLocalNic: return MultipleResource.ExternalNetwork;
+				case VPortConnectionType.Internal: return MultipleResource.InternalNetwork;
+				case VPortConnectionType.External: return MultipleResource.ExternalNetwork;
 				default: return MultipleResource.PrivateNetwork;
 			}
 		}

@@ -144,7 +144,7 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
                     VirtualNetwork.VirtualNetworkBindingInfo bindingInfo = virtualNetwork.GetBindingInfo();
                     // A network with no binding info is shown as not connected, which
                     // GetConnectionTypeName displays as a private network.
-                    VPortConnectionType connectionType = bindingInfo == null ? VPortConnectionType.eNotConnected : bindingInfo.ConnectionType;
+                    VPortConnectionType connectionType = bindingInfo == null ? VPortConnectionType.None : bindingInfo.ConnectionType;
 
                     lvNetworks.Items.Add(new ListViewItem(new ListViewItem.ListViewSubItem[] {
                                                                                                 new ListViewItem.ListViewSubItem(null, virtualNetwork.Name), 
@@ -166,8 +166,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromESXToHyperVSimple
         {
             switch (connectionType)
             {
-                case VPortConnectionType.eInternalOnly: return Resource.InternalNetwork;
-                case VPortConnectionType.eDirectConnectivityToLocalNic: return Resource.ExternalNetwork;
+                case VPortConnectionType.Internal: return Resource.InternalNetwork;
+                case VPortConnectionType.External: return Resource.ExternalNetwork;
                 default: return Resource.PrivateNetwork;
             }
         }
