@@ -1123,7 +1123,7 @@ namespace LorreTro.Migration.HyperV
                 {
                     // A new floppy image is added as a child of the machine's diskette drive.
                     // Without that drive the add cannot proceed, so the method fails.
-                    using (ManagementObject fdcRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
+                    using (ManagementObject fdcRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
                     {
                         if (fdcRAD == null)
                         {
@@ -1407,7 +1407,7 @@ namespace LorreTro.Migration.HyperV
             if (disk.IsPhysicalDisk && disk is GuestHardDiskDrive || string.IsNullOrEmpty(disk.Connection))
                 return true;
 
-            using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, disk.ExtentResourceSubtype, null))
+            using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
             {
                 if (diskAllocationRAD == null)
                 {
@@ -1472,7 +1472,7 @@ namespace LorreTro.Migration.HyperV
                 }
                 else
                 {
-                    using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, disk.ExtentResourceSubtype, null))
+                    using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
                     {
                         if (diskAllocationRAD == null)
                         {
@@ -2464,12 +2464,12 @@ namespace LorreTro.Migration.HyperV
 
                         // Controller-type resources are treated as IDE, and parallel SCSI HBA
                         // resources as SCSI. All other resource types are ignored.
-                        if (resourceType == (ushort)ResourceType.Controller || resourceType == (ushort)ResourceType.ParallelScsiHba)
+                        if (resourceType == (ushort)ResourceType.IDEController || resourceType == (ushort)ResourceType.ParallelSCSIHBA)
                         {
                             Controller controller;
                             switch (resourceType)
                             {
-                                case (ushort) ResourceType.Controller:
+                                case (ushort) ResourceType.IDEController:
                                     controller = new GuestIDEController();
                                     break;
                                 default:
@@ -2533,7 +2533,7 @@ namespace LorreTro.Migration.HyperV
                 foreach (ManagementObject storageAllocation in storageAllocations)
                 {
                     string[] hostResources = storageAllocation["HostResource"] as string[];
-                    if ((ushort)storageAllocation["ResourceType"] == (ushort)ResourceType.Storage && hostResources != null && hostResources.Length != 0)
+                    if ((ushort)storageAllocation["ResourceType"] == (ushort)ResourceType.StorageExtent && hostResources != null && hostResources.Length != 0)
                     {
                         // Only the first host resource of each storage allocation is used. Paths
                         // ending in lower-case ".iso" are skipped as media, not disks.

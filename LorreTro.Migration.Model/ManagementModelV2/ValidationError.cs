@@ -45,9 +45,6 @@ namespace LorreTro.Migration.ManagementModelV2
         StorageExtent=31,
         Disk=17,
         EthernetPort=33,
-        Storage = StorageExtent,
-        Controller = IDEController,
-        ParallelScsiHba = ParallelSCSIHBA
     }
     public enum GuestHealthState : int //http://msdn.microsoft.com/en-us/library/hh850261.aspx (HealthState Integer Enumeration)
     {
