@@ -1597,7 +1597,7 @@ namespace LorreTro.Migration.HyperV
             {
                 DiskDrive disk = controller.Disks[i];
 
-                if ((disk.Status & DeviceStatus.New) == DeviceStatus.New)
+                if ((disk.Status & DeviceStatus.Added) == DeviceStatus.Added)
                 {
                     if (!AddNewDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
@@ -1607,7 +1607,7 @@ namespace LorreTro.Migration.HyperV
                     if (!DeleteDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
                 }
-                else if ((disk.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                else if ((disk.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                 {
                     if (!UpdateDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
@@ -1645,11 +1645,11 @@ namespace LorreTro.Migration.HyperV
 
                 // Original controllers already exist and only need to be found. New ones that are
                 // also marked deleted are never created.
-                if ((controller.Status & DeviceStatus.Original) == DeviceStatus.Original)
+                if ((controller.Status & DeviceStatus.Existing) == DeviceStatus.Existing)
                 {
                     FindController(definedSystem, controller);
                 }
-                else if ((controller.Status & DeviceStatus.New) == DeviceStatus.New &&
+                else if ((controller.Status & DeviceStatus.Added) == DeviceStatus.Added &&
                         (controller.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)
                 {
                     if (!AddNewController(definedSystem, managementService, controller, ref errors))
@@ -1673,7 +1673,7 @@ namespace LorreTro.Migration.HyperV
                     if (!DeleteController(definedSystem, managementService, controller, ref errors))
                         return false;
                 }
-                else if ((controller.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                else if ((controller.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                 {
                     if (!UpdateControllerDisks(definedSystem, managementService, controller, ref errors))
                         return false;
@@ -2079,7 +2079,7 @@ namespace LorreTro.Migration.HyperV
             {
                 // Original adapters must already have a path. One without a path fails the whole
                 // update.
-                if ((adapter.Status & DeviceStatus.Original) == DeviceStatus.Original)
+                if ((adapter.Status & DeviceStatus.Existing) == DeviceStatus.Existing)
                 {
                     if (string.IsNullOrEmpty(adapter.Path))
                         return false;
@@ -2089,13 +2089,13 @@ namespace LorreTro.Migration.HyperV
                         if (!DeleteAdapter(definedSystem, managementService, adapter, ref errors))
                             return false;
                     }
-                    else if ((adapter.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                    else if ((adapter.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                     {
                         if (!UpdateAdapter(definedSystem, vmSettings, managementService, adapter, ref errors))
                             return false;
                     }
                 }
-                else if ((adapter.Status & DeviceStatus.New) == DeviceStatus.New &&
+                else if ((adapter.Status & DeviceStatus.Added) == DeviceStatus.Added &&
                         (adapter.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)
                 {
                     if (!AddNewAdapter(definedSystem, vmSettings, managementService, adapter, ref errors))

@@ -174,7 +174,7 @@ namespace LorreTro.Migration.HyperV
             {
                 ideControllers[i].Address = i.ToString();
                 ideControllers[i].Path = null;
-                ideControllers[i].Status = DeviceStatus.Original | (ideControllers[i].Disks.Count > 0 ? DeviceStatus.Updated : DeviceStatus.None);
+                ideControllers[i].Status = DeviceStatus.Existing | (ideControllers[i].Disks.Count > 0 ? DeviceStatus.Modified : DeviceStatus.None);
             }
 
             List<Controller> scsiControllers = (config.SCSIControllers ?? new Controller[0]).ToList();
@@ -185,7 +185,7 @@ namespace LorreTro.Migration.HyperV
             foreach (Controller controller in scsiControllers)
             {
                 controller.Path = null;
-                controller.Status = DeviceStatus.New;
+                controller.Status = DeviceStatus.Added;
             }
             // A generation 2 machine has no IDE controllers: their drives go to the first SCSI one.
             if (config.Generation == 2)
@@ -212,7 +212,7 @@ namespace LorreTro.Migration.HyperV
                     disk.Path = null;
                     disk.ExtentPath = null;
                     disk.ExtentInstanceId = null;
-                    disk.Status = DeviceStatus.New;
+                    disk.Status = DeviceStatus.Added;
                 }
             }
 
@@ -227,7 +227,7 @@ namespace LorreTro.Migration.HyperV
                 adapters[i].Address = adapters[i].Address == null ? null : adapters[i].Address.Replace(":", string.Empty).Replace("-", string.Empty).ToUpperInvariant();
                 adapters[i].Path = null;
                 adapters[i].VirtualSwitchPortPath = null;
-                adapters[i].Status = DeviceStatus.New;
+                adapters[i].Status = DeviceStatus.Added;
             }
             config.NetworkAdapters = adapters;
 

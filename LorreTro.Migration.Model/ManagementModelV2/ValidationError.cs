@@ -92,21 +92,17 @@ namespace LorreTro.Migration.ManagementModelV2
     }
     /// <summary>
     /// Values are powers of two so they can be combined, for example Existing | Modified = 3;
-    /// Unknown (0) means no flag is set.
+    /// None (0) means no flag is set.
     /// </summary>
     [Flags]
     public enum DeviceStatus : int //We define this status accoring to the status of Resource
     {
-        Unknown = 0,
+        None = 0,
         Existing = 1,
         Modified = 2,
         Deleted = 4,
         Added=8,
         Enabled = 16,
         NotPresent = 32,
-        None = Unknown,
-        Original = Existing,
-        New = Added,
-        Updated = Modified
     }
 }
