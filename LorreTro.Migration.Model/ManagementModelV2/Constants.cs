@@ -57,11 +57,7 @@ namespace LorreTro.Migration.ManagementModelV2
         //All those settings are settings that User could specify before Conversion
         public const string GenerationProperty = "Generation";
         public const string S3BucketProperty = "S3Bucket";
-        /// <summary>
-        /// The member name is misspelled, but the string is spelled correctly; code that matches on
-        /// the string is unaffected by the member name.
-        /// </summary>
-        public const string EC2InstanceTypePropety = "EC2InstanceType";
+        public const string EC2InstanceTypeProperty = "EC2InstanceType";
         public const string EC2KeyPairProperty = "EC2KeyPair";
         public const string EC2SubnetProperty = "EC2Subnet";
         /// <summary>
