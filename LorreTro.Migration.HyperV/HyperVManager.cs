@@ -1121,7 +1121,7 @@ namespace LorreTro.Migration.HyperV
                 {
                     // A new floppy image is added as a child of the machine's diskette drive.
                     // Without that drive the add cannot proceed, so the method fails.
-                    using (ManagementObject floppyDiskRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
+                    using (ManagementObject floppyDiskRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, "Microsoft:Hyper-V:Virtual Floppy Disk", null))
                     {
                         if (floppyDiskRAD == null)
                         {
@@ -1405,7 +1405,7 @@ namespace LorreTro.Migration.HyperV
             if (disk.IsPhysicalDisk && disk is GuestHardDiskDrive || string.IsNullOrEmpty(disk.Connection))
                 return true;
 
-            using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, disk.ExtentResourceSubtype, null))
+            using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
             {
                 if (diskAllocationRAD == null)
                 {
@@ -1470,7 +1470,7 @@ namespace LorreTro.Migration.HyperV
                 }
                 else
                 {
-                    using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.Storage, disk.ExtentResourceSubtype, null))
+                    using (ManagementObject diskAllocationRAD = GetResourceAllocationSettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
                     {
                         if (diskAllocationRAD == null)
                         {
@@ -1595,7 +1595,7 @@ namespace LorreTro.Migration.HyperV
             {
                 DiskDrive disk = controller.Disks[i];
 
-                if ((disk.Status & DeviceStatus.New) == DeviceStatus.New)
+                if ((disk.Status & DeviceStatus.Added) == DeviceStatus.Added)
                 {
                     if (!AddNewDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
@@ -1605,7 +1605,7 @@ namespace LorreTro.Migration.HyperV
                     if (!DeleteDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
                 }
-                else if ((disk.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                else if ((disk.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                 {
                     if (!UpdateDisk(definedSystem, managementService, disk, ref errors))
                         ok = false;
@@ -1643,11 +1643,11 @@ namespace LorreTro.Migration.HyperV
 
                 // Original controllers already exist and only need to be found. New ones that are
                 // also marked deleted are never created.
-                if ((controller.Status & DeviceStatus.Original) == DeviceStatus.Original)
+                if ((controller.Status & DeviceStatus.Existing) == DeviceStatus.Existing)
                 {
                     FindController(definedSystem, controller);
                 }
-                else if ((controller.Status & DeviceStatus.New) == DeviceStatus.New &&
+                else if ((controller.Status & DeviceStatus.Added) == DeviceStatus.Added &&
                         (controller.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)
                 {
                     if (!AddNewController(definedSystem, managementService, controller, ref errors))
@@ -1671,7 +1671,7 @@ namespace LorreTro.Migration.HyperV
                     if (!DeleteController(definedSystem, managementService, controller, ref errors))
                         return false;
                 }
-                else if ((controller.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                else if ((controller.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                 {
                     if (!UpdateControllerDisks(definedSystem, managementService, controller, ref errors))
                         return false;
@@ -2077,7 +2077,7 @@ namespace LorreTro.Migration.HyperV
             {
                 // Original adapters must already have a path. One without a path fails the whole
                 // update.
-                if ((adapter.Status & DeviceStatus.Original) == DeviceStatus.Original)
+                if ((adapter.Status & DeviceStatus.Existing) == DeviceStatus.Existing)
                 {
                     if (string.IsNullOrEmpty(adapter.Path))
                         return false;
@@ -2087,13 +2087,13 @@ namespace LorreTro.Migration.HyperV
                         if (!DeleteAdapter(definedSystem, managementService, adapter, ref errors))
                             return false;
                     }
-                    else if ((adapter.Status & DeviceStatus.Updated) == DeviceStatus.Updated)
+                    else if ((adapter.Status & DeviceStatus.Modified) == DeviceStatus.Modified)
                     {
                         if (!UpdateAdapter(definedSystem, vmSettings, managementService, adapter, ref errors))
                             return false;
                     }
                 }
-                else if ((adapter.Status & DeviceStatus.New) == DeviceStatus.New &&
+                else if ((adapter.Status & DeviceStatus.Added) == DeviceStatus.Added &&
                         (adapter.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)
                 {
                     if (!AddNewAdapter(definedSystem, vmSettings, managementService, adapter, ref errors))
@@ -2182,9 +2182,9 @@ namespace LorreTro.Migration.HyperV
                                 PortConnection connectionInfo = new PortConnection();
 
                                 if (string.Equals(settingsClassName, SyntheticEthernetPortSettingDataName, StringComparison.OrdinalIgnoreCase))
-                                    connectionInfo.ConnectionType = VPortConnectionType.NIC;
+                                    connectionInfo.ConnectionType = VPortConnectionType.PrivateSynthetic;
                                 else
-                                    connectionInfo.ConnectionType = VPortConnectionType.LegacyNIC;
+                                    connectionInfo.ConnectionType = VPortConnectionType.PrivateEmulated;
 
                                 connectionInfo.Connection = connection[0];
                                 connectionInfo.ConnectionEndPoint = system["ElementName"] as string;
@@ -2291,11 +2291,11 @@ namespace LorreTro.Migration.HyperV
                     {
                         if (string.Equals(InternalEthernetPortName, className, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            port.ConnectionType = VPortConnectionType.VirtualNetwork;
+                            port.ConnectionType = VPortConnectionType.Internal;
                         }
                         else
                         {
-                            port.ConnectionType = VPortConnectionType.ExternalNetwork;
+                            port.ConnectionType = VPortConnectionType.External;
                         }
 
                         // The ElementName is used, with Name as the fallback when ElementName is
@@ -2460,12 +2460,12 @@ namespace LorreTro.Migration.HyperV
 
                         // Controller-type resources are treated as IDE, and parallel SCSI HBA
                         // resources as SCSI. All other resource types are ignored.
-                        if (resourceType == (ushort)ResourceType.Controller || resourceType == (ushort)ResourceType.ParallelScsiHba)
+                        if (resourceType == (ushort)ResourceType.IDEController || resourceType == (ushort)ResourceType.ParallelSCSIHBA)
                         {
                             Controller controller;
                             switch (resourceType)
                             {
-                                case (ushort) ResourceType.Controller:
+                                case (ushort) ResourceType.IDEController:
                                     controller = new GuestIDEController();
                                     break;
                                 default:
@@ -2529,7 +2529,7 @@ namespace LorreTro.Migration.HyperV
                 foreach (ManagementObject storageAllocation in storageAllocations)
                 {
                     string[] hostResources = storageAllocation["HostResource"] as string[];
-                    if ((ushort)storageAllocation["ResourceType"] == (ushort)ResourceType.Storage && hostResources != null && hostResources.Length != 0)
+                    if ((ushort)storageAllocation["ResourceType"] == (ushort)ResourceType.StorageExtent && hostResources != null && hostResources.Length != 0)
                     {
                         // Only the first host resource of each storage allocation is used. Paths
                         // ending in lower-case ".iso" are skipped as media, not disks.

@@ -521,7 +521,7 @@ namespace LorreTro.Migration.VMware
         {
             return new PlatformDefaults()
             {
-                VirtualDiskFormat = DiskFormat.Vmdk6
+                VirtualDiskFormat = DiskFormat.VMDK_THICK
             };
         }
 

@@ -9,7 +9,7 @@ namespace LorreTro.Migration.ManagementModelV2
     /// </summary>
     public enum GuestState : int
     {
-        None=0,
+        Unknown=0,
         Running = 2,
         Off = 3,
         Reboot = 10,
@@ -21,9 +21,6 @@ namespace LorreTro.Migration.ManagementModelV2
         Stopping=32774,
         Pausing=32776,
         Resuming=32777,
-        Unknown = None,
-        PoweredOff = Off,
-        On = Running
     }
     public enum VPortConnectionType : int //  http://msdn.microsoft.com/en-us/library/cc136910(v=PROT.10).aspx (OfferingMode Field of The VIH_PORT_TABLE Structure)
     {
@@ -32,15 +29,6 @@ namespace LorreTro.Migration.ManagementModelV2
         PrivateSynthetic = 2, //VIRTUAL_PORT_NO_CONTROL = 2
         Internal = 3, //VIRTUAL_PORT_SHARED = 3
         External = 4, //VIRTUAL_PORT_ENTERPRISE = 4
-        // Hyper-V's names: a guest adapter's port (synthetic or legacy), an internal and an external switch port
-        NIC = PrivateSynthetic,
-        LegacyNIC = PrivateEmulated,
-        VirtualNetwork = Internal,
-        ExternalNetwork = External,
-        // The wizard's names
-        eNotConnected = None,
-        eInternalOnly = Internal,
-        eDirectConnectivityToLocalNic = External
     }
     /// <summary>
     /// Declared as short to match the width of the reported value; members are not in numeric
@@ -57,9 +45,6 @@ namespace LorreTro.Migration.ManagementModelV2
         StorageExtent=31,
         Disk=17,
         EthernetPort=33,
-        Storage = StorageExtent,
-        Controller = IDEController,
-        ParallelScsiHba = ParallelSCSIHBA
     }
     public enum GuestHealthState : int //http://msdn.microsoft.com/en-us/library/hh850261.aspx (HealthState Integer Enumeration)
     {
@@ -107,21 +92,17 @@ namespace LorreTro.Migration.ManagementModelV2
     }
     /// <summary>
     /// Values are powers of two so they can be combined, for example Existing | Modified = 3;
-    /// Unknown (0) means no flag is set.
+    /// None (0) means no flag is set.
     /// </summary>
     [Flags]
     public enum DeviceStatus : int //We define this status accoring to the status of Resource
     {
-        Unknown = 0,
+        None = 0,
         Existing = 1,
         Modified = 2,
         Deleted = 4,
         Added=8,
         Enabled = 16,
         NotPresent = 32,
-        None = Unknown,
-        Original = Existing,
-        New = Added,
-        Updated = Modified
     }
 }

@@ -17,7 +17,7 @@ namespace LorreTro.Migration.Tests
 
 			Assert.Equal("web", config.OldName);
 			Assert.Equal("web-3", config.Name);
-			Assert.Equal(GuestState.None, config.State);
+			Assert.Equal(GuestState.Unknown, config.State);
 			Assert.Null(config.S3Bucket);
 		}
 
@@ -64,22 +64,13 @@ namespace LorreTro.Migration.Tests
 		}
 
 		[Fact]
-		public void AliasesLetEachRouteAcceptTheOtherSidesNames()
-		{
-			Assert.Equal(DiskFormat.VMDK_THICK, DiskFormat.Vmdk6);
-			Assert.Equal(DiskFormat.VHDX_THIN, DiskFormat.DynamicHardDiskV2);
-			Assert.Equal(PlatformProperties.Containers, PlatformProperties.AzureStorageContainers);
-			Assert.Equal(GuestState.Off, GuestState.PoweredOff);
-		}
-
-		[Fact]
 		public void SwitchBindingFollowsItsPorts()
 		{
 			Assert.Null(new VirtualNetwork(new[] { new VirtualSwitchPort() }).GetBindingInfo());
 			var external = new VirtualNetwork(new[] {
-				new VirtualSwitchPort { ConnectionType = VPortConnectionType.VirtualNetwork },
-				new VirtualSwitchPort { ConnectionType = VPortConnectionType.ExternalNetwork } });
-			Assert.Equal(VPortConnectionType.eDirectConnectivityToLocalNic, external.GetBindingInfo().ConnectionType);
+				new VirtualSwitchPort { ConnectionType = VPortConnectionType.Internal },
+				new VirtualSwitchPort { ConnectionType = VPortConnectionType.External } });
+			Assert.Equal(VPortConnectionType.External, external.GetBindingInfo().ConnectionType);
 		}
 	}
 }

@@ -44,8 +44,8 @@ namespace LorreTro.Migration.EasyConvertor.Wizard.MigrateFromEsxToAws
             bool conversionResult = false;
             // A machine already powered off is converted as is; otherwise a failed shutdown aborts
             // this machine before any disk is touched.
-            if (converterContext.MigrationContext.TargetVmsConfiguration[i].State != GuestState.PoweredOff &&
-                !converterContext.MigrationContext.Engine.SetGuestState(converterContext.MigrationContext.SourceSession, converterContext.MigrationContext.TargetVmsConfiguration[i].Id, GuestState.PoweredOff))
+            if (converterContext.MigrationContext.TargetVmsConfiguration[i].State != GuestState.Off &&
+                !converterContext.MigrationContext.Engine.SetGuestState(converterContext.MigrationContext.SourceSession, converterContext.MigrationContext.TargetVmsConfiguration[i].Id, GuestState.Off))
             {
                 ExceptionPolicy.RaiseException(new InvalidOperationException(string.Format("Failed to shutdown of VM '{0}'", converterContext.MigrationContext.TargetVmsConfiguration[i])));
             }
