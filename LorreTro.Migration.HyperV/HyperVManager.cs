@@ -2458,7 +2458,7 @@ namespace LorreTro.Migration.HyperV
                     {
                         ushort resourceType = (ushort)resource["ResourceType"];
 
-                        // Controller-type resources are treated as IDE, and parallel SCSI HBA
+                        // IDE controller resources are treated as IDE, and parallel SCSI HBA
                         // resources as SCSI. All other resource types are ignored.
                         if (resourceType == (ushort)ResourceType.IDEController || resourceType == (ushort)ResourceType.ParallelSCSIHBA)
                         {

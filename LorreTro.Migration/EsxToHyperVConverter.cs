@@ -77,8 +77,7 @@ namespace LorreTro.Migration
                 }
             }
 
-            // This holds the target (Hyper-V) defaults; the target
-            // disk format and default guest location come from it.
+            // The target (Hyper-V) defaults supply the target disk format and default guest location.
             PlatformDefaults targetDefaults = sessionTargetProvider.Provider.GetDefaultSettings();
             if (targetDefaults == null)
             {
